@@ -1,0 +1,10 @@
+namespace AlvoVex.Services.Interfaces
+{
+    /// <summary>
+    /// Synchronous check of current connectivity.
+    /// </summary>
+    public interface INetworkAccessService
+    {
+        bool IsNetworkAccessible();
+    }
+}
