@@ -3,6 +3,7 @@ using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Threading.Tasks;
 using AlvoVex.Helpers;
+using AlvoVex.Infrastructure;
 
 namespace AlvoVex.Extensions
 {
@@ -38,18 +39,18 @@ namespace AlvoVex.Extensions
             // address.
             var uri = new UriBuilder(url);
 
-            if (uri.Host.Equals("platform.reader.example", StringComparison.InvariantCultureIgnoreCase))
+            if (uri.Host.Equals(Settings.PLATFORM_HOST, StringComparison.InvariantCultureIgnoreCase))
             {
-                uri.Scheme = "https";
+                uri.Scheme = Settings.PLATFORM_URL_SCHEME;
             }
 
-            // A stub host or an empty host is sent to the platform host over https with the
-            // scheme's default port.
+            // A stub host or an empty host is sent to the platform address: its host, scheme and
+            // port.
             if (uri.Host == "www.stub.com" || string.IsNullOrEmpty(uri.Host))
             {
-                uri.Host = "platform.reader.example";
-                uri.Scheme = "https";
-                uri.Port = -1;
+                uri.Host = Settings.PLATFORM_HOST;
+                uri.Scheme = Settings.PLATFORM_URL_SCHEME;
+                uri.Port = Settings.PLATFORM_CUSTOM_PORT;
             }
 
             // Runs after the host checks, so a alvovex link to any host still ends up as https.

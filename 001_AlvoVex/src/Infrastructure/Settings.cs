@@ -27,26 +27,26 @@ namespace AlvoVex.Infrastructure
         #endregion
 
         #region Platform Address
-        public static readonly string PlatformBaseAddress = "https://platform.reader.example";
+        public static readonly string PlatformBaseAddress = AddressFromEnvironment("ALVOVEX_PLATFORM_URL", "https://platform.reader.example");
         #endregion
 
         #region Alvovex Address
-        public static readonly string AlvovexBaseAddress = "https://store.example";
+        public static readonly string AlvovexBaseAddress = AddressFromEnvironment("ALVOVEX_STORE_URL", "https://store.example");
         #endregion
 
         public const int MaxDegreeOfParallelismToDownload = 10;
 
         #region Resources
-        public const string PLATFORM_URL_SCHEME = DEFAULT_URL_SCHEME;
-        public const string PLATFORM_HOST = "platform.reader.example";
+        public static readonly string PLATFORM_URL_SCHEME = new Uri(PlatformBaseAddress).Scheme;
+        public static readonly string PLATFORM_HOST = new Uri(PlatformBaseAddress).Host;
         /// <summary>
         /// -1 means no custom port is set, so the scheme's default port is used.
         /// </summary>
-        public const int PLATFORM_CUSTOM_PORT = -1;
+        public static readonly int PLATFORM_CUSTOM_PORT = new Uri(PlatformBaseAddress).IsDefaultPort ? -1 : new Uri(PlatformBaseAddress).Port;
 
-        public const string ALVOVEX_URL_SCHEME = DEFAULT_URL_SCHEME;
-        public const string ALVOVEX_HOST = "store.example";
-        public const int ALVOVEX_CUSTOM_PORT = -1;
+        public static readonly string ALVOVEX_URL_SCHEME = new Uri(AlvovexBaseAddress).Scheme;
+        public static readonly string ALVOVEX_HOST = new Uri(AlvovexBaseAddress).Host;
+        public static readonly int ALVOVEX_CUSTOM_PORT = new Uri(AlvovexBaseAddress).IsDefaultPort ? -1 : new Uri(AlvovexBaseAddress).Port;
 
         public const string STUB_BASE_ADDRESS = CUSTOM_URL_SCHEME + "://" + STUB_URL;
         public const string BackUrl = CUSTOM_URL_SCHEME + "://" + BACK_URL;
@@ -54,6 +54,16 @@ namespace AlvoVex.Infrastructure
         #endregion
 
         #region Methods
+
+        /// <summary>
+        /// The address in the environment variable when it is set, without a trailing slash;
+        /// otherwise the default.
+        /// </summary>
+        private static string AddressFromEnvironment(string variable, string defaultAddress)
+        {
+            var address = Environment.GetEnvironmentVariable(variable);
+            return string.IsNullOrWhiteSpace(address) ? defaultAddress : address.Trim().TrimEnd('/');
+        }
 
         #region Reader url
         public static string GetOnlineReaderStartUrl(string readerUrl)

@@ -12,7 +12,6 @@ using AlvoVex.Models.Exceptions;
 using AlvoVex.Models.Infrastructure;
 using AlvoVex.Services.Implementations;
 using AlvoVex.Services.Interfaces;
-using AlvoVex.Services.Interfaces.Analytics;
 
 namespace AlvoVex.ViewModels
 {

@@ -17,7 +17,6 @@ using AlvoVex.Models.RealmModels;
 using AlvoVex.Resources;
 using AlvoVex.Services.Implementations;
 using AlvoVex.Services.Interfaces;
-using AlvoVex.Services.Interfaces.Analytics;
 using AlvoVex.Views;
 
 namespace AlvoVex.ViewModels

@@ -88,7 +88,7 @@ namespace AlvoVex.ViewModels
 
             _analyticsService.LogEvent(AnalyticsEvent.login_attempt);
 
-            NetworkResponse<JWTNetworkModel> response = await _loginService.Login(email, password);
+            NetworkResponse<JWTNetworkModel> response = await _loginService.Login(email, password, twoFactorCode: null);
 
             if (!response.IsErrorOccured())
             {

@@ -19,7 +19,8 @@ namespace AlvoVex.Views
 
 		private static readonly List<string> _dynamicStyles = new List<string>()
 		{
-			nameof(RsStyleDictionary.GeneralMediumButton)
+			nameof(RsStyleDictionary.GeneralMediumButton),
+			"PageWrapper", "ImageDimmensions", "BookNoOfflineWrapper", "BookNoOfflineLabelFrame", "BookNoOfflineLabel", "BookNoOfflineIcon", "BookTitle", "BookAuthors", "BookAvailability", "BookReadNow", "BookHeader", "BookDetails", "Separator"
 		};
 
 		protected override AppIsOfflineBar OfflineLabelControl => OfflineLabel;

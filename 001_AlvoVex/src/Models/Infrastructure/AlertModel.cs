@@ -46,7 +46,8 @@ namespace AlvoVex.Models.Infrastructure
 			Default,
 			RealmError,
 			LogInRequired,
-			YouHaveBeenLoggedOut
+			YouHaveBeenLoggedOut,
+			SubscriptionExpired
 		}
 
 		public enum ModeType

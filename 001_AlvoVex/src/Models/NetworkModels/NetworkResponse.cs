@@ -37,10 +37,10 @@ namespace AlvoVex.Models.NetworkModels
 
 		public bool IsAuthenticationExpired()
 		{
-			// Only 401 or 403 from the two platform hosts count as an expired sign-in.
+			// Only 401 or 403 from the platform or store host count as an expired sign-in.
 			if ((Response.StatusCode == HttpStatusCode.Forbidden || Response.StatusCode == HttpStatusCode.Unauthorized) &&
-				(Response.RequestMessage.RequestUri.Host.Equals("platform.reader.example", StringComparison.InvariantCultureIgnoreCase) ||
-				Response.RequestMessage.RequestUri.Host.Equals("bookstore.example", StringComparison.InvariantCultureIgnoreCase)))
+				(Response.RequestMessage.RequestUri.Host.Equals(AlvoVex.Infrastructure.Settings.PLATFORM_HOST, StringComparison.InvariantCultureIgnoreCase) ||
+				Response.RequestMessage.RequestUri.Host.Equals(AlvoVex.Infrastructure.Settings.ALVOVEX_HOST, StringComparison.InvariantCultureIgnoreCase)))
 			{
 				// A session-limit reply shares these codes but is not an expired sign-in.
 				return !IsSessionLimitErrorOccured();
@@ -57,13 +57,22 @@ namespace AlvoVex.Models.NetworkModels
 
 		public bool IsSessionLimitErrorOccured()
 		{
+			return IsErrorDetailOccured("too_many");
+		}
+
+		/// <summary>
+		/// True when one of the JSON:API errors of the body has this detail, such as "too_many" for
+		/// the session limit or "subscription_expired" for a lapsed subscription.
+		/// </summary>
+		public bool IsErrorDetailOccured(string detail)
+		{
             try
             {
                 // Any parse failure, or a null body, list or Detail, falls through to false.
                 var errorModel = JsonConvertHelper.DeserializeObject<NetworkErrorParsedModel>(_error.ResponseBodyString);
                 foreach (var errorDetail in errorModel.Errors)
                 {
-                    if (errorDetail.Detail.Equals("too_many", StringComparison.InvariantCultureIgnoreCase))
+                    if (errorDetail.Detail.Equals(detail, StringComparison.InvariantCultureIgnoreCase))
                         return true;
                 }
             }

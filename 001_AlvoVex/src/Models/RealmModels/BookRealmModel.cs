@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Essential.LocalDb;
 using Realms;
 
 namespace AlvoVex.Models.RealmModels

@@ -4,7 +4,6 @@ using AlvoVex.Extensions;
 using AlvoVex.Helpers;
 using AlvoVex.Models.Infrastructure;
 using AlvoVex.Models.RealmModels;
-using AlvoVex.Services.Implementations.Base;
 using AlvoVex.Services.Interfaces;
 using System;
 using System.Collections.Generic;
@@ -64,7 +63,7 @@ namespace AlvoVex.Services.Implementations {
 		/// <summary>
 		/// Takes only annotation endpoint calls on the platform host. The host match ignores case.
 		/// </summary>
-		public bool CanHandle(BackendOperation backendOperation) => backendOperation.Url.Host.Equals("platform.ebookreader.example", StringComparison.InvariantCultureIgnoreCase) && backendOperation.Url.AbsolutePath.StartsWith(baseMethod, StringComparison.InvariantCultureIgnoreCase);
+		public bool CanHandle(BackendOperation backendOperation) => backendOperation.Url.Host.Equals(AlvoVex.Infrastructure.Settings.PLATFORM_HOST, StringComparison.InvariantCultureIgnoreCase) && backendOperation.Url.AbsolutePath.StartsWith(baseMethod, StringComparison.InvariantCultureIgnoreCase);
 
 		/// <summary>
 		/// Pushes queued changes, then replaces this user's local annotations for the current book
@@ -93,7 +92,7 @@ namespace AlvoVex.Services.Implementations {
 						});
 
 						if (operationResult.Response.IsSuccessStatusCode) {
-							var dataResource = await operationResult.Response.ReadAsJsonAsync<DynamicResourceWrapper>();
+							var dataResource = await operationResult.Response.Content.ReadAsJsonAsync<DynamicResourceWrapper>();
 							if (dataResource?.objects?.Count > 0) {
 								annotations.AddRange(dataResource.objects);
 								nextUrl = dataResource.meta.next;
@@ -105,7 +104,7 @@ namespace AlvoVex.Services.Implementations {
 									var ex = new DynamicOfflineResourceSyncStorageException();
 									_errorTrackerService.TrackError(ex, new Dictionary<CrashProperty, object>() {
 										{ CrashProperty.NextUrl, nextUrl },
-										{ CrashProperty.ResponseStatusCode, operationResult.Response.StatusCode.ToString() }
+										{ CrashProperty.StatusCode, operationResult.Response.StatusCode.ToString() }
 									},
 										ErrorAttachmentLog.AttachmentWithText(await operationResult.Response.Content.ReadAsStringAsync() ?? String.Empty, "content"));
 								}

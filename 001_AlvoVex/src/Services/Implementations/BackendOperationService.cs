@@ -221,7 +221,7 @@ namespace AlvoVex.Services.Implementations
                     // Only requests to the platform host get the session cookie. The cookie is
                     // written into the operation's own Headers, so it is also present in that
                     // dictionary after the call.
-                    if (backendOperation.Url.Host.Equals("platform.reader-host.example"))
+                    if (backendOperation.Url.Host.Equals(Settings.PLATFORM_HOST, StringComparison.OrdinalIgnoreCase))
                     {
                         backendOperation.Headers["Cookie"] = $"session_id={SessionId}";
                     }
@@ -246,7 +246,7 @@ namespace AlvoVex.Services.Implementations
                         requestMessage.Content.Headers.ContentType = MediaTypeHeaderValue.Parse(contentType);
                     }
                     return requestMessage;
-                }, true, needAuthorize: IsRequestNeedAuthorization(backendOperation));
+                }, true, authorizeRequest: IsRequestNeedAuthorization(backendOperation));
 
                 OperationResult operationResult = new OperationResult { Status = OperationResultStatus.FromNetwork, Response = response.Response };
                 // Any transport exception is reported as NoNetwork. An HTTP error status without
@@ -307,7 +307,7 @@ namespace AlvoVex.Services.Implementations
             // A request counts as a storage request if it is on the platform host and either has a
             // signed query or a path under /public/. These requests are sent without
             // authorization.
-            return uri.Host.Equals("platform.reader-host.example") &&
+            return uri.Host.Equals(Settings.PLATFORM_HOST, StringComparison.OrdinalIgnoreCase) &&
                    (uri.Query.Contains("AWSAccessKeyId") || uri.AbsolutePath.StartsWith("/public/", StringComparison.OrdinalIgnoreCase));
         }
 
@@ -343,14 +343,14 @@ namespace AlvoVex.Services.Implementations
             return await ProcessRequestAsync(() =>
             {
                 // The ping authenticates with the session cookie alone, which is why it is sent
-                // with needAuthorize false.
+                // with authorizeRequest false.
                 var request = new HttpRequestMessage(HttpMethod.Get,
                     new Uri(_networkService.BaseAddressUri, $"/api/v1/ping/{EpubId}/?time=1&type=epub&disableSessionTiming=true"))
                 {
                     Headers = { { "Cookie", $"session_id={SessionId}" } },
                 };
                 return request;
-            }, true, needAuthorize: false);
+            }, true, authorizeRequest: false);
         }
 
         private async Task<NetworkResponse> ExecutePingRequestIfPossible()

@@ -83,8 +83,8 @@ namespace AlvoVex.Services.Implementations
             Device.BeginInvokeOnMainThread(() =>
             {
                 // Downloads are stopped before preferences are cleared, presumably so none keeps
-                // running with the signed-out session; no download status message is shown.
-                AppContainer.Resolve<IDownloadManager>().StopAllDownloads(shouldShowMessageAboutDownloadStatus: false);
+                // running with the signed-out session; they are paused, not suspended.
+                AppContainer.Resolve<IDownloadManager>().StopAllDownloads(isSuspending: false);
                 _messagingCenterService.SignOut();
 
                 AppContainer.Resolve<IAnalyticsService>().LogEvent(AnalyticsEvent.logout);
@@ -108,8 +108,8 @@ namespace AlvoVex.Services.Implementations
 
         private bool IsPlatformOrAlvovexHost(string host)
         {
-            return host.Equals("platform.reader.example", StringComparison.InvariantCultureIgnoreCase)
-                || host.Equals("bookstore.example", StringComparison.InvariantCultureIgnoreCase);
+            return host.Equals(Settings.PLATFORM_HOST, StringComparison.InvariantCultureIgnoreCase)
+                || host.Equals(Settings.ALVOVEX_HOST, StringComparison.InvariantCultureIgnoreCase);
         }
 
         private HttpRequestMessage GetAuthenticatedRequest(Func<HttpRequestMessage> requestFactory, bool authorizeRequest = true)
@@ -148,7 +148,11 @@ namespace AlvoVex.Services.Implementations
             return request;
         }
 
-        protected async Task<NetworkResponse> ProcessRequestAsync(Func<HttpRequestMessage> requestFactory, bool autoRefreshAuthenticationOnForbidden = true, bool authorizeRequest = true)
+        /// <summary>
+        /// With shouldCheckTrialPeriod or shouldCheckSubscriptionPeriod set, a refusal for a lapsed
+        /// trial or subscription shows the "Subscription expired" alert and the call ends in error.
+        /// </summary>
+        protected async Task<NetworkResponse> ProcessRequestAsync(Func<HttpRequestMessage> requestFactory, bool autoRefreshAuthenticationOnForbidden = true, bool authorizeRequest = true, bool shouldCheckTrialPeriod = false, bool shouldCheckSubscriptionPeriod = false)
         {
             var networkResponse = new NetworkResponse();
             try
@@ -157,8 +161,14 @@ namespace AlvoVex.Services.Implementations
 
                 if (!networkResponse.Response.IsSuccessStatusCode)
                 {
+                    // A lapsed trial or subscription is refused with 401/403 as well, but it is no
+                    // expired sign-in: no token refresh, no sign-out.
+                    if (IsPeriodExpired(networkResponse, shouldCheckTrialPeriod, shouldCheckSubscriptionPeriod))
+                    {
+                        ShowSubscriptionExpiredAlert();
+                    }
                     // Tries to refresh the token if forbidden
-                    if (networkResponse.IsAuthenticationExpired()
+                    else if (networkResponse.IsAuthenticationExpired()
                         && autoRefreshAuthenticationOnForbidden
                         && authorizeRequest)
                     {
@@ -185,10 +195,14 @@ namespace AlvoVex.Services.Implementations
                             await networkResponse.SetResponse(await _networkService.Send(GetAuthenticatedRequest(requestFactory)));
                             if (!networkResponse.Response.IsSuccessStatusCode)
                             {
+                                if (IsPeriodExpired(networkResponse, shouldCheckTrialPeriod, shouldCheckSubscriptionPeriod))
+                                {
+                                    ShowSubscriptionExpiredAlert();
+                                }
                                 // A retry that is still rejected as expired means the new token is
                                 // not accepted either, so the session is abandoned and the user
                                 // must log in again.
-                                if (networkResponse.IsAuthenticationExpired())
+                                else if (networkResponse.IsAuthenticationExpired())
                                 {
                                     TrackHttpError(networkResponse, HttpErrorException.HttpErrorExceptionSource.RefreshedAuthTokenDoesNotWork);
                                     AskForRelogin();
@@ -217,6 +231,28 @@ namespace AlvoVex.Services.Implementations
                 }
             }
             return networkResponse;
+        }
+
+        /// <summary>
+        /// The server names a lapsed period in the JSON:API error detail: "trial_expired" or
+        /// "subscription_expired". Each is only looked for when its check is asked for.
+        /// </summary>
+        private bool IsPeriodExpired(NetworkResponse response, bool shouldCheckTrialPeriod, bool shouldCheckSubscriptionPeriod)
+        {
+            return (shouldCheckTrialPeriod && response.IsErrorDetailOccured("trial_expired"))
+                || (shouldCheckSubscriptionPeriod && response.IsErrorDetailOccured("subscription_expired"));
+        }
+
+        private void ShowSubscriptionExpiredAlert()
+        {
+            // Single mode with its own type: many content requests refused at once show one alert.
+            _messagingCenterService.ShowAlert(new AlertModel
+            {
+                Title = Resources.StringResources.SubscriptionExpiredTitle,
+                Text = Resources.StringResources.SubscriptionExpiredMessage,
+                Mode = AlertModel.ModeType.Single,
+                Type = AlertModel.AlertyType.SubscriptionExpired
+            });
         }
 
         /// <summary>
@@ -253,7 +289,7 @@ namespace AlvoVex.Services.Implementations
                     }
 
                     // Some errors are false positives and we don't want to track them as crashes
-                    if (httpException.Uri.Host.Equals("platform.reader.example", StringComparison.OrdinalIgnoreCase) &&
+                    if (httpException.Uri.Host.Equals(Settings.PLATFORM_HOST, StringComparison.OrdinalIgnoreCase) &&
                         httpException.Uri.AbsolutePath.StartsWith("/api/define", StringComparison.OrdinalIgnoreCase) &&
                         httpException.StatusCode == HttpStatusCode.NotFound)
                     {
@@ -261,7 +297,7 @@ namespace AlvoVex.Services.Implementations
                         return false;
                     }
 
-                    if (httpException.Uri.Host.Equals("platform.reader.example", StringComparison.OrdinalIgnoreCase) &&
+                    if (httpException.Uri.Host.Equals(Settings.PLATFORM_HOST, StringComparison.OrdinalIgnoreCase) &&
                         httpException.Uri.AbsolutePath.StartsWith("/api/v1/ping/", StringComparison.OrdinalIgnoreCase))
                     {
                         if (httpException.StatusCode == HttpStatusCode.UnavailableForLegalReasons ||

@@ -9,11 +9,9 @@ using System.Threading.Tasks;
 using Dasync.Collections;
 using Microsoft.AppCenter.Crashes;
 using Newtonsoft.Json;
-using AlvoVex.Exceptions;
 using AlvoVex.Extensions;
 using AlvoVex.Helpers;
 using AlvoVex.Infrastructure;
-using AlvoVex.Infrastructure.Analytics;
 using AlvoVex.Models.Infrastructure;
 using AlvoVex.Models.NetworkModels;
 using AlvoVex.Models.RealmModels;
@@ -101,7 +99,7 @@ namespace AlvoVex.Services.Implementations
                 // If the new session details cannot be stored, the server session just opened is
                 // invalidated so it does not count against the device limit without local content
                 // to back it.
-                if (!realmService.UpdateFields(action: _ =>
+                if (!realmService.UpdateFields(obj: null, action: _ =>
                 {
                     var storedBook = realmService.Find(primaryKey);
                     storedBook.OfflineUrlsJSON = offlineUrlsJSON;
@@ -143,7 +141,7 @@ namespace AlvoVex.Services.Implementations
             // storage sync is skipped.
             if (downloadElement.CancellationToken.IsCancellationRequested || !isOfflineContentDownloaded)
             {
-                return new DownloadBookResponse(isRequestSuccessful: false);
+                return new DownloadBookResponse(isDownloaded: false);
             }
 
             using (var backendOperationService = AppContainer.Resolve<IBackendOperationService>(
@@ -155,13 +153,13 @@ namespace AlvoVex.Services.Implementations
                 // succeeds.
                 if (!await backendOperationService.SyncDynamicOfflineResourceStorage())
                 {
-                    return new DownloadBookResponse(isRequestSuccessful: false);
+                    return new DownloadBookResponse(isDownloaded: false);
                 }
             }
 
             performanceTrace.Stop();
 
-            return new DownloadBookResponse(isRequestSuccessful: true);
+            return new DownloadBookResponse(isDownloaded: true);
         }
 
         public async Task<bool> DeleteOfflineContentFromBook(long bookId)

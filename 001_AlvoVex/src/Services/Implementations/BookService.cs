@@ -257,9 +257,9 @@ namespace AlvoVex.Services.Implementations
                     book.Title = newBook.Title;
                     book.UserEmail = newBook.UserEmail;
                     // BookState is kept only while the book may still be downloaded. Once the
-                    // server withdraws offline rights, the state resets to NotOfflineEnabled even
+                    // server withdraws offline rights, the state resets to OnlineOnly even
                     // if content was already downloaded.
-                    book.BookState = newBook.DownloadForOffline ? book.BookState : BookState.NotOfflineEnabled;
+                    book.BookState = newBook.DownloadForOffline ? book.BookState : BookState.OnlineOnly;
                 });
             }
         }
@@ -367,7 +367,7 @@ namespace AlvoVex.Services.Implementations
                             OrgId = asset.Asset.OrgId,
                             UserEmail = email,
                             RealmISBNs = isbns.Count > 0 ? new RealmDictionaryStringString(isbns) : null,
-                            BookState = downloadForOffline ? BookState.ReadyToDownload : BookState.NotOfflineEnabled,
+                            BookState = downloadForOffline ? BookState.NotDownloaded : BookState.OnlineOnly,
                         };
                         // The key must be set before the book is compared with stored rows or
                         // upserted.

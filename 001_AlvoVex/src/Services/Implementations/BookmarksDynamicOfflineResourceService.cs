@@ -65,7 +65,7 @@ namespace AlvoVex.Services.Implementations
         {
             // Only this host and path prefix are taken; every other request must be handled
             // elsewhere.
-            return backendOperation.Url.Host.Equals("platform.bookreader.example",
+            return backendOperation.Url.Host.Equals(Settings.PLATFORM_HOST,
                        StringComparison.InvariantCultureIgnoreCase) &&
                    backendOperation.Url.AbsolutePath.StartsWith("/api/v2/epubbookmark/",
                        StringComparison.InvariantCultureIgnoreCase);

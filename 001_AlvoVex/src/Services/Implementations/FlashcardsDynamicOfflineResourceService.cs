@@ -31,7 +31,7 @@ namespace AlvoVex.Services.Implementations
         public bool CanHandle(BackendOperation backendOperation)
         {
             // Only this host and deck path prefix are handled here.
-            return backendOperation.Url.Host.Equals("platform.bookreader.example",
+            return backendOperation.Url.Host.Equals(AlvoVex.Infrastructure.Settings.PLATFORM_HOST,
                        StringComparison.InvariantCultureIgnoreCase) &&
                    backendOperation.Url.AbsolutePath.StartsWith("/api/v2/flashcarddeck/",
                        StringComparison.InvariantCultureIgnoreCase);

@@ -40,7 +40,7 @@ namespace AlvoVex.Services.Implementations
         {
             // Only requests to this host whose path starts with the location-history prefix are
             // routed here; both checks ignore case.
-            return backendOperation.Url.Host.Equals("platform.ereader.example", StringComparison.InvariantCultureIgnoreCase)
+            return backendOperation.Url.Host.Equals(Settings.PLATFORM_HOST, StringComparison.InvariantCultureIgnoreCase)
                 && backendOperation.Url.AbsolutePath
                     .StartsWith("/api/v2/epublocationhistory/", StringComparison.InvariantCultureIgnoreCase);
         }
@@ -174,10 +174,10 @@ namespace AlvoVex.Services.Implementations
                 }
                 using (var realmService = new RealmService<LocationHistoryRealmModel>())
                 {
-                    // Rows marked Remove and rows without e-reader data are hidden from the
+                    // Rows marked Delete and rows without e-reader data are hidden from the
                     // reader.
                     var locationHistories = realmService
-                        .GetAll(x => x.CompositePK.StartsWith(keyPrefix) && x.ActionRaw != (int)DynamicResourceAction.Remove)
+                        .GetAll(x => x.CompositePK.StartsWith(keyPrefix) && x.ActionRaw != (int)DynamicResourceAction.Delete)
                         .Where(x => !string.IsNullOrWhiteSpace(x.DataForEreader))
                         .ToList();
 

@@ -1,8 +1,6 @@
 using Autofac;
 
-using Essential.Interfaces;
 
-using AlvoVex.UI;
 using AlvoVex.Services.Interfaces;
 using Realms;
 using AlvoVex.Models.RealmModels;
@@ -64,9 +62,9 @@ namespace AlvoVex.Services.Implementations
                     var oldBook = oldBooks.ElementAt(i);
                     var newBook = books.ElementAt(i);
 
-                    // Downloaded and offline gives Purchased. Not offline gives NotDownloaded.
+                    // Downloaded and offline gives Downloaded. Not offline gives NotDownloaded.
                     // Offline but not downloaded keeps the default state.
-                    newBook.BookState = oldBook.IsDownloaded ? BookState.Purchased : default(BookState);
+                    newBook.BookState = oldBook.IsDownloaded ? BookState.Downloaded : default(BookState);
                     newBook.BookState = oldBook.DownloadForOffline ? newBook.BookState : BookState.NotDownloaded;
                 }
             }

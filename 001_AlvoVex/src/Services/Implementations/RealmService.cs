@@ -1,4 +1,3 @@
-using Essential.Interfaces;
 using Microsoft.AppCenter.Crashes;
 using AlvoVex.Infrastructure;
 using AlvoVex.Models.Exceptions;
@@ -157,7 +156,7 @@ namespace AlvoVex.Services.Implementations
 		}
 		public T Find(string key)
 		{
-			T result = null;
+			T result = default;
 			try
 			{
 				AssertRealmInstanceIsNotNull();
@@ -252,7 +251,7 @@ namespace AlvoVex.Services.Implementations
 		}
 		public T FirstOrDefault()
 		{
-			T result = null;
+			T result = default;
 			try
 			{
 				AssertRealmInstanceIsNotNull();

@@ -1,4 +1,3 @@
-using Essential.Interfaces;
 using AlvoVex.Infrastructure;
 using AlvoVex.Services.Interfaces;
 using System;
