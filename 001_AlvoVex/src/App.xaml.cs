@@ -37,13 +37,13 @@ namespace AlvoVex
             DependencyResolver.ResolveUsing(
                 type =>
                     AppContainer.Container.IsRegistered(type) ? AppContainer.Container.Resolve(type) : null);
+            // The device id is set before any service is resolved: the network client reads it once.
+            DependencyService.Resolve<IDeviceInfoService>().SetDeviceUuid();
             _downloadManager = DependencyService.Resolve<IDownloadManager>();
             _networkAccessService = DependencyService.Resolve<INetworkAccessService>();
             _analyticsService = DependencyService.Resolve<IAnalyticsService>();
             _messagingCenterService = DependencyService.Resolve<IMessagingCenterService>();
             _tracingService = DependencyService.Resolve<ITracingService>();
-            
-            DependencyService.Resolve<IDeviceInfoService>().SetDeviceUuid();
         }
 
         private void SetCultureInternal(CultureInfo cultureInfo)

@@ -32,17 +32,17 @@ namespace AlvoVex.Controls
 
         public static readonly BindableProperty PlaceholderProperty = BindableProperty.Create("Placeholder",
             typeof(string),
-            typeof(string),
+            typeof(LoginEntry),
             defaultValue: string.Empty,
-            defaultBindingMode: BindingMode.OneWayToSource,
+            defaultBindingMode: BindingMode.OneWay,
             propertyChanging: PlaceholderPropertyChanging
         );
 
         public static readonly BindableProperty ErrorTextProperty = BindableProperty.Create("ErrorText",
            typeof(string),
-           typeof(string),
+           typeof(LoginEntry),
            defaultValue: string.Empty,
-           defaultBindingMode: BindingMode.OneWayToSource,
+           defaultBindingMode: BindingMode.OneWay,
            propertyChanging: ErrorTextPropertyChanging);
 
         /// <summary>
@@ -51,16 +51,16 @@ namespace AlvoVex.Controls
         /// </summary>
         public static readonly BindableProperty IsValidProperty = BindableProperty.Create("IsValid",
             typeof(bool),
-            typeof(bool),
+            typeof(LoginEntry),
             defaultValue: true,
-            defaultBindingMode: BindingMode.OneWayToSource,
+            defaultBindingMode: BindingMode.OneWay,
             propertyChanging: IsValidPropertyChanging);
 
         public static readonly BindableProperty DoneCommandProperty = BindableProperty.Create("DoneCommand",
             typeof(ICommand),
-            typeof(ICommand),
+            typeof(LoginEntry),
             defaultValue: null,
-            defaultBindingMode: BindingMode.OneWayToSource);
+            defaultBindingMode: BindingMode.OneWay);
 
         /// <summary>
         /// ReturnType, IconResource, IsPassword and Keyboard are plain properties, not bindable

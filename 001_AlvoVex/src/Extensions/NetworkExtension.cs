@@ -33,7 +33,7 @@ namespace AlvoVex.Extensions
             }
         }
 
-        public static Uri GetMappedExternalUrl(string url)
+        public static Uri GetMappedExternalUrl(this string url)
         {
             // UriBuilder throws on a malformed or null url, so callers must pass a parsable
             // address.

@@ -22,7 +22,7 @@ namespace AlvoVex.Droid.Renderers
         {
         }
 
-        protected override void OnElementChanged(ElementChangedEventArgs<WebView> e)
+        protected override void OnElementChanged(ElementChangedEventArgs<Xamarin.Forms.WebView> e)
         {
             base.OnElementChanged(e);
 
@@ -86,8 +86,8 @@ namespace AlvoVex.Droid.Renderers
                     // Unsubscribes on the first request, so later back-to-shelf signals from the
                     // same page are ignored.
                     _webViewClient.BackToShelfRequested -= OnBackToShelfRequested;
-                    // Proxy errors just return to the shelf; any other reason logs the user out.
-                    if (eventArgs.Reason == BackToShelfEventArgs.ReasonType.ProxyError)
+                    // "Back to Shelf" just returns to the shelf; any other reason logs the user out.
+                    if (eventArgs.Reason == BackToShelfEventArgs.ReasonType.BackToShelfTapped)
                     {
                         webView.BackButtonCommand?.Execute(eventArgs);
                     }

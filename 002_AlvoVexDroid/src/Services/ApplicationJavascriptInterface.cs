@@ -7,6 +7,7 @@ using System;
 using System.Collections.Generic;
 using System.Windows.Input;
 using Xamarin.Forms;
+using WebView = Android.Webkit.WebView;
 
 namespace AlvoVex.Droid.Services
 {
@@ -124,7 +125,7 @@ namespace AlvoVex.Droid.Services
                     errorTrackerService.TrackError(new Models.Exceptions.WebViewTrace(message),
                         new Dictionary<CrashProperty, object>
                         {
-                            { CrashProperty.Location, url }
+                            { CrashProperty.Url, url }
                         }, ErrorAttachmentLog.AttachmentWithText(message ?? string.Empty, "message"));
                 });
             }

@@ -17,6 +17,7 @@ using System.Net.Http.Headers;
 using System.Threading.Tasks;
 using Xamarin.Forms;
 using Xamarin.Forms.Platform.Android;
+using WebView = Android.Webkit.WebView;
 
 namespace AlvoVex.Droid.Services
 {
@@ -158,10 +159,10 @@ namespace AlvoVex.Droid.Services
                             // before the shelf event fires.
                             webResourceResponse = await GetResponse(new OperationResult
                             {
-                                Status = OperationResultStatus.Local,
+                                Status = OperationResultStatus.BackButton,
                                 Response = NetworkOperationHelper.GetEmptyResponse("application/json", System.Net.HttpStatusCode.OK),
                             });
-                            BackToShelfRequested?.Invoke(this, new BackToShelfEventArgs(BackToShelfEventArgs.ReasonType.Back));
+                            BackToShelfRequested?.Invoke(this, new BackToShelfEventArgs(BackToShelfEventArgs.ReasonType.BackToShelfTapped));
                         }
                         else
                         {
@@ -195,7 +196,7 @@ namespace AlvoVex.Droid.Services
                         var errorTrackerService = DependencyService.Resolve<IErrorTrackerService>();
                         errorTrackerService.TrackError(exception, new Dictionary<CrashProperty, object>
                         {
-                            { CrashProperty.Location, requestUrl }
+                            { CrashProperty.Url, requestUrl }
                         });
                     }
                 }
@@ -204,7 +205,7 @@ namespace AlvoVex.Droid.Services
                     var errorTrackerService = DependencyService.Resolve<IErrorTrackerService>();
                     errorTrackerService.TrackError(e, new Dictionary<CrashProperty, object>
                         {
-                            { CrashProperty.Location, requestUrl }
+                            { CrashProperty.Url, requestUrl }
                         });
                 }
 
@@ -240,7 +241,7 @@ namespace AlvoVex.Droid.Services
                 }
             }
 
-            // Marks how the response was produced, for example "Local" for the back signal.
+            // Marks how the response was produced, for example "BackButton" for the back signal.
             responseHeaders.Add("X-PROXY-SERVED", Enum.GetName(typeof(OperationResultStatus), operationResult.Status));
 
             var statusCode = (int)httpResponseMessage.StatusCode;
@@ -254,9 +255,9 @@ namespace AlvoVex.Droid.Services
                 var errorTrackerService = DependencyService.Resolve<IErrorTrackerService>();
                 errorTrackerService.TrackError(new UnsupportedStatusCodeException(), new Dictionary<CrashProperty, object>
                     {
-                        { CrashProperty.RequestMethod, httpResponseMessage.RequestMessage?.Method },
-                        { CrashProperty.Location, httpResponseMessage.RequestMessage?.RequestUri },
-                        { CrashProperty.HttpStatusCode,  statusCode }
+                        { CrashProperty.Method, httpResponseMessage.RequestMessage?.Method },
+                        { CrashProperty.Url, httpResponseMessage.RequestMessage?.RequestUri },
+                        { CrashProperty.StatusCode,  statusCode }
                     },
                     ErrorAttachmentLog.AttachmentWithText(HeadersForLog(httpResponseMessage.Headers), "responseHeaders"),
                     ErrorAttachmentLog.AttachmentWithText(HeadersForLog(httpResponseMessage.RequestMessage.Headers), "requestHeaders"));

@@ -23,7 +23,7 @@ namespace Android.App
         static readonly object _lock = new object();
         static Application _current;
 
-        static readonly XNamespace AndroidNs = "http://schemas.android.com/apk/res/android";
+        static readonly XNamespace _androidNs = "http://schemas.android.com/apk/res/android";
 
         readonly ApplicationInfo _applicationInfo;
         readonly Resources _resources;
@@ -39,9 +39,9 @@ namespace Android.App
             }
             var manifest = XDocument.Load(manifestPath).Root;
             var packageName = (string)manifest.Attribute("package");
-            var versionName = (string)manifest.Attribute(AndroidNs + "versionName");
-            var versionCode = long.Parse((string)manifest.Attribute(AndroidNs + "versionCode") ?? "0");
-            var label = (string)manifest.Element("application")?.Attribute(AndroidNs + "label") ?? packageName;
+            var versionName = (string)manifest.Attribute(_androidNs + "versionName");
+            var versionCode = long.Parse((string)manifest.Attribute(_androidNs + "versionCode") ?? "0");
+            var label = (string)manifest.Element("application")?.Attribute(_androidNs + "label") ?? packageName;
 
             _applicationInfo = new ApplicationInfo { PackageName = packageName };
             _resources = new Resources(designer, packageName, Path.Combine(folder, "Resources"), Path.Combine(folder, "Assets"));

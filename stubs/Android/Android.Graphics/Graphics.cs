@@ -165,33 +165,38 @@ namespace Android.Graphics
 
     public class Path : Java.Lang.Object
     {
-        internal readonly SKPath Skia = new SKPath();
+        readonly SKPathBuilder _builder = new SKPathBuilder();
 
         public void SetFillType(FillType fillType)
         {
-            Skia.FillType = fillType == FillType.EvenOdd ? SKPathFillType.EvenOdd : SKPathFillType.Winding;
+            _builder.FillType = fillType == FillType.EvenOdd ? SKPathFillType.EvenOdd : SKPathFillType.Winding;
         }
 
         public void MoveTo(float x, float y)
         {
-            Skia.MoveTo(x, y);
+            _builder.MoveTo(x, y);
         }
 
         public void LineTo(float x, float y)
         {
-            Skia.LineTo(x, y);
+            _builder.LineTo(x, y);
         }
 
         public void Close()
         {
-            Skia.Close();
+            _builder.Close();
+        }
+
+        internal SKPath ToSkia()
+        {
+            return _builder.Snapshot();
         }
 
         protected override void Dispose(bool disposing)
         {
             if (disposing)
             {
-                Skia.Dispose();
+                _builder.Dispose();
             }
             base.Dispose(disposing);
         }
@@ -255,8 +260,13 @@ namespace Android.Graphics
         {
             get
             {
-                var bounds = _skia.LocalClipBounds;
-                return new Rect((int)Math.Round(bounds.Left), (int)Math.Round(bounds.Top), (int)Math.Round(bounds.Right), (int)Math.Round(bounds.Bottom));
+                // The canvas is only ever translated, so the device clip less the translation is
+                // the local one.
+                var bounds = _skia.DeviceClipBounds;
+                var matrix = _skia.TotalMatrix;
+                var dx = (int)Math.Round(matrix.TransX);
+                var dy = (int)Math.Round(matrix.TransY);
+                return new Rect(bounds.Left - dx, bounds.Top - dy, bounds.Right - dx, bounds.Bottom - dy);
             }
         }
 
@@ -300,8 +310,9 @@ namespace Android.Graphics
         public void DrawPath(Path path, Paint paint)
         {
             using (var skPaint = paint.ToSkia())
+            using (var skPath = path.ToSkia())
             {
-                _skia.DrawPath(path.Skia, skPaint);
+                _skia.DrawPath(skPath, skPaint);
             }
         }
 

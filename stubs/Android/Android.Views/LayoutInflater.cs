@@ -13,7 +13,7 @@ namespace Android.Views
     /// </summary>
     public class LayoutInflater : Java.Lang.Object
     {
-        static readonly XNamespace AndroidNs = "http://schemas.android.com/apk/res/android";
+        static readonly XNamespace _androidNs = "http://schemas.android.com/apk/res/android";
 
         static readonly Dictionary<string, Func<Context, View>> _viewClasses = new Dictionary<string, Func<Context, View>>
         {
@@ -63,7 +63,7 @@ namespace Android.Views
                 throw new InflateException($"Binary XML file line #{line}: Error inflating class {element.Name.LocalName}");
             }
             var view = create(Context);
-            var id = (string)element.Attribute(AndroidNs + "id");
+            var id = (string)element.Attribute(_androidNs + "id");
             if (id != null)
             {
                 var name = id.Substring(id.IndexOf('/') + 1);

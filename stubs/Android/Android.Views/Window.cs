@@ -70,7 +70,6 @@ namespace Android.Views
             decor.RemoveAllViews();
             if (view != null)
             {
-                view.Parent?.RemoveView(view);
                 decor.AddView(view);
             }
         }

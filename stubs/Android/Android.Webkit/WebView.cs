@@ -17,9 +17,9 @@ namespace Android.Webkit
     /// <summary>
     /// LoadUrl loads the page as Android does, off the main thread: the request goes through the
     /// client's ShouldInterceptRequest, and when the client answers null the page is fetched from
-    /// the network. The response (status, headers, body text) is kept as the loaded page, and the
-    /// client hears OnPageStarted/OnPageFinished (and OnReceivedError/OnReceivedHttpError) on the
-    /// main looper. There is no script engine: the objects added with AddJavascriptInterface are
+    /// the network. Then, on the main looper, the client hears OnPageStarted, any
+    /// OnReceivedError/OnReceivedHttpError, and OnPageFinished, by which time the response
+    /// (status, headers, body text) is kept as the loaded page. There is no script engine: the objects added with AddJavascriptInterface are
     /// kept by name for the host to call as the page's script would.
     /// </summary>
     public class WebView : ViewGroup
@@ -110,10 +110,8 @@ namespace Android.Webkit
         public void LoadUrl(string url)
         {
             CheckThread();
-            _url = url;
             var loadNumber = Interlocked.Increment(ref _loadNumber);
             var client = WebViewClient;
-            client.OnPageStarted(this, url, null);
             var request = new WebResourceRequest(url, "GET", true);
             ThreadPool.QueueUserWorkItem(_ =>
             {
@@ -125,6 +123,8 @@ namespace Android.Webkit
                     {
                         return;
                     }
+                    _url = url;
+                    client.OnPageStarted(this, url, null);
                     if (error != null)
                     {
                         client.OnReceivedError(this, request, error);

@@ -2,6 +2,7 @@ using Microsoft.AppCenter.Crashes;
 using Newtonsoft.Json.Linq;
 using AlvoVex.Extensions;
 using AlvoVex.Helpers;
+using AlvoVex.Infrastructure;
 using AlvoVex.Models.Infrastructure;
 using AlvoVex.Models.RealmModels;
 using AlvoVex.Services.Interfaces;
@@ -87,7 +88,7 @@ namespace AlvoVex.Services.Implementations {
 					// empty page, unreadable body or error status.
 					while (nextUrl != null) {
 						var operationResult = await _backendOperationService.LoadExternalResource(new BackendOperation() {
-							Url = new Uri(nextUrl),
+							Url = new Uri(new Uri(Settings.PlatformBaseAddress), nextUrl),
 							HttpMethod = HttpMethod.Get,
 						});
 
@@ -374,7 +375,7 @@ namespace AlvoVex.Services.Implementations {
 								switch (annotation.Action) {
 									case DynamicResourceAction.Create: {
 											var operationResult = await _backendOperationService.LoadExternalResource(new BackendOperation() {
-												Url = new Uri(baseMethod),
+												Url = new Uri(new Uri(Settings.PlatformBaseAddress), baseMethod),
 												HttpMethod = HttpMethod.Post,
 												Headers = new Dictionary<string, string>(StringComparer.InvariantCultureIgnoreCase) { { "Content-Type", "application/json; utf-8" } },
 												Body = Encoding.UTF8.GetBytes(annotation.DataForBackend)
@@ -395,7 +396,7 @@ namespace AlvoVex.Services.Implementations {
 										}
 									case DynamicResourceAction.Delete: {
 											var operationResult = await _backendOperationService.LoadExternalResource(new BackendOperation() {
-												Url = new Uri($"{baseMethod}{annotation.Id}/"),
+												Url = new Uri(new Uri(Settings.PlatformBaseAddress), $"{baseMethod}{annotation.Id}/"),
 												HttpMethod = HttpMethod.Delete,
 											});
 											if (operationResult.Response.IsSuccessStatusCode) {
@@ -408,7 +409,7 @@ namespace AlvoVex.Services.Implementations {
 										}
 									case DynamicResourceAction.Update: {
 											var operationResult = await _backendOperationService.LoadExternalResource(new BackendOperation() {
-												Url = new Uri($"{baseMethod}{annotation.Id}/"),
+												Url = new Uri(new Uri(Settings.PlatformBaseAddress), $"{baseMethod}{annotation.Id}/"),
 												HttpMethod = HttpMethod.Put,
 												Headers = new Dictionary<string, string>(StringComparer.InvariantCultureIgnoreCase) { { "Content-Type", "application/json; utf-8" } },
 												Body = Encoding.UTF8.GetBytes(annotation.DataForBackend)

@@ -169,6 +169,7 @@ namespace AlvoVex.Services.Implementations
                 new BookmarksDynamicOfflineResourceService(this),
                 new AnnotationsDynamicOfflineResourceService(this),
                 new LocationhistoryDynamicOfflineResourceService(this),
+                new FlashcardsDynamicOfflineResourceService(this),
             };
         }
 

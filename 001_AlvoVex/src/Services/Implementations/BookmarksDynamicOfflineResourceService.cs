@@ -103,7 +103,7 @@ namespace AlvoVex.Services.Implementations
                         var bookmarksResult = await backendOperationService.LoadExternalResource(
                             new BackendOperation()
                             {
-                                Url = new Uri(bookmarksUrl),
+                                Url = new Uri(new Uri(Settings.PlatformBaseAddress), bookmarksUrl),
                                 HttpMethod = HttpMethod.Get
                             });
 
@@ -430,7 +430,7 @@ namespace AlvoVex.Services.Implementations
                                     var result = await backendOperationService.LoadExternalResource(
                                         new BackendOperation()
                                         {
-                                            Url = new Uri("/api/v2/epubbookmark/"),
+                                            Url = new Uri(new Uri(Settings.PlatformBaseAddress), "/api/v2/epubbookmark/"),
                                             HttpMethod = HttpMethod.Post,
                                             Headers = new Dictionary<string, string>(StringComparer
                                                 .InvariantCultureIgnoreCase)
@@ -463,7 +463,7 @@ namespace AlvoVex.Services.Implementations
                                     var result2 = await backendOperationService.LoadExternalResource(
                                         new BackendOperation()
                                         {
-                                            Url = new Uri("/api/v2/epubbookmark/" + bookmark.Id + "/"),
+                                            Url = new Uri(new Uri(Settings.PlatformBaseAddress), "/api/v2/epubbookmark/" + bookmark.Id + "/"),
                                             HttpMethod = HttpMethod.Delete
                                         });
                                     // On failure the row stays queued and is retried on the next

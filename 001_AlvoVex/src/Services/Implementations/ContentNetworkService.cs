@@ -78,7 +78,7 @@ namespace AlvoVex.Services.Implementations
                 // calls can read it from preferences. It is stored even if the second request
                 // fails.
                 DependencyService.Resolve<Xamarin.Essentials.Interfaces.IPreferences>().Set(PreferencesConstants.CSRFTokenKey, mobileViewerModel.CSRFToken);
-                Func<HttpRequestMessage> creator = () => { return new HttpRequestMessage(HttpMethod.Get, mobileViewerResponse.ReaderUrl); };
+                Func<HttpRequestMessage> creator = () => { return ComposeRequest(HttpMethod.Get, mobileViewerResponse.ReaderUrl); };
                 // Unlike the viewer-session call, this request enables the trial and subscription
                 // checks.
                 var r2 = await ProcessRequestAsync(creator, shouldCheckTrialPeriod: true, shouldCheckSubscriptionPeriod: true);
@@ -230,14 +230,14 @@ namespace AlvoVex.Services.Implementations
         }
 
         /// <summary>
-        /// The URL is absolute, so it bypasses ComposeRequest. The response stream is handed to the
-        /// caller, who must dispose it.
+        /// A relative URL resolves against the platform address. The response stream is handed to
+        /// the caller, who must dispose it.
         /// </summary>
         public async Task<NetworkResponse<NetworkOfflineContent>> GetContent(string url)
         {
             var result = new NetworkResponse<NetworkOfflineContent>();
             var content = new NetworkOfflineContent();
-            Func<HttpRequestMessage> creator = () => { return new HttpRequestMessage(HttpMethod.Get, url); };
+            Func<HttpRequestMessage> creator = () => { return ComposeRequest(HttpMethod.Get, url); };
             var contentResponse = await ProcessRequestAsync(creator, shouldCheckTrialPeriod: true, shouldCheckSubscriptionPeriod: true);
             if (!contentResponse.IsErrorOccured())
             {

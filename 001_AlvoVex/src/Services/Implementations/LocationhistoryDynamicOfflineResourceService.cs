@@ -69,7 +69,7 @@ namespace AlvoVex.Services.Implementations
                     // before the database is touched.
                     do
                     {
-                        OperationResult response = await _backendOperationService.LoadExternalResource(new BackendOperation() { Url = new Uri(nextUrl), HttpMethod = HttpMethod.Get });
+                        OperationResult response = await _backendOperationService.LoadExternalResource(new BackendOperation() { Url = new Uri(new Uri(Settings.PlatformBaseAddress), nextUrl), HttpMethod = HttpMethod.Get });
                         if (response.Response.IsSuccessStatusCode)
                         {
                             var dynamicResourceWrapper = await response.Response.Content.ReadAsJsonAsync<DynamicResourceWrapper>();
@@ -412,7 +412,7 @@ namespace AlvoVex.Services.Implementations
                                     case DynamicResourceAction.Create:
                                         var responsePost = await _backendOperationService.LoadExternalResource(new BackendOperation
                                         {
-                                            Url = new Uri($"/api/v2/epublocationhistory/"),
+                                            Url = new Uri(new Uri(Settings.PlatformBaseAddress), $"/api/v2/epublocationhistory/"),
                                             HttpMethod = HttpMethod.Post,
                                             Headers = new Dictionary<string, string>(StringComparer.InvariantCultureIgnoreCase) { { "Content-Type", "application/json; utf-8" } },
                                             Body = Encoding.UTF8.GetBytes(bookmark.DataForBackend),
@@ -436,7 +436,7 @@ namespace AlvoVex.Services.Implementations
                                     case DynamicResourceAction.Update:
                                         var responsePut = await _backendOperationService.LoadExternalResource(new BackendOperation
                                         {
-                                            Url = new Uri($"/api/v2/epublocationhistory/{bookmark.Id}/"),
+                                            Url = new Uri(new Uri(Settings.PlatformBaseAddress), $"/api/v2/epublocationhistory/{bookmark.Id}/"),
                                             HttpMethod = HttpMethod.Put,
                                             Headers = new Dictionary<string, string>(StringComparer.InvariantCultureIgnoreCase) { { "Content-Type", "application/json; utf-8" } },
                                             Body = Encoding.UTF8.GetBytes(bookmark.DataForBackend),

@@ -100,7 +100,7 @@ namespace AlvoVex.Services.Implementations
 
             if (_offlineKeys.ContainsKey(bookId))
             {
-                if (url.Host.Equals("content-platform.example", StringComparison.InvariantCultureIgnoreCase)) //encrypted pdf path uses 2 paths
+                if (url.Host.Equals(Settings.PLATFORM_HOST, StringComparison.InvariantCultureIgnoreCase)) //encrypted pdf path uses 2 paths
                 {
                     // Offline spine-item URLs are mapped back to the online form, because content
                     // is stored under the online keys.

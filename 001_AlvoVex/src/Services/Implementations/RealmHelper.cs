@@ -43,7 +43,7 @@ namespace AlvoVex.Services.Implementations
             return string.Format("{0:0.##} {1}", byteCount, sizes[i]);
         }
 
-        public static RealmConfigurationBase Configuration { get; set; }
+        public static RealmConfigurationBase Configuration { get; set; } = new RealmConfiguration { SchemaVersion = SchemaVersion, MigrationCallback = MigrationCallback };
         
 
         // Cache DownloadForOffline flag to BookState
