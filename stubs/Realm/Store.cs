@@ -284,6 +284,10 @@ namespace Realms
         /// </summary>
         private void Upgrade(RealmConfigurationBase config)
         {
+            if (config.SchemaVersion == _version)
+            {
+                return;
+            }
             lock (_lock)
             {
                 if (config.SchemaVersion < _version)

@@ -99,7 +99,7 @@ namespace Android.Widget
             }
             try
             {
-                Drawable = new BitmapDrawable(Context.Resources.GetFilePath(resId, "drawable", ".png"));
+                Drawable = AndroidX.Core.Content.ContextCompat.GetDrawable(Context, resId);
             }
             catch (Android.Content.Res.Resources.NotFoundException e)
             {
