@@ -11,7 +11,13 @@ using System.Threading;
 using System.Threading.Tasks;
 using Android.App;
 using Android.OS;
+using Android.Views;
+using Android.Widget;
+using Rg.Plugins.Popup.Pages;
+using Rg.Plugins.Popup.Services;
 using Xamarin.Forms.Internals;
+using AListView = Android.Widget.ListView;
+using AView = Android.Views.View;
 
 namespace Xamarin.Forms.Platform.Android
 {
@@ -474,8 +480,10 @@ namespace Xamarin.Forms.Platform.Android
         }
 
         /// <summary>
-        /// A person's answer typed as a line: a button title, or "ok"/"yes" for the accept button
-        /// and "cancel"/"no" for the cancel button. Writes to the log what it did.
+        /// A person's answer typed as a line. To an open alert, action sheet or prompt: a button
+        /// title, "ok"/"yes" for the accept button, "cancel"/"no" for the cancel button, or a
+        /// prompt's text. Otherwise a tap on that text on the top dialog (a list row) or the top
+        /// popup (a button). Writes to the log what it did.
         /// </summary>
         public static bool AnswerLine(string line)
         {
@@ -486,8 +494,20 @@ namespace Xamarin.Forms.Platform.Android
             }
             try
             {
-                var dialog = TopDialog();
-                if (dialog.Buttons.Any(button => string.Equals(button, line, StringComparison.OrdinalIgnoreCase)) || dialog.Kind == HostDialogKind.Prompt)
+                HostDialog dialog;
+                lock (_lock)
+                {
+                    dialog = _pendingDialogs.LastOrDefault();
+                }
+                if (dialog == null)
+                {
+                    if (!InvokeOnUi(() => TapText(line)))
+                    {
+                        WriteLog($"Host: nothing on screen reads \"{line}\".");
+                        return false;
+                    }
+                }
+                else if (dialog.Buttons.Any(button => string.Equals(button, line, StringComparison.OrdinalIgnoreCase)) || dialog.Kind == HostDialogKind.Prompt)
                 {
                     Answer(line);
                 }
@@ -512,6 +532,68 @@ namespace Xamarin.Forms.Platform.Android
             }
         }
 
+        /// <summary>
+        /// Taps the text on the top Android dialog (its list row, or the view) or a button with
+        /// that text on the top popup.
+        /// </summary>
+        static bool TapText(string text)
+        {
+            var dialog = Dialog.Showing.LastOrDefault();
+            var tap = dialog != null ? FindTap(dialog.Window.DecorView, text) : null;
+            var button = PopupNavigation.Instance.PopupStack.LastOrDefault()?.Descendants().OfType<Button>()
+                .FirstOrDefault(b => b.IsVisible && string.Equals(b.Text, text, StringComparison.OrdinalIgnoreCase));
+            if (tap == null && button != null)
+            {
+                tap = ((IButtonController)button).SendClicked;
+            }
+            if (tap == null)
+            {
+                return false;
+            }
+            WriteLog("Tapped: " + text);
+            tap();
+            return true;
+        }
+
+        /// <summary>
+        /// The tap on the text view that reads the text: a click on its list row, or on the view.
+        /// </summary>
+        static Action FindTap(AView view, string text)
+        {
+            if (view is TextView textView && string.Equals(textView.Text, text, StringComparison.OrdinalIgnoreCase))
+            {
+                AView row = textView;
+                while (row.Parent != null && !(row.Parent is AListView))
+                {
+                    row = row.Parent;
+                }
+                if (row.Parent is AListView list)
+                {
+                    for (var position = 0; position < list.ChildCount; position++)
+                    {
+                        if (list.GetChildAt(position) == row)
+                        {
+                            var rowPosition = position;
+                            return () => list.PerformItemClick(rowPosition);
+                        }
+                    }
+                }
+                return () => textView.PerformClick();
+            }
+            if (view is ViewGroup group)
+            {
+                for (var i = 0; i < group.ChildCount; i++)
+                {
+                    var tap = FindTap(group.GetChildAt(i), text);
+                    if (tap != null)
+                    {
+                        return tap;
+                    }
+                }
+            }
+            return null;
+        }
+
         internal static void OnPageShown(Page page)
         {
             var name = page.GetType().Name;
@@ -520,7 +602,8 @@ namespace Xamarin.Forms.Platform.Android
                 _shownPages.Add(name);
             }
             CurrentPage = page;
-            WriteLog("Page shown: " + name);
+            var texts = page is PopupPage ? string.Join(" | ", page.Descendants().OfType<VisualElement>().Where(e => e.IsVisible).Select(TextOf).Where(t => !string.IsNullOrEmpty(t))) : string.Empty;
+            WriteLog("Page shown: " + name + (texts.Length > 0 ? $" ({texts})" : string.Empty));
             PageShown?.Invoke(null, page);
         }
 
@@ -561,6 +644,19 @@ namespace Xamarin.Forms.Platform.Android
             lock (_lock)
             {
                 return _pendingDialogs.LastOrDefault() ?? throw new InvalidOperationException("No alert, action sheet or prompt is open.");
+            }
+        }
+
+        static string TextOf(VisualElement element)
+        {
+            switch (element)
+            {
+                case Label label:
+                    return label.FormattedText?.ToString() ?? label.Text;
+                case Button button:
+                    return button.Text;
+                default:
+                    return null;
             }
         }
 

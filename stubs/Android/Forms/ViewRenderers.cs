@@ -1,11 +1,15 @@
 // Stand-in for Xamarin.Forms.Platform.Android's WebViewRenderer, FormsWebViewClient, EntryRenderer and cell renderers: the Forms controls on Android views.
 using System;
+using System.Collections.Generic;
+using System.Collections.Specialized;
 using System.ComponentModel;
+using Android.Widget;
 using Android.Content;
 using Android.Runtime;
 using Android.Text;
 using Xamarin.Forms.Platform.Android;
 using AEditText = Android.Widget.EditText;
+using AListView = Android.Widget.ListView;
 using AView = Android.Views.View;
 using AViewGroup = Android.Views.ViewGroup;
 using AWebView = Android.Webkit.WebView;
@@ -13,6 +17,7 @@ using AWebViewClient = Android.Webkit.WebViewClient;
 
 [assembly: ExportRenderer(typeof(Xamarin.Forms.WebView), typeof(WebViewRenderer))]
 [assembly: ExportRenderer(typeof(Xamarin.Forms.Entry), typeof(EntryRenderer))]
+[assembly: ExportRenderer(typeof(Xamarin.Forms.ListView), typeof(ListViewRenderer))]
 [assembly: ExportRenderer(typeof(Xamarin.Forms.ViewCell), typeof(ViewCellRenderer))]
 
 namespace Xamarin.Forms.Platform.Android
@@ -144,6 +149,119 @@ namespace Xamarin.Forms.Platform.Android
     }
 
     /// <summary>
+    /// Shows a Forms ListView in an Android ListView with a row per item: each row is the view
+    /// the cell's registered renderer makes. Rows are made again when the items change; a tap on
+    /// a row (ItemClick) taps the item in Forms (ItemTapped, SelectedItem).
+    /// </summary>
+    public class ListViewRenderer : ViewRenderer<ListView, AListView>
+    {
+        readonly List<AView> _rows = new List<AView>();
+        ITemplatedItemsList<Cell> _templatedItems;
+
+        public ListViewRenderer(Context context) : base(context)
+        {
+        }
+
+        protected override void OnElementChanged(ElementChangedEventArgs<ListView> e)
+        {
+            base.OnElementChanged(e);
+            if (_templatedItems != null)
+            {
+                ((INotifyCollectionChanged)_templatedItems).CollectionChanged -= OnItemsChanged;
+                _templatedItems = null;
+            }
+            if (Control == null)
+            {
+                var listView = new AListView(Context);
+                listView.ItemClick += OnItemClick;
+                SetNativeControl(listView);
+            }
+            if (e.NewElement != null)
+            {
+                _templatedItems = ((ITemplatedItemsView<Cell>)e.NewElement).TemplatedItems;
+                ((INotifyCollectionChanged)_templatedItems).CollectionChanged += OnItemsChanged;
+                ResetRows();
+            }
+        }
+
+        void OnItemsChanged(object sender, NotifyCollectionChangedEventArgs e)
+        {
+            ResetRows();
+        }
+
+        void OnItemClick(object sender, AdapterView.ItemClickEventArgs e)
+        {
+            if (Element != null && e.Position < _templatedItems.Count)
+            {
+                ((IListViewController)Element).NotifyRowTapped(e.Position, _templatedItems[e.Position]);
+            }
+        }
+
+        /// <summary>
+        /// Drops the rows made so far and lays the list out again, which makes the rows anew.
+        /// </summary>
+        void ResetRows()
+        {
+            DisposeRows();
+            Control.Adapter = new RowAdapter(this);
+            if (Control.Width > 0 && Control.Height > 0)
+            {
+                Control.Layout(Control.Left, Control.Top, Control.Right, Control.Bottom);
+            }
+        }
+
+        void DisposeRows()
+        {
+            foreach (var row in _rows)
+            {
+                (row as IVisualElementRenderer)?.Dispose();
+            }
+            _rows.Clear();
+        }
+
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing)
+            {
+                if (_templatedItems != null)
+                {
+                    ((INotifyCollectionChanged)_templatedItems).CollectionChanged -= OnItemsChanged;
+                    _templatedItems = null;
+                }
+                DisposeRows();
+            }
+            base.Dispose(disposing);
+        }
+
+        sealed class RowAdapter : BaseAdapter
+        {
+            readonly ListViewRenderer _renderer;
+
+            public RowAdapter(ListViewRenderer renderer)
+            {
+                _renderer = renderer;
+            }
+
+            public override int Count => _renderer._templatedItems?.Count ?? 0;
+
+            public override long GetItemId(int position)
+            {
+                return position;
+            }
+
+            public override AView GetView(int position, AView convertView, AViewGroup parent)
+            {
+                var cell = _renderer._templatedItems[position];
+                var cellRenderer = Registrar.Registered.GetHandlerForObject<CellRenderer>(cell);
+                var row = cellRenderer != null ? cellRenderer.GetCell(cell, convertView, parent, _renderer.Context) : new AView(_renderer.Context);
+                _renderer._rows.Add(row);
+                ((IListViewController)_renderer.Element).SendCellAppearing(cell);
+                return row;
+            }
+        }
+    }
+
+    /// <summary>
     /// Makes the Android view of a cell shown in a list.
     /// </summary>
     public class CellRenderer : IRegisterable
@@ -161,7 +279,7 @@ namespace Xamarin.Forms.Platform.Android
 
     /// <summary>
     /// A ViewCell's view is the renderer of its View, made afresh unless the recycled view already
-    /// renders that View.
+    /// renders that View, and laid out at the list's width and the cell's (or the View's) height.
     /// </summary>
     public class ViewCellRenderer : CellRenderer
     {
@@ -176,7 +294,11 @@ namespace Xamarin.Forms.Platform.Android
                 }
                 recycled.Dispose();
             }
-            return Platform.CreateRendererWithContext(view, context).View;
+            var width = parent != null && parent.Width > 0 ? context.FromPixels(parent.Width) : Xamarin.Essentials.DeviceDisplay.MainDisplayInfo.Width / Xamarin.Essentials.DeviceDisplay.MainDisplayInfo.Density;
+            var renderer = Platform.CreateRendererWithContext(view, context);
+            var height = item.Height > 0 ? item.Height : view.Measure(width, double.PositiveInfinity, MeasureFlags.IncludeMargins).Request.Height;
+            view.Layout(new Rectangle(0, 0, width, height));
+            return renderer.View;
         }
     }
 }
