@@ -252,7 +252,7 @@ namespace Xamarin.Forms.Platform.Android
             public override AView GetView(int position, AView convertView, AViewGroup parent)
             {
                 var cell = _renderer._templatedItems[position];
-                var cellRenderer = Registrar.Registered.GetHandlerForObject<CellRenderer>(cell);
+                var cellRenderer = Xamarin.Forms.Internals.Registrar.Registered.GetHandlerForObject<CellRenderer>(cell);
                 var row = cellRenderer != null ? cellRenderer.GetCell(cell, convertView, parent, _renderer.Context) : new AView(_renderer.Context);
                 _renderer._rows.Add(row);
                 ((IListViewController)_renderer.Element).SendCellAppearing(cell);

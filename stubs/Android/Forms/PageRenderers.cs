@@ -1,4 +1,4 @@
-// Stand-in for Xamarin.Forms.Platform.Android.AppCompat.TabbedPageRenderer: a TabbedPage as a tab bar over the current tab's page.
+// Stand-in for Xamarin.Forms.Platform.Android.AppCompat's TabbedPageRenderer and NavigationPageRenderer: a TabbedPage as a tab bar over the current tab's page, a NavigationPage with the app's toolbar.
 using System.Collections.Generic;
 using System.Collections.Specialized;
 using System.ComponentModel;
@@ -13,6 +13,7 @@ using AndroidSpecific = Xamarin.Forms.PlatformConfiguration.AndroidSpecific;
 using ARelativeLayout = Android.Widget.RelativeLayout;
 
 [assembly: Xamarin.Forms.Platform.Android.ExportRenderer(typeof(Xamarin.Forms.TabbedPage), typeof(TabbedPageRenderer))]
+[assembly: Xamarin.Forms.Platform.Android.ExportRenderer(typeof(Xamarin.Forms.NavigationPage), typeof(NavigationPageRenderer))]
 
 namespace Xamarin.Forms.Platform.Android.AppCompat
 {
@@ -181,6 +182,26 @@ namespace Xamarin.Forms.Platform.Android.AppCompat
                 DisposePageRenderers();
             }
             base.Dispose(disposing);
+        }
+    }
+
+    /// <summary>
+    /// A NavigationPage: the toolbar inflated from FormsAppCompatActivity.ToolbarResource, and
+    /// the renderers of its pages.
+    /// </summary>
+    public class NavigationPageRenderer : VisualElementRenderer<NavigationPage>
+    {
+        public NavigationPageRenderer(Context context) : base(context)
+        {
+        }
+
+        protected override void OnElementChanged(ElementChangedEventArgs<NavigationPage> e)
+        {
+            base.OnElementChanged(e);
+            if (e.OldElement == null && FormsAppCompatActivity.ToolbarResource != 0)
+            {
+                AddView(LayoutInflater.From(Context).Inflate(FormsAppCompatActivity.ToolbarResource, null));
+            }
         }
     }
 }
