@@ -221,6 +221,7 @@ namespace AlvoVex
                 SyncDynamicOfflineResourceStorage();
                 _tracingService.AddEntry(TraceEntry.NetworkOnline);
                 _downloadManager.RestoreDownloadingState();
+                _messagingCenterService.OnAppResume();
             }
             else
             {

@@ -146,10 +146,15 @@ namespace AlvoVexServer
             Data = data;
         }
 
+        /// <summary>
+        /// The store last loaded in this process: a test hook to change its data (the release info).
+        /// </summary>
+        public static Store Current { get; private set; }
+
         public static Store Load(string path)
         {
             var options = new JsonSerializerOptions { PropertyNamingPolicy = JsonNamingPolicy.SnakeCaseLower };
-            return new Store(JsonSerializer.Deserialize<ServerData>(File.ReadAllText(path), options));
+            return Current = new Store(JsonSerializer.Deserialize<ServerData>(File.ReadAllText(path), options));
         }
 
         public static string NewToken() => Convert.ToHexString(RandomNumberGenerator.GetBytes(16)).ToLowerInvariant();

@@ -95,7 +95,6 @@ namespace AlvoVex.Tests
                 File.Delete(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Preferences.json"));
             }
             Host.Start(tablet);
-            var page = Host.CurrentPage;
             if (freshInstall)
             {
                 // The server's release info names a newer optional version: a new install is told
@@ -103,7 +102,7 @@ namespace AlvoVex.Tests
                 Assert.Equal(StringResources.UpdateAvailableTitle, WaitForAlert().Title);
                 CloseAlert();
             }
-            return page;
+            return Host.CurrentPage;
         }
 
         protected static Page WaitForPage(string typeName) => Host.WaitForPage(typeName, AppFixture.Timeout);

@@ -3,6 +3,7 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
+using System.Threading.Tasks;
 using Android.Content;
 using Rg.Plugins.Popup.Events;
 using Rg.Plugins.Popup.Services;
@@ -40,7 +41,7 @@ namespace Xamarin.Forms.Platform.Android
             }
             _application = application ?? throw new ArgumentNullException(nameof(application));
             Application.SetCurrentApplication(application);
-            _platform?.Close();
+            ReleasePlatform();
             _platform = new AppPlatform(this, application);
         }
 
@@ -95,10 +96,11 @@ namespace Xamarin.Forms.Platform.Android
         /// Takes the app's pages off the screen: open popups close, the shown pages disappear and
         /// their renderers are disposed.
         /// </summary>
-        internal void ReleasePlatform()
+        internal Task ReleasePlatform()
         {
-            _platform?.Close();
+            var platform = _platform;
             _platform = null;
+            return platform?.CloseAsync() ?? Task.CompletedTask;
         }
 
         void Sleep()
@@ -168,17 +170,19 @@ namespace Xamarin.Forms.Platform.Android
             return main.SendBackButtonPressed();
         }
 
-        public void Close()
+        /// <summary>
+        /// Completes when the popups have closed (one still closing with its animation gets five
+        /// seconds); the rest closes at once.
+        /// </summary>
+        public Task CloseAsync()
         {
             if (_closed)
             {
-                return;
-            }
-            foreach (var popup in PopupNavigation.Instance.PopupStack.Reverse().ToArray())
-            {
-                PopupNavigation.Instance.RemovePageAsync(popup, false);
+                return Task.CompletedTask;
             }
             _closed = true;
+            var removals = PopupNavigation.Instance.PopupStack.Reverse().ToArray()
+                .Select(popup => PopupNavigation.Instance.RemovePageAsync(popup, false)).ToArray();
             _application.PropertyChanged -= OnApplicationPropertyChanged;
             _application.ModalPushed -= OnModalPushed;
             _application.ModalPopped -= OnModalPopped;
@@ -198,6 +202,7 @@ namespace Xamarin.Forms.Platform.Android
                 renderer.Dispose();
             }
             _rootRenderers.Clear();
+            return Task.WhenAny(Task.WhenAll(removals), Task.Delay(TimeSpan.FromSeconds(5)));
         }
 
         void OnApplicationPropertyChanged(object sender, PropertyChangedEventArgs e)

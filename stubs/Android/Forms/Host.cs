@@ -299,16 +299,20 @@ namespace Xamarin.Forms.Platform.Android
         }
 
         /// <summary>
-        /// Asks the app to stop, as leaving it does: on the UI thread, OnPause and OnStop run and
-        /// the loop ends.
+        /// Asks the app to stop, as leaving it does: on the UI thread, OnPause and OnStop run, the
+        /// app's pages and popups close and the loop ends.
         /// </summary>
         public static void RequestStop()
         {
             _stopRequested = true;
             var looper = _looper;
-            looper?.Post(() =>
+            looper?.Post(async () =>
             {
                 PauseAndStop();
+                if (_activity is FormsAppCompatActivity formsActivity)
+                {
+                    await formsActivity.ReleasePlatform();
+                }
                 looper.Quit();
             });
         }
@@ -337,6 +341,9 @@ namespace Xamarin.Forms.Platform.Android
             {
                 _loopThread = null;
             }
+            _stopRequested = false;
+            // The app's process ends here: its pages' MessagingCenter subscriptions end with it.
+            typeof(MessagingCenter).GetMethod("ClearSubscribers", BindingFlags.NonPublic | BindingFlags.Static)?.Invoke(null, null);
             if (_loopException != null)
             {
                 throw new InvalidOperationException("The app crashed: the UI loop ended with an exception.", _loopException);

@@ -191,6 +191,7 @@ namespace Xamarin.Forms.Platform.Android
         readonly object _lock = new object();
         Timer _timer;
         bool _framePending;
+        Looper _frameLooper;
 
         protected override void EnableTimer()
         {
@@ -212,15 +213,18 @@ namespace Xamarin.Forms.Platform.Android
 
         void OnFrame(object state)
         {
+            var looper = Looper.MainLooper;
             lock (_lock)
             {
-                if (_framePending || _timer == null)
+                // A frame queued on a looper that has quit since (the app ended) was dropped.
+                if ((_framePending && _frameLooper == looper) || _timer == null)
                 {
                     return;
                 }
                 _framePending = true;
+                _frameLooper = looper;
             }
-            var posted = Looper.MainLooper.Post(() =>
+            var posted = looper.Post(() =>
             {
                 lock (_lock)
                 {

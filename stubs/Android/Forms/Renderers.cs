@@ -326,7 +326,6 @@ namespace Xamarin.Forms.Platform.Android
                 if (Element != null)
                 {
                     Detach(Element);
-                    Element = null;
                 }
                 Parent?.RemoveView(this);
             }

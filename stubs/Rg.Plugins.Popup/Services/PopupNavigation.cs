@@ -59,13 +59,14 @@ namespace Rg.Plugins.Popup.Services
         }
 
         /// <summary>
-        /// Removes a popup; a second call while its removal runs waits for that same removal.
+        /// Removes a popup; a second call while its removal runs waits for that same removal, unless
+        /// it is without animation (the app's end): that one removes the popup at once.
         /// </summary>
         public Task RemovePageAsync(PopupPage page, bool animate = true)
         {
             if (page == null)
                 throw new ArgumentNullException(nameof(page));
-            if (_removals.TryGetValue(page, out Task pending))
+            if (_removals.TryGetValue(page, out Task pending) && animate)
                 return pending;
             if (!_popupStack.Contains(page))
                 throw new InvalidOperationException("The popup page is not on the popup stack.");
@@ -98,6 +99,8 @@ namespace Rg.Plugins.Popup.Services
                 bool animated = animate && page.Animation != null;
                 if (animated)
                     await page.Animation.Disappearing(page.Content, page);
+                if (!_popupStack.Contains(page))
+                    return;
 
                 page.SendDisappearing();
                 _popupStack.Remove(page);

@@ -229,21 +229,8 @@ namespace AlvoVex.Services.Implementations
 
                         using (var realmService = new RealmService<LocationHistoryRealmModel>())
                         {
-                            // The local row is looked up by the server-assigned id. Its fields
-                            // change only if a row with that key already exists.
-                            realmService.UpdateFields(null,
-                            _ =>
-                            {
-                                var compPk = LocationHistoryRealmModel.CreateCompositePK(userEmail, _backendOperationService.BookId, id);
-                                var items = realmService.GetAll();
-                                var lhr = realmService.Find(compPk);
-                                if (lhr != null)
-                                {
-                                    lhr.DataForEreader = backendData;
-                                    lhr.Action = DynamicResourceAction.None;
-                                    lhr.DataForBackend = null;
-                                }
-                            });
+                            // The server's copy is stored as synced under the server-assigned id.
+                            realmService.Upsert(GetLocationHistoryRealmModel(JObject.Parse(backendData), userEmail));
                         }
                     }
                 }
@@ -261,19 +248,10 @@ namespace AlvoVex.Services.Implementations
 
                     using (var realmService = new RealmService<LocationHistoryRealmModel>())
                     {
-                        // As above, the Create mark and data are written only if a row with this
-                        // key is already present.
-                        realmService.UpdateFields(null,
-                        _ =>
-                        {
-                            var lhr = realmService.Find(LocationHistoryRealmModel.CreateCompositePK(userEmail, _backendOperationService.BookId, id));
-                            if (lhr != null)
-                            {
-                                lhr.Action = DynamicResourceAction.Create;
-                                lhr.DataForBackend = data;
-                                lhr.DataForEreader = dataForEreader;
-                            }
-                        });
+                        // Stored under its local id and marked Create, so the queue posts it later.
+                        var lhr = GetLocationHistoryRealmModel(annotation, userEmail, DynamicResourceAction.Create);
+                        lhr.DataForBackend = data;
+                        realmService.Upsert(lhr);
 
                         result = new OperationResult
                         {
@@ -429,6 +407,7 @@ namespace AlvoVex.Services.Implementations
                                                 realmService.UpdateFields(updatedAnnotation, ann =>
                                                 {
                                                     updatedAnnotation.DataForEreader = data;
+                                                    updatedAnnotation.Action = DynamicResourceAction.None;
                                                 });
                                             }
                                         }

@@ -1,0 +1,248 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net.Http;
+using System.Text;
+using AlvoVex.Controls;
+using AlvoVex.Services.Implementations;
+using AlvoVex.ViewModels;
+using Newtonsoft.Json.Linq;
+using Xamarin.Essentials;
+using Xamarin.Forms;
+using Xamarin.Forms.Platform.Android;
+using Xunit;
+using AWebView = Android.Webkit.WebView;
+
+namespace AlvoVex.Tests
+{
+    public class ReaderDataTests : AppTest
+    {
+        private const long OwnedBookId = 7002;
+        private const long EpubId = 9002;
+        private const long OwnerId = 5001;
+
+        private static readonly HttpClient Server = new HttpClient { BaseAddress = new Uri(AppFixture.ServerUrl) };
+
+        [Theory]
+        [InlineData("epubbookmark")]
+        [InlineData("epubannotation")]
+        [InlineData("epublocationhistory")]
+        [InlineData("flashcarddeck")]
+        public void ReaderCreatesAndListsOnline(string kind)
+        {
+            var reader = OpenReader();
+            var marker = Guid.NewGuid().ToString("N");
+
+            var (status, created) = Send(reader, "POST", Base(kind), Body(marker));
+
+            Assert.Equal(201, status);
+            Assert.Equal(marker, (string)JObject.Parse(created)["note"]);
+            Assert.Contains(ServerObjects(kind), o => (string)o["note"] == marker && (string)o["id"] == (string)JObject.Parse(created)["id"]);
+            Assert.Contains(ListAll(reader, kind), o => (string)o["note"] == marker);
+        }
+
+        [Theory]
+        [InlineData("epubbookmark", false, true)]
+        [InlineData("epubannotation", true, true)]
+        [InlineData("epublocationhistory", true, false)]
+        public void OfflineChangesAreKeptAndReachTheServerBackOnline(string kind, bool changes, bool deletes)
+        {
+            var reader = OpenReader();
+            var (kept, gone, added) = (Guid.NewGuid().ToString("N"), Guid.NewGuid().ToString("N"), Guid.NewGuid().ToString("N"));
+            Send(reader, "GET", List(kind));
+            var keptId = (string)JObject.Parse(Send(reader, "POST", Base(kind), Body(kept)).Text)["id"];
+            var goneId = (string)JObject.Parse(Send(reader, "POST", Base(kind), Body(gone)).Text)["id"];
+            Connectivity.SetNetworkAccess(NetworkAccess.None);
+
+            Send(reader, "POST", Base(kind), Body(added));
+            if (changes)
+            {
+                Send(reader, "PUT", $"{Base(kind)}{keptId}/", Body(kept + "-changed"));
+            }
+            if (deletes)
+            {
+                Send(reader, "DELETE", $"{Base(kind)}{goneId}/");
+            }
+
+            var expected = new[] { added, changes ? kept + "-changed" : kept }.Concat(deletes ? new string[0] : new[] { gone }).OrderBy(n => n).ToList();
+            Assert.Equal(expected, Notes(ListAll(reader, kind), kept, gone, added));
+            Connectivity.SetNetworkAccess(NetworkAccess.Internet);
+            Eventually(() => expected.SequenceEqual(Notes(ServerObjects(kind), kept, gone, added)), "the server holds the offline changes");
+        }
+
+        [Fact]
+        public void SyncAtStartFillsTheLocalStoreFromTheServer()
+        {
+            OpenReader();
+            Host.Stop();
+            var marker = Guid.NewGuid().ToString("N");
+            foreach (var kind in StoredKinds.Keys)
+            {
+                OnServer(HttpMethod.Post, Base(kind), Body(marker));
+            }
+
+            StartApp(freshInstall: false);
+
+            Eventually(() => StoredKinds.Values.All(model => Stored(model).Any(data => data.Contains(marker))), "the local store holds the server's objects");
+        }
+
+        [Theory]
+        [InlineData("epubbookmark", 51)]
+        [InlineData("epubannotation", 101)]
+        [InlineData("epublocationhistory", 21)]
+        public void SyncFollowsMetaNextThroughEveryPage(string kind, int count)
+        {
+            var marker = Guid.NewGuid().ToString("N");
+            for (var i = 0; i < count; i++)
+            {
+                OnServer(HttpMethod.Post, Base(kind), Body(marker + i));
+            }
+            var reader = OpenReader();
+
+            Assert.Equal(count, Notes(ListAll(reader, kind), marker).Count);
+        }
+
+        [Theory]
+        [InlineData("epubbookmark")]
+        [InlineData("epubannotation")]
+        [InlineData("epublocationhistory")]
+        public void QueuedChangesReachTheServerOnceInTheOrderMadeBeforeNewOnes(string kind)
+        {
+            var reader = OpenReader();
+            var marker = Guid.NewGuid().ToString("N");
+            Connectivity.SetNetworkAccess(NetworkAccess.None);
+            Send(reader, "POST", Base(kind), Body(marker + "1"));
+            Send(reader, "POST", Base(kind), Body(marker + "2"));
+
+            Connectivity.SetNetworkAccess(NetworkAccess.Internet);
+            Send(reader, "POST", Base(kind), Body(marker + "3"));
+            Send(reader, "GET", List(kind));
+
+            var onServer = ServerObjects(kind).OrderBy(o => (long)o["id"]).Select(o => (string)o["note"]).Where(n => n?.StartsWith(marker) == true);
+            Assert.Equal(new[] { marker + "1", marker + "2", marker + "3" }, onServer);
+        }
+
+        [Theory]
+        [InlineData("epubbookmark", "DELETE")]
+        [InlineData("epubannotation", "PUT")]
+        [InlineData("epublocationhistory", "PUT")]
+        public void RefusedQueuedChangeIsDroppedAndTheRestReplayed(string kind, string method)
+        {
+            var reader = OpenReader();
+            var (stale, added) = (Guid.NewGuid().ToString("N"), Guid.NewGuid().ToString("N"));
+            Send(reader, "GET", List(kind));
+            var staleId = (string)JObject.Parse(Send(reader, "POST", Base(kind), Body(stale)).Text)["id"];
+            OnServer(HttpMethod.Delete, $"{Base(kind)}{staleId}/");
+            Connectivity.SetNetworkAccess(NetworkAccess.None);
+            Send(reader, method, $"{Base(kind)}{staleId}/", Body(stale + "-changed"));
+            Send(reader, "POST", Base(kind), Body(added));
+
+            Connectivity.SetNetworkAccess(NetworkAccess.Internet);
+
+            Eventually(() => Notes(ServerObjects(kind), stale, added).SequenceEqual(new[] { added }), "the queued create reaches the server");
+            Assert.Equal(new[] { added }, Notes(ListAll(reader, kind), stale, added));
+        }
+
+        private static readonly Dictionary<string, string> StoredKinds = new Dictionary<string, string>
+        {
+            ["epubbookmark"] = "BookmarkRealmModel",
+            ["epubannotation"] = "AnnotationRealmModel",
+            ["epublocationhistory"] = "LocationHistoryRealmModel",
+        };
+
+        private static List<string> Stored(string model)
+        {
+            var type = typeof(App).Assembly.GetType("AlvoVex.Models.RealmModels." + model);
+            var service = Activator.CreateInstance(typeof(RealmService<>).MakeGenericType(type));
+            using var _ = (IDisposable)service;
+            var all = (System.Collections.IEnumerable)service.GetType().GetMethod("GetAll").Invoke(service, new object[] { null });
+            return all.Cast<object>().Select(o => (string)type.GetProperty("DataForEreader").GetValue(o)).ToList();
+        }
+
+        private static List<string> Notes(IEnumerable<JObject> objects, params string[] markers) =>
+            objects.Select(o => (string)o["note"]).Where(n => markers.Any(m => n != null && n.StartsWith(m))).OrderBy(n => n).ToList();
+
+        private static AWebView OpenReader()
+        {
+            StartApp();
+            var shelf = LogIn();
+            Ui(() =>
+            {
+                var list = Find<ListView>(shelf, "Books");
+                var books = ((ShelfViewModel)shelf.BindingContext).BooksSource;
+                var index = books.IndexOf(books.First(b => b.BookModel.PlatformOwnedBookId == OwnedBookId));
+                ((IListViewController)list).NotifyRowTapped(index, ((ITemplatedItemsView<Cell>)list).TemplatedItems[index]);
+            });
+            var page = WaitForPage("BookReaderPage");
+            AWebView control = null;
+            Eventually(() => (control = Ui(() => ((WebViewRenderer)Xamarin.Forms.Platform.Android.Platform.GetRenderer(Descendants(page).OfType<ReaderWebView>().First()))?.Control)) != null
+                && Ui(() => control.LoadedResponse) != null, "the reader page loads");
+            return control;
+        }
+
+        private static string Base(string kind) => $"/api/v2/{kind}/";
+
+        private static string List(string kind) => kind switch
+        {
+            "epubbookmark" => $"{Base(kind)}?limit=50&offset=0&spine_entry__epub={EpubId}",
+            "epubannotation" => $"{Base(kind)}?limit=100&offset=0&owner={OwnerId}&spine_entry__epub={EpubId}",
+            "epublocationhistory" => $"{Base(kind)}?epub={EpubId}&owner={OwnerId}",
+            _ => $"{Base(kind)}?limit=50&offset=0&epub={EpubId}",
+        };
+
+        private static string Body(string marker) => new JObject { ["epub"] = $"/api/v2/epub/{EpubId}/", ["note"] = marker }.ToString();
+
+        private static (int Status, string Text) Send(AWebView reader, string method, string path, string body = null)
+        {
+            if (body != null)
+            {
+                reader.CallJavascriptInterface("AlvoVexMobileAppInterface", "recordPayload", method, path, body);
+            }
+            var headers = new Dictionary<string, string> { ["Content-Type"] = "application/json" };
+            var response = reader.RequestFromPage(AppFixture.ServerUrl + path, method, headers);
+            using var text = new StreamReader(response.Data ?? new MemoryStream());
+            return (response.StatusCode, text.ReadToEnd());
+        }
+
+        private static List<JObject> ListAll(AWebView reader, string kind)
+        {
+            var objects = new List<JObject>();
+            for (var path = List(kind); path != null;)
+            {
+                var page = JObject.Parse(Send(reader, "GET", path).Text);
+                objects.AddRange(page["objects"].Cast<JObject>());
+                path = (string)page["meta"]["next"];
+            }
+            return objects;
+        }
+
+        private static List<JObject> Objects(string list) => JObject.Parse(list)["objects"].Cast<JObject>().ToList();
+
+        private static string Jwt()
+        {
+            var me = JObject.Parse(Server.GetStringAsync("services/account/user/me").Result);
+            var csrf = (string)me["data"]["attributes"]["csrf_token"];
+            var login = new HttpRequestMessage(HttpMethod.Post, "services/account/login?get_jwt=true")
+            {
+                Content = new StringContent(new JObject { ["email"] = AppFixture.Reader, ["password"] = AppFixture.ReaderPassword }.ToString(), Encoding.UTF8, "application/json"),
+            };
+            login.Headers.Add("X-CSRFTOKEN", csrf);
+            login.Headers.Add("Cookie", "csrftoken=" + csrf);
+            return (string)JObject.Parse(Server.SendAsync(login).Result.Content.ReadAsStringAsync().Result)["data"]["jwt"];
+        }
+
+        private static string OnServer(HttpMethod method, string path, string body = null)
+        {
+            var request = new HttpRequestMessage(method, path);
+            request.Headers.Add("Authorization", "Bearer " + Jwt());
+            if (body != null)
+            {
+                request.Content = new StringContent(body, Encoding.UTF8, "application/json");
+            }
+            return Server.SendAsync(request).Result.Content.ReadAsStringAsync().Result;
+        }
+
+        private static List<JObject> ServerObjects(string kind) => Objects(OnServer(HttpMethod.Get, $"{Base(kind)}?limit=0&epub={EpubId}"));
+    }
+}

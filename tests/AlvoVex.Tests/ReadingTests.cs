@@ -1,0 +1,410 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net.Http;
+using System.Net.Http.Headers;
+using System.Text;
+using System.Text.Json.Nodes;
+using System.Threading.Tasks;
+using AlvoVex.Controls;
+using AlvoVex.Infrastructure;
+using AlvoVex.Models.RealmModels;
+using AlvoVex.Resources;
+using AlvoVex.Services.Implementations;
+using AlvoVex.Services.Interfaces;
+using AlvoVex.ViewModels;
+using Microsoft.AppCenter.Crashes;
+using Xamarin.Essentials;
+using Xamarin.Forms;
+using Xamarin.Forms.Platform.Android;
+using Xunit;
+using AViewGroup = Android.Views.ViewGroup;
+using AWebView = Android.Webkit.WebView;
+using Response = Android.Webkit.WebResourceResponse;
+
+namespace AlvoVex.Tests
+{
+    public class ReadingTests : AppTest
+    {
+        private const string Lighthouse = "The Lighthouse Notebook";
+        private const string Rivers = "Notes on Rivers";
+
+        [Fact]
+        public void TappedBookOpensInReaderAndBackToShelfReturns()
+        {
+            var shelf = Start();
+
+            var web = OpenBook(shelf, Rivers);
+
+            var index = Ui(() => web.LoadedPageText);
+            Assert.Contains("<title>Notes on Rivers</title>", index);
+            Assert.Contains("<script id=\"alvovexMobileAppAndroidContext\"", index);
+            Assert.Contains("name=\"csrfmiddlewaretoken\"", index);
+            Assert.Contains("AlvoVexMobileAppInterface", web.JavascriptInterfaces.Keys);
+            Assert.Equal("BackButton", Served(FromPage(web, "alvovex://back")));
+            Eventually(() => Host.CurrentPage == shelf, "the shelf is shown again");
+        }
+
+        [Fact]
+        public void ReaderRequestsGoThroughTheApp()
+        {
+            var web = OpenBook(Start(), Rivers);
+
+            var icon = FromPage(web, "https://rt-static.jalreto.com/reader/AlvoVex_Icon_32x32.png");
+            Assert.Equal(("StaticResource", "image/png", 0x89), (Served(icon), icon.MimeType, icon.Data.ReadByte()));
+
+            var ping = FromPage(web, AppFixture.ServerUrl + "/api/v1/ping/9002/?time=1&type=epub&disableSessionTiming=true");
+            Assert.Equal(("FakePing", 200), (Served(ping), ping.StatusCode));
+            Ui(() => { });
+            Assert.Empty(Host.PendingDialogs);
+
+            var chapter = FromPage(web, AppFixture.ServerUrl + "/rsspineitemoffline/9002/chapter1.xhtml");
+            Assert.Equal(("FromNetwork", 200), (Served(chapter), chapter.StatusCode));
+            Assert.Contains("<h1>Chapter 1</h1>", new StreamReader(chapter.Data).ReadToEnd());
+        }
+
+        [Fact]
+        public void DownloadShowsProgressAndPausesAndResumes()
+        {
+            var shelf = Start();
+            var book = NotDownloaded(shelf, Lighthouse);
+            var progress = new ConcurrentQueue<double>();
+            book.PropertyChanged += (sender, e) =>
+            {
+                if (e.PropertyName == nameof(BookItemViewModel.Progress))
+                {
+                    progress.Enqueue(book.Progress);
+                }
+            };
+
+            StartAndPause(shelf, book);
+            Assert.Equal(BookState.DownloadPaused, book.BookState);
+
+            Assert.Equal(BookState.Downloaded, TapAndWait(shelf, book, "DownloadProgress"));
+            Assert.Equal(BookState.Downloaded, book.BookState);
+            Assert.Equal(new[] { 0.25, 0.5, 0.75, 1.0 }, progress.Where(p => p > 0).Distinct());
+        }
+
+        [Fact]
+        public void DownloadOverTheDeviceLimitNamesTheOtherDevices()
+        {
+            try
+            {
+                var shelf = Start();
+                var book = NotDownloaded(shelf, Lighthouse);
+                HoldOfflineSessions("Kitchen Tablet", "Office Phone");
+
+                Tap(Control(shelf, book, "NonDownloadedImage"));
+
+                Assert.Equal((StringResources.ErrorMessageTitle, StringResources.OfflineSessionLimitMessage + "Kitchen Tablet, Office Phone"), WaitForAlert());
+                Eventually(() => book.BookState == BookState.NotDownloaded, "the book is back to not downloaded");
+            }
+            finally
+            {
+                EndOfflineSessions();
+            }
+        }
+
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void DownloadStoppedOfflineOrAsleepResumesLater(bool asleep)
+        {
+            var shelf = Start();
+            var book = NotDownloaded(shelf, Lighthouse);
+
+            var ended = DownloadEnded(book);
+            Tap(Control(shelf, book, "NonDownloadedImage"));
+            Ui(() => Leave(asleep, true));
+            Assert.Equal(BookState.DownloadSuspended, Wait(ended));
+
+            ended = DownloadEnded(book);
+            Ui(() => Leave(asleep, false));
+            Assert.Equal(BookState.Downloaded, Wait(ended));
+        }
+
+        [Fact]
+        public void DownloadedBookOpensOfflineFromStoredFiles()
+        {
+            var web = OpenOffline();
+
+            Assert.Contains("<title>The Lighthouse Notebook</title>", Ui(() => web.LoadedPageText));
+            var chapter = FromPage(web, AppFixture.ServerUrl + "/rsspineitem/9001/chapter1.xhtml");
+            Assert.Equal(("FromCache", "application/xhtml+xml"), (Served(chapter), chapter.MimeType));
+        }
+
+        [Theory]
+        [InlineData("/rsspineitemoffline/9001/chapter1.xhtml", "FromCache")]
+        [InlineData("/rscontent/epub/9001/styles/book.css", "FromCache")]
+        [InlineData("/rscontent/epub/9001/styles/missing.css", "FakeSuccess")]
+        public void OfflineReaderFindsStoredFilesUnderTheirKeys(string path, string served)
+        {
+            var response = FromPage(OpenOffline(), AppFixture.ServerUrl + path);
+
+            Assert.Equal((served, 200), (Served(response), response.StatusCode));
+        }
+
+        [Fact]
+        public void FileFailingTwiceLeavesTheDownloadUnfinishedUntilItCanBeFetched()
+        {
+            var shelf = Start();
+            var book = NotDownloaded(shelf, Lighthouse);
+            StartAndPause(shelf, book);
+            var files = AlvoVexServer.Store.Current.Data.Books.Single(b => b.OwnedBookId == 7001).Files;
+            var lamp = files["images/lamp.png"];
+            var tracked = Crashes.TrackedErrors.Count;
+            files.Remove("images/lamp.png");
+            try
+            {
+                Assert.Equal(BookState.DownloadPaused, TapAndWait(shelf, book, "DownloadProgress"));
+            }
+            finally
+            {
+                files["images/lamp.png"] = lamp;
+            }
+            Assert.Equal(2, Crashes.TrackedErrors.Skip(tracked).Count(e => e.Properties.GetValueOrDefault("Url", "").EndsWith("/images/lamp.png")));
+            Assert.Equal(3, StoredFiles().Count);
+
+            Assert.Equal(BookState.Downloaded, TapAndWait(shelf, book, "DownloadProgress"));
+            Assert.Equal(4, StoredFiles().Count);
+        }
+
+        [Fact]
+        public void ActionSheetReadsShowsDetailsAndDeletesTheDownload()
+        {
+            var shelf = Start();
+            var book = NotDownloaded(shelf, Lighthouse);
+            Assert.Equal(BookState.Downloaded, TapAndWait(shelf, book, "NonDownloadedImage"));
+
+            var details = FromActionSheet(shelf, book, StringResources.DetailsOption, "BookDetailsPage");
+            Assert.Equal(Lighthouse, Find<Label>(details, "BookTitle").Text);
+            Assert.Equal("Ada Placeholder", Find<Label>(details, "BookAuthor").Text);
+            Assert.Equal("A short made-up book that can be downloaded.", Find<Label>(details, "BookDescription").Text);
+            Back(shelf);
+            FromActionSheet(shelf, book, StringResources.ReadOption, "BookReaderPage");
+            Back(shelf);
+
+            Tap(Control(shelf, book, "ShowBookActionSheet"));
+            Eventually(() => Host.AnswerLine(StringResources.DeleteDownloadOption), "the Delete Download row");
+            Assert.Equal(StringResources.RemoveOfflineContentAlertTitle, WaitForDialog().Title);
+            Host.Answer(StringResources.RemoveButtonText);
+            Eventually(() => StoredFiles().Count == 0 && !Directory.Exists(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "7001")), "the stored files are deleted");
+            Assert.Equal(BookState.NotDownloaded, book.BookState);
+            Assert.Empty(ActiveOfflineSessions());
+        }
+
+        [Fact]
+        public void ReadingNowTabOpensTheLastBookRead()
+        {
+            var shelf = Start();
+            OpenBook(shelf, Rivers);
+            Back(shelf);
+
+            TapReadingNowTab();
+
+            var reader = WaitForPage("BookReaderPage");
+            Assert.Equal(7002L, Ui(() => Descendants(reader).OfType<ReaderWebView>().Single().BookId));
+        }
+
+        private static void TapReadingNowTab()
+        {
+            Ui(() =>
+            {
+                var tabs = (AViewGroup)((AViewGroup)Xamarin.Forms.Platform.Android.Platform.GetRenderer(Application.Current.MainPage)).GetChildAt(0);
+                ((AViewGroup)((AViewGroup)tabs.GetChildAt(1)).GetChildAt(0)).GetChildAt(1).PerformClick();
+            });
+        }
+
+        private static Page Start()
+        {
+            EndOfflineSessions();
+            StartApp();
+            return LogIn();
+        }
+
+        private static void Back(Page shelf)
+        {
+            Host.PressBack();
+            Eventually(() => Host.CurrentPage == shelf, "the shelf is shown again");
+        }
+
+        private static BookItemViewModel Book(Page shelf, string title)
+        {
+            var list = Find<Xamarin.Forms.ListView>(shelf, "Books");
+            BookItemViewModel book = null;
+            Eventually(() => (book = Ui(() => ((IEnumerable<BookItemViewModel>)list.ItemsSource).FirstOrDefault(b => b.Title == title))) != null, title + " on the shelf");
+            return book;
+        }
+
+        private static View Control(Page shelf, BookItemViewModel book, string automationId)
+        {
+            var list = Find<Xamarin.Forms.ListView>(shelf, "Books");
+            return Find<View>(Ui(() => ((ITemplatedItemsView<Cell>)list).TemplatedItems.First(c => c.BindingContext == book)), automationId);
+        }
+
+        private static Page FromActionSheet(Page shelf, BookItemViewModel book, string row, string page)
+        {
+            Tap(Control(shelf, book, "ShowBookActionSheet"));
+            Eventually(() => Host.AnswerLine(row), row + " in the action sheet");
+            return WaitForPage(page);
+        }
+
+        private static AWebView OpenBook(Page shelf, string title)
+        {
+            var list = Find<Xamarin.Forms.ListView>(shelf, "Books");
+            var book = Book(shelf, title);
+            Ui(() => ((ListViewRenderer)Xamarin.Forms.Platform.Android.Platform.GetRenderer(list)).Control.PerformItemClick(((IList<BookItemViewModel>)list.ItemsSource).IndexOf(book)));
+            var reader = WaitForPage("BookReaderPage");
+            var view = Ui(() => Descendants(reader).OfType<ReaderWebView>().Single());
+            var web = Ui(() => ((WebViewRenderer)Xamarin.Forms.Platform.Android.Platform.GetRenderer(view)).Control);
+            Eventually(() => Ui(() => web.LoadedResponse) != null, "the reader page loads");
+            return web;
+        }
+
+        private static AWebView OpenOffline()
+        {
+            var shelf = Start();
+            var book = Book(shelf, Lighthouse);
+            if (Ui(() => book.BookState) != BookState.Downloaded)
+            {
+                Assert.Equal(BookState.Downloaded, TapAndWait(shelf, NotDownloaded(shelf, Lighthouse), "NonDownloadedImage"));
+            }
+            Connectivity.SetNetworkAccess(NetworkAccess.None);
+            return OpenBook(shelf, Lighthouse);
+        }
+
+        private static Response FromPage(AWebView web, string url) => Task.Run(() => web.RequestFromPage(url, "GET", null)).GetAwaiter().GetResult();
+
+        private static string Served(Response response) => response.ResponseHeaders["X-PROXY-SERVED"];
+
+        private static void Leave(bool asleep, bool away)
+        {
+            if (!asleep)
+            {
+                Connectivity.SetNetworkAccess(away ? NetworkAccess.None : NetworkAccess.Internet);
+            }
+            else if (away)
+            {
+                Host.Activity.PerformPause();
+                Host.Activity.PerformStop();
+            }
+            else
+            {
+                Host.Activity.PerformStart();
+                Host.Activity.PerformResume();
+            }
+        }
+
+        private static Task<BookState> DownloadEnded(BookItemViewModel book)
+        {
+            var ended = new TaskCompletionSource<BookState>(TaskCreationOptions.RunContinuationsAsynchronously);
+            var manager = AppContainer.Resolve<IDownloadManager>();
+            EventHandler<BookDownloadedEventArgs> handler = null;
+            handler = (sender, e) =>
+            {
+                if (e.PlatformOwnedBookId == book.Id)
+                {
+                    manager.BookDownloaded -= handler;
+                    ended.TrySetResult(e.BookState);
+                }
+            };
+            manager.BookDownloaded += handler;
+            return ended.Task;
+        }
+
+        private static BookState Wait(Task<BookState> ended)
+        {
+            Assert.True(ended.Wait(AppFixture.Timeout), "the download attempt ends");
+            return ended.Result;
+        }
+
+        private static BookState TapAndWait(Page shelf, BookItemViewModel book, string automationId)
+        {
+            var ended = DownloadEnded(book);
+            Tap(Control(shelf, book, automationId));
+            return Wait(ended);
+        }
+
+        private static void StartAndPause(Page shelf, BookItemViewModel book)
+        {
+            var ended = DownloadEnded(book);
+            Tap(Control(shelf, book, "NonDownloadedImage"));
+            Tap(Control(shelf, book, "DownloadProgress"));
+            Assert.Equal(BookState.DownloadPaused, Wait(ended));
+        }
+
+        private static BookItemViewModel NotDownloaded(Page shelf, string title)
+        {
+            var book = Book(shelf, title);
+            if (Ui(() => book.BookState) != BookState.NotDownloaded)
+            {
+                Host.RunOnUi(() => book.DeleteOfflineContent()).Wait(AppFixture.Timeout);
+            }
+            Assert.Equal(BookState.NotDownloaded, book.BookState);
+            return book;
+        }
+
+        private static List<string> StoredFiles()
+        {
+            using (var realm = new RealmService<OfflineContent>())
+            {
+                return realm.GetAll().Where(c => c.PlatformOwnedBookId == 7001).Select(c => c.Path).ToList();
+            }
+        }
+
+        private static JsonNode Send(HttpClient client, HttpMethod method, string path, string json = null, string csrf = null)
+        {
+            var request = new HttpRequestMessage(method, path) { Content = json == null ? null : new StringContent(json, Encoding.UTF8, "application/json") };
+            if (csrf != null)
+            {
+                request.Headers.Add("X-CSRFTOKEN", csrf);
+                request.Headers.Add("Cookie", "csrftoken=" + csrf);
+            }
+            var response = client.SendAsync(request).Result;
+            Assert.True(response.IsSuccessStatusCode, $"{method} {path}: {(int)response.StatusCode}");
+            return JsonNode.Parse(response.Content.ReadAsStringAsync().Result);
+        }
+
+        private static HttpClient SignedInClient()
+        {
+            var client = new HttpClient { BaseAddress = new Uri(AppFixture.ServerUrl + "/") };
+            var csrf = (string)Send(client, HttpMethod.Get, "services/account/user/me")["data"]["attributes"]["csrf_token"];
+            var login = Send(client, HttpMethod.Post, "services/account/login?get_jwt=true", $"{{\"email\":\"{AppFixture.Reader}\",\"password\":\"{AppFixture.ReaderPassword}\"}}", csrf);
+            client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", (string)login["data"]["jwt"]);
+            return client;
+        }
+
+        private static void HoldOfflineSessions(params string[] devices)
+        {
+            using (var client = SignedInClient())
+            {
+                foreach (var device in devices)
+                {
+                    var info = Send(client, HttpMethod.Post, "api/device-info/", $"{{\"data\":{{\"type\":\"DeviceInfo\",\"attributes\":{{\"device_uuid\":\"{Guid.NewGuid()}\",\"description\":\"{device}\"}}}}}}");
+                    Send(client, HttpMethod.Post, "api/offline-session/", $"{{\"data\":{{\"type\":\"OfflineSession\",\"attributes\":{{\"owned_book_id\":7001}},\"relationships\":{{\"device_info\":{{\"data\":{{\"type\":\"DeviceInfo\",\"id\":\"{info["data"]["id"]}\"}}}}}}}}}}");
+                }
+            }
+        }
+
+        private static List<string> ActiveOfflineSessions()
+        {
+            using (var client = SignedInClient())
+            {
+                return Send(client, HttpMethod.Get, "api/offline-session/?active=true")["data"].AsArray().Select(s => (string)s["id"]).ToList();
+            }
+        }
+
+        private static void EndOfflineSessions()
+        {
+            using (var client = SignedInClient())
+            {
+                foreach (var id in ActiveOfflineSessions())
+                {
+                    Send(client, HttpMethod.Patch, $"api/offline-session/{id}/", $"{{\"data\":{{\"type\":\"OfflineSession\",\"id\":\"{id}\",\"attributes\":{{\"active\":false}}}}}}");
+                }
+            }
+        }
+    }
+}
