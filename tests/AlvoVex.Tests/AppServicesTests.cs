@@ -124,7 +124,7 @@ namespace AlvoVex.Tests
             Connectivity.SetNetworkAccess(NetworkAccess.Internet);
 
             Eventually(() => Ui(() => bar.Opacity) == 0, "the offline bar hides");
-            try { Eventually(() => Ui(() => book.BookState) == BookState.Downloaded, "the download resumes and ends"); } catch (TimeoutException) { File.WriteAllText("/tmp/t5b-fail.log", "DEBUGSTATE " + book.BookState + " " + book.Progress + "\n" + Log); throw; }
+            Eventually(() => Ui(() => book.BookState) == BookState.Downloaded, "the download resumes and ends");
             Release(book);
         }
 

@@ -20,6 +20,11 @@ namespace Android.OS
         bool _quitting;
         System.Threading.Thread _thread;
 
+        /// <summary>
+        /// How many actions the loop has run; read on the looper's own thread.
+        /// </summary>
+        internal long Handled { get; private set; }
+
         Looper(System.Threading.Thread thread)
         {
             _thread = thread;
@@ -130,6 +135,7 @@ namespace Android.OS
                     action = _queue.Dequeue();
                 }
                 action();
+                Handled++;
             }
         }
 

@@ -309,6 +309,18 @@ namespace Xamarin.Forms.Platform.Android
             looper?.Post(async () =>
             {
                 PauseAndStop();
+                // As on a phone, the process outlives its stopped activity a little: work the app
+                // has started (a sync awaiting the server) ends before the loop does, not halfway
+                // with its locks held, until the loop has been idle for 100 ms (at most 5 s).
+                for (var waited = 0; waited < 5000; waited += 100)
+                {
+                    var handled = looper.Handled;
+                    await Task.Delay(100);
+                    if (looper.Handled == handled + 1)
+                    {
+                        break;
+                    }
+                }
                 if (_activity is FormsAppCompatActivity formsActivity)
                 {
                     await formsActivity.ReleasePlatform();
