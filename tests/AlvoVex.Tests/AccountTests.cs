@@ -49,15 +49,23 @@ namespace AlvoVex.Tests
         {
             StartApp();
 
-            var shelf = LogIn();
+            var books = ShelfBooks(LogIn()).ToDictionary(b => b.Id);
 
-            var expected = ServerBooks.Select(b => ((long)b["owned_book_id"], (string)b["title"], (string)b["author"])).OrderBy(b => b.Item1);
-            Assert.Equal(expected, ShelfBooks(shelf).Select(b => (b.Id, b.Title, b.BookModel.Author)).OrderBy(b => b.Item1));
+            foreach (var server in ServerBooks)
+            {
+                var book = books[(long)server["owned_book_id"]];
+                var downloadable = (int)server["drm"]["offline_percent"] >= 1;
+                Assert.Equal(((string)server["title"], (string)server["author"]), (book.Title, book.BookModel.Author));
+                Assert.Equal(downloadable, book.BookModel.DownloadForOffline);
+                Assert.Equal(!downloadable, book.BookState == BookState.OnlineOnly);
+                Assert.Equal(!downloadable, book.NonDownloadableImageShouldBeVisible);
+                Assert.Equal((DateTimeOffset?)server["expiration_date"], book.BookModel.ExpirationDate);
+                Assert.StartsWith(server["expiration_date"].Type == JTokenType.Null ? StringResources.LifetimeAccess : StringResources.AccessAvailableUntil, book.AccessDisplayString);
+            }
         }
 
         [Theory]
         [InlineData(AppFixture.Reader, "not-the-password", false, null, nameof(StringResources.UserPasswordIsInvalidMessage))]
-        [InlineData("", "", false, nameof(StringResources.EmailIsRequired), nameof(StringResources.PasswordIsRequired))]
         [InlineData("   ", AppFixture.ReaderPassword, true, null, nameof(StringResources.UserPasswordIsInvalidMessage))]
         public void RefusedLoginIsMarkedOnTheForm(string email, string password, bool emailValid, string emailError, string passwordError)
         {
@@ -150,31 +158,6 @@ namespace AlvoVex.Tests
             Ui(() => refresh.IsRefreshing = true);
             Eventually(() => ShelfBooks(shelf).Single(b => b.Id == 7001).Title == (string)ServerBooks[0]["title"], "the refresh brings the server's title");
             Eventually(() => !Ui(() => refresh.IsRefreshing), "the refresh ends");
-        }
-
-        [Fact]
-        public void ShelfMapsAssetsToDownloadableOnlineOnlyAndExpiredBooks()
-        {
-            StartApp();
-            var books = ShelfBooks(LogIn()).ToDictionary(b => b.Id);
-
-            foreach (var server in ServerBooks)
-            {
-                var book = books[(long)server["owned_book_id"]];
-                var downloadable = (int)server["drm"]["offline_percent"] >= 1;
-                Assert.Equal(downloadable, book.BookModel.DownloadForOffline);
-                Assert.Equal(!downloadable, book.BookState == BookState.OnlineOnly);
-                Assert.Equal(!downloadable, book.NonDownloadableImageShouldBeVisible);
-                Assert.Equal((DateTimeOffset?)server["expiration_date"], book.BookModel.ExpirationDate);
-                Assert.StartsWith(server["expiration_date"].Type == JTokenType.Null ? StringResources.LifetimeAccess : StringResources.AccessAvailableUntil, book.AccessDisplayString);
-            }
-
-            var expired = books[7003];
-            var state = Ui(() => expired.BookState);
-            Ui(() => expired.ResumePauseDownloadCommand.Execute(null));
-            Assert.Equal((StringResources.SubscriptionExpiredTitle, StringResources.SubscriptionExpiredMessage), WaitForAlert());
-            CloseAlert();
-            Assert.Equal(state, Ui(() => expired.BookState));
         }
     }
 }

@@ -3,15 +3,23 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.Http;
+using System.Net.Http.Headers;
 using System.Net.Sockets;
 using System.Runtime.CompilerServices;
+using System.Text;
+using System.Text.Json.Nodes;
 using System.Threading;
+using AlvoVex.Controls;
+using AlvoVex.Models.RealmModels;
 using AlvoVex.Resources;
+using AlvoVex.ViewModels;
 using Microsoft.AspNetCore.Builder;
 using Xamarin.Essentials;
 using Xamarin.Forms;
 using Xamarin.Forms.Platform.Android;
 using Xunit;
+using AWebView = Android.Webkit.WebView;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
@@ -30,6 +38,10 @@ namespace AlvoVex.Tests
         public const string Secure = "secure@alvovex.test";
         public const string SecurePassword = "two-factor-2";
         public const string SecureCode = "246810";
+
+        public const string Lighthouse = "The Lighthouse Notebook";
+        public const string Rivers = "Notes on Rivers";
+        public const string Lapsed = "A Lapsed Subscription";
 
         public static string ServerUrl { get; private set; }
 
@@ -191,6 +203,113 @@ namespace AlvoVex.Tests
             Type(Find<View>(page, "PasswordEntry"), password);
             Tap(Find<Button>(page, "LoginButton"));
             return WaitForPage("ShelfPage");
+        }
+
+        /// <summary>
+        /// Waits for the book with that title to be on the shelf.
+        /// </summary>
+        protected static BookItemViewModel ShelfBook(Page shelf, string title)
+        {
+            var list = Find<ListView>(shelf, "Books");
+            BookItemViewModel book = null;
+            Eventually(() => (book = Ui(() => ((IEnumerable<BookItemViewModel>)list.ItemsSource)?.FirstOrDefault(b => b.Title == title))) != null, title + " on the shelf");
+            return book;
+        }
+
+        /// <summary>
+        /// The control with that automation id in the book's row on the shelf.
+        /// </summary>
+        protected static View BookControl(Page shelf, BookItemViewModel book, string automationId)
+        {
+            var list = Find<ListView>(shelf, "Books");
+            return Find<View>(Ui(() => ((ITemplatedItemsView<Cell>)list).TemplatedItems.First(c => c.BindingContext == book)), automationId);
+        }
+
+        /// <summary>
+        /// Taps the book's row: the shelf's native list is clicked at that row.
+        /// </summary>
+        protected static void TapBook(Page shelf, BookItemViewModel book)
+        {
+            var list = Find<ListView>(shelf, "Books");
+            Ui(() => ((ListViewRenderer)Xamarin.Forms.Platform.Android.Platform.GetRenderer(list)).Control.PerformItemClick(((IList<BookItemViewModel>)list.ItemsSource).IndexOf(book)));
+        }
+
+        /// <summary>
+        /// Taps the book on the shelf and waits for the reader's page to load in its web view.
+        /// </summary>
+        protected static AWebView OpenReader(Page shelf, string title = AppFixture.Rivers)
+        {
+            TapBook(shelf, ShelfBook(shelf, title));
+            var reader = WaitForPage("BookReaderPage");
+            AWebView web = null;
+            Eventually(() => (web = Ui(() => ((WebViewRenderer)Xamarin.Forms.Platform.Android.Platform.GetRenderer(Descendants(reader).OfType<ReaderWebView>().First()))?.Control)) != null
+                && Ui(() => web.LoadedResponse) != null, "the reader page loads");
+            return web;
+        }
+
+        /// <summary>
+        /// Ends every offline session the reader holds on the server, whichever device opened it.
+        /// </summary>
+        protected static void EndOfflineSessions()
+        {
+            var store = AlvoVexServer.Store.Current;
+            foreach (var session in store.ActiveOfflineSessions(store.FindUser(AppFixture.Reader), null))
+            {
+                store.EndOfflineSession(session, DateTimeOffset.UtcNow);
+            }
+        }
+
+        /// <summary>
+        /// Waits for the book on the shelf, with its download deleted and no offline session held.
+        /// </summary>
+        protected static BookItemViewModel NotDownloaded(Page shelf, string title)
+        {
+            EndOfflineSessions();
+            var book = ShelfBook(shelf, title);
+            if (Ui(() => book.BookState) != BookState.NotDownloaded)
+            {
+                Host.RunOnUi(() => book.DeleteOfflineContent()).Wait(AppFixture.Timeout);
+            }
+            Assert.Equal(BookState.NotDownloaded, Ui(() => book.BookState));
+            return book;
+        }
+
+        /// <summary>
+        /// Starts the app, logs in and opens the book in the reader.
+        /// </summary>
+        protected static AWebView StartAndOpenReader(string title = AppFixture.Rivers)
+        {
+            StartApp();
+            return OpenReader(LogIn(), title);
+        }
+
+        /// <summary>
+        /// A JWT with that payload, in the three base64url parts; its signature is never checked by the app.
+        /// </summary>
+        protected static string UnsignedJwt(string payload)
+        {
+            static string Part(string json) => Convert.ToBase64String(Encoding.UTF8.GetBytes(json)).TrimEnd('=').Replace('+', '-').Replace('/', '_');
+            return Part("{\"alg\":\"HS256\",\"typ\":\"JWT\"}") + "." + Part(payload) + ".c2ln";
+        }
+
+        /// <summary>
+        /// A client of the stand-in server signed in as the reader, the way the app logs in:
+        /// the CSRF token first, then the JWT.
+        /// </summary>
+        protected static HttpClient SignedInClient()
+        {
+            var client = new HttpClient { BaseAddress = new Uri(AppFixture.ServerUrl + "/") };
+            var me = JsonNode.Parse(client.GetStringAsync("services/account/user/me").Result);
+            var csrf = (string)me["data"]["attributes"]["csrf_token"];
+            var login = new HttpRequestMessage(HttpMethod.Post, "services/account/login?get_jwt=true")
+            {
+                Content = new StringContent(new JsonObject { ["email"] = AppFixture.Reader, ["password"] = AppFixture.ReaderPassword }.ToJsonString(), Encoding.UTF8, "application/json"),
+            };
+            login.Headers.Add("X-CSRFTOKEN", csrf);
+            login.Headers.Add("Cookie", "csrftoken=" + csrf);
+            var jwt = (string)JsonNode.Parse(client.SendAsync(login).Result.Content.ReadAsStringAsync().Result)["data"]["jwt"];
+            client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", jwt);
+            return client;
         }
     }
 }

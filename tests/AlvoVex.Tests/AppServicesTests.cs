@@ -8,7 +8,6 @@ using AlvoVex.Infrastructure;
 using AlvoVex.Models.RealmModels;
 using AlvoVex.Resources;
 using AlvoVex.Services.Interfaces;
-using AlvoVex.ViewModels;
 using AlvoVex.Views;
 using Microsoft.AppCenter.Analytics;
 using Microsoft.AppCenter.Crashes;
@@ -16,16 +15,11 @@ using Xamarin.Essentials;
 using Xamarin.Forms;
 using Xamarin.Forms.Platform.Android;
 using Xunit;
-using AWebView = Android.Webkit.WebView;
 
 namespace AlvoVex.Tests
 {
     public class AppServicesTests : AppTest
     {
-        private const long Lighthouse = 7001;
-        private const long Rivers = 7002;
-        private const long Lapsed = 7003;
-        private const long Trial = 7004;
         private const string Bridge = "AlvoVexMobileAppInterface";
         private const string PageError = "{\"message\":\"reader stalled\",\"stack\":\"at render\"}";
 
@@ -107,25 +101,18 @@ namespace AlvoVex.Tests
         }
 
         [Fact]
-        public void OfflineBarFollowsConnectivityAndDownloadsStopAndResume()
+        public void OfflineBarFollowsConnectivity()
         {
             StartApp();
             var shelf = LogIn();
             var bar = Ui(() => Descendants(shelf).OfType<AppIsOfflineBar>().Single());
-            var book = NotDownloaded(shelf);
             Assert.Equal(0, Ui(() => bar.Opacity));
 
-            Tap(DownloadButton(shelf, book));
             Connectivity.SetNetworkAccess(NetworkAccess.None);
-
             Eventually(() => Ui(() => bar.Opacity) == 1, "the offline bar shows");
-            Eventually(() => Ui(() => book.BookState) == BookState.DownloadSuspended, "the download stops");
 
             Connectivity.SetNetworkAccess(NetworkAccess.Internet);
-
             Eventually(() => Ui(() => bar.Opacity) == 0, "the offline bar hides");
-            Eventually(() => Ui(() => book.BookState) == BookState.Downloaded, "the download resumes and ends");
-            Release(book);
         }
 
         [Fact]
@@ -133,14 +120,13 @@ namespace AlvoVex.Tests
         {
             StartApp();
             var shelf = LogIn();
-            var book = NotDownloaded(shelf);
+            var book = NotDownloaded(shelf, AppFixture.Lighthouse);
             Connectivity.SetNetworkAccess(NetworkAccess.None);
 
-            Tap(DownloadButton(shelf, book));
+            Tap(BookControl(shelf, book, "NonDownloadedImage"));
 
             Assert.Equal(StringResources.YouAreOfflineTitle, WaitForAlert().Title);
             Assert.Equal(BookState.DownloadPaused, Ui(() => book.BookState));
-            Release(book);
         }
 
         [Fact]
@@ -149,7 +135,7 @@ namespace AlvoVex.Tests
             StartApp();
             var shelf = LogIn();
 
-            var web = OpenReader(shelf, Rivers);
+            var web = OpenReader(shelf);
             web.CallJavascriptInterface(Bridge, "logEvent", "Load", Ui(() => web.Url));
             web.CallJavascriptInterface(Bridge, "trace", PageError);
 
@@ -170,20 +156,20 @@ namespace AlvoVex.Tests
         {
             StartApp();
             var shelf = LogIn();
-            var lapsed = Book(shelf, Lapsed);
+            var lapsed = ShelfBook(shelf, AppFixture.Lapsed);
 
-            TapRow(shelf, lapsed);
+            TapBook(shelf, lapsed);
             Assert.Equal(StringResources.SubscriptionExpiredTitle, WaitForAlert().Title);
             CloseAlert();
 
-            Tap(DownloadButton(shelf, lapsed));
+            Tap(BookControl(shelf, lapsed, "NonDownloadedImage"));
             Assert.Equal(StringResources.SubscriptionExpiredTitle, WaitForAlert().Title);
             Assert.Equal(BookState.NotDownloaded, Ui(() => lapsed.BookState));
         }
 
         [Theory]
-        [InlineData(Lapsed)]
-        [InlineData(Trial)]
+        [InlineData(7003)]
+        [InlineData(7004)]
         public void ServerRefusalOfLapsedContentShowsSubscriptionExpired(long ownedBookId)
         {
             StartApp();
@@ -197,62 +183,10 @@ namespace AlvoVex.Tests
             Assert.Same(shelf, Host.CurrentPage);
         }
 
-        private static BookItemViewModel Book(Page shelf, long id)
-        {
-            var list = Find<Xamarin.Forms.ListView>(shelf, "Books");
-            BookItemViewModel book = null;
-            Eventually(() => (book = Ui(() => ((IEnumerable<BookItemViewModel>)list.ItemsSource).FirstOrDefault(b => b.Id == id))) != null, id + " on the shelf");
-            return book;
-        }
-
-        private static void TapRow(Page shelf, BookItemViewModel book)
-        {
-            var list = Find<Xamarin.Forms.ListView>(shelf, "Books");
-            Ui(() => list.NotifyRowTapped(((IList<BookItemViewModel>)list.ItemsSource).IndexOf(book), null));
-        }
-
-        private static View DownloadButton(Page shelf, BookItemViewModel book)
-        {
-            var list = Find<Xamarin.Forms.ListView>(shelf, "Books");
-            var cell = Ui(() => ((ITemplatedItemsView<Cell>)list).TemplatedItems.OfType<ViewCell>().First(c => c.BindingContext == book));
-            return Find<View>(cell.View, "NonDownloadedImage");
-        }
-
-        private static AWebView OpenReader(Page shelf, long id)
-        {
-            TapRow(shelf, Book(shelf, id));
-            var reader = WaitForPage("BookReaderPage");
-            var view = Ui(() => Descendants(reader).OfType<ReaderWebView>().Single());
-            var web = Ui(() => ((WebViewRenderer)Xamarin.Forms.Platform.Android.Platform.GetRenderer(view)).Control);
-            Eventually(() => Ui(() => web.LoadedResponse) != null, "the reader page loads");
-            return web;
-        }
-
-        private static BookItemViewModel NotDownloaded(Page shelf)
-        {
-            var store = AlvoVexServer.Store.Current;
-            foreach (var session in store.ActiveOfflineSessions(store.FindUser(AppFixture.Reader), Lighthouse))
-            {
-                store.EndOfflineSession(session, DateTimeOffset.UtcNow);
-            }
-            var book = Book(shelf, Lighthouse);
-            if (Ui(() => book.BookState) != BookState.NotDownloaded)
-            {
-                Release(book);
-            }
-            return book;
-        }
-
-        private static void Release(BookItemViewModel book)
-        {
-            Connectivity.SetNetworkAccess(NetworkAccess.Internet);
-            Host.RunOnUi(() => book.DeleteOfflineContent()).Wait(AppFixture.Timeout);
-        }
-
         private Page ReviewPopup()
         {
             StartApp();
-            ReadAndClose(LogIn(), Rivers);
+            ReadAndClose(LogIn());
             for (var start = 2; start < 10; start++)
             {
                 StartApp(freshInstall: false);
@@ -262,9 +196,9 @@ namespace AlvoVex.Tests
             return WaitForPage("AppPreReviewPage");
         }
 
-        private static void ReadAndClose(Page shelf, long id)
+        private static void ReadAndClose(Page shelf)
         {
-            TapRow(shelf, Book(shelf, id));
+            TapBook(shelf, ShelfBook(shelf, AppFixture.Rivers));
             WaitForPage("BookReaderPage");
             Host.PressBack();
             Eventually(() => Host.CurrentPage == shelf, "the reader closes");

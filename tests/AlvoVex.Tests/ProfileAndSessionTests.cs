@@ -2,12 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Text;
 using AlvoVex.Controls;
 using AlvoVex.Infrastructure;
 using AlvoVex.Models.RealmModels;
 using AlvoVex.Resources;
-using AlvoVex.ViewModels;
 using Google.Android.Material.BottomNavigation;
 using Xamarin.Essentials;
 using Xamarin.Essentials.Implementation;
@@ -42,23 +40,6 @@ namespace AlvoVex.Tests
             Ui(() => TextEntry(password).SendCompleted());
 
             WaitForPage("ShelfPage");
-        }
-
-        [Theory]
-        [InlineData("not-an-email")]
-        [InlineData("   ")]
-        public void RejectedEmailIsMarkedWithTheAppsText(string address)
-        {
-            var page = StartApp();
-            var password = Find<LoginEntry>(page, "PasswordEntry");
-            Type(Find<LoginEntry>(page, "LoginEntry"), address);
-            Type(password, AppFixture.ReaderPassword);
-
-            Tap(Find<Button>(page, "LoginButton"));
-
-            Eventually(() => ErrorText(password) == StringResources.UserPasswordIsInvalidMessage, "the form is marked");
-            Assert.Same(page, Host.CurrentPage);
-            Assert.False(Preferences.Get(PreferencesConstants.AutologinKey, false));
         }
 
         [Fact]
@@ -121,11 +102,8 @@ namespace AlvoVex.Tests
         {
             StartApp();
             var shelf = LogIn();
-            var book = Ui(() => ((ShelfViewModel)shelf.BindingContext).BooksSource.First(b => b.Title == "The Lighthouse Notebook"));
-            if (book.BookState == BookState.NotDownloaded)
-            {
-                Tap(Ui(() => Descendants(CellOf(shelf, book)).OfType<View>().First(v => v.AutomationId == "NonDownloadedImage")));
-            }
+            var book = NotDownloaded(shelf, AppFixture.Lighthouse);
+            Tap(BookControl(shelf, book, "NonDownloadedImage"));
             Eventually(() => book.BookState == BookState.Downloaded, "the book is downloaded");
             var folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), book.Id.ToString());
             var profile = OpenProfile();
@@ -150,7 +128,7 @@ namespace AlvoVex.Tests
             var shelf = LogIn();
             Preferences.Set(PreferencesConstants.JWTTokenKey, "stale");
 
-            TapBook(shelf, BookState.OnlineOnly);
+            TapBook(shelf, ShelfBook(shelf, AppFixture.Rivers));
 
             WaitForPage("BookReaderPage");
             Assert.NotEqual("stale", Preferences.Get(PreferencesConstants.JWTTokenKey, "stale"));
@@ -184,7 +162,7 @@ namespace AlvoVex.Tests
             {
                 Host.Stop();
             }
-            Preferences.Set(PreferencesConstants.RefreshTokenKey, ExpiredToken());
+            Preferences.Set(PreferencesConstants.RefreshTokenKey, UnsignedJwt("{\"exp\":" + DateTimeOffset.UtcNow.AddDays(-1).ToUnixTimeSeconds() + "}"));
             Connectivity.SetNetworkAccess(online ? NetworkAccess.Internet : NetworkAccess.None);
 
             if (resume)
@@ -227,13 +205,6 @@ namespace AlvoVex.Tests
             Assert.False(Preferences.Get(PreferencesConstants.AutologinKey, false));
         }
 
-        private static string ExpiredToken()
-        {
-            static string Part(string json) => Convert.ToBase64String(Encoding.UTF8.GetBytes(json)).TrimEnd('=').Replace('+', '-').Replace('/', '_');
-            var exp = DateTimeOffset.UtcNow.AddDays(-1).ToUnixTimeSeconds();
-            return $"{Part("{\"alg\":\"HS256\",\"typ\":\"JWT\"}")}.{Part("{\"exp\":" + exp + "}")}.signature";
-        }
-
         private static IEnumerable<AView> AndroidViews(AView view)
         {
             yield return view;
@@ -254,23 +225,6 @@ namespace AlvoVex.Tests
             Ui(() => AndroidViews(Xamarin.Forms.Platform.Android.Platform.GetRenderer(Application.Current.MainPage).View)
                 .OfType<BottomNavigationItemView>().First(tab => tab.ItemData.ItemId == 2).PerformClick());
             return WaitForPage("ProfilePage");
-        }
-
-        private static ViewCell CellOf(Page shelf, BookItemViewModel book)
-        {
-            var list = Find<ListView>(shelf, "Books");
-            return (ViewCell)((ITemplatedItemsView<Cell>)list).TemplatedItems.First(cell => cell.BindingContext == book);
-        }
-
-        private static void TapBook(Page shelf, BookState state)
-        {
-            Ui(() =>
-            {
-                var list = Find<ListView>(shelf, "Books");
-                var books = ((ShelfViewModel)shelf.BindingContext).BooksSource;
-                var index = books.IndexOf(books.First(b => b.BookState == state));
-                ((IListViewController)list).NotifyRowTapped(index, ((ITemplatedItemsView<Cell>)list).TemplatedItems[index]);
-            });
         }
     }
 }

@@ -4,12 +4,9 @@ using System.IO;
 using System.Linq;
 using System.Net.Http;
 using System.Text;
-using AlvoVex.Controls;
 using AlvoVex.Services.Implementations;
-using AlvoVex.ViewModels;
 using Newtonsoft.Json.Linq;
 using Xamarin.Essentials;
-using Xamarin.Forms;
 using Xamarin.Forms.Platform.Android;
 using Xunit;
 using AWebView = Android.Webkit.WebView;
@@ -18,11 +15,8 @@ namespace AlvoVex.Tests
 {
     public class ReaderDataTests : AppTest
     {
-        private const long OwnedBookId = 7002;
         private const long EpubId = 9002;
         private const long OwnerId = 5001;
-
-        private static readonly HttpClient Server = new HttpClient { BaseAddress = new Uri(AppFixture.ServerUrl) };
 
         [Theory]
         [InlineData("epubbookmark")]
@@ -31,7 +25,7 @@ namespace AlvoVex.Tests
         [InlineData("flashcarddeck")]
         public void ReaderCreatesAndListsOnline(string kind)
         {
-            var reader = OpenReader();
+            var reader = StartAndOpenReader();
             var marker = Guid.NewGuid().ToString("N");
 
             var (status, created) = Send(reader, "POST", Base(kind), Body(marker));
@@ -48,7 +42,7 @@ namespace AlvoVex.Tests
         [InlineData("epublocationhistory", true, false)]
         public void OfflineChangesAreKeptAndReachTheServerBackOnline(string kind, bool changes, bool deletes)
         {
-            var reader = OpenReader();
+            var reader = StartAndOpenReader();
             var (kept, gone, added) = (Guid.NewGuid().ToString("N"), Guid.NewGuid().ToString("N"), Guid.NewGuid().ToString("N"));
             Send(reader, "GET", List(kind));
             var keptId = (string)JObject.Parse(Send(reader, "POST", Base(kind), Body(kept)).Text)["id"];
@@ -74,7 +68,7 @@ namespace AlvoVex.Tests
         [Fact]
         public void SyncAtStartFillsTheLocalStoreFromTheServer()
         {
-            OpenReader();
+            StartAndOpenReader();
             Host.Stop();
             var marker = Guid.NewGuid().ToString("N");
             foreach (var kind in StoredKinds.Keys)
@@ -98,7 +92,7 @@ namespace AlvoVex.Tests
             {
                 OnServer(HttpMethod.Post, Base(kind), Body(marker + i));
             }
-            var reader = OpenReader();
+            var reader = StartAndOpenReader();
 
             Assert.Equal(count, Notes(ListAll(reader, kind), marker).Count);
         }
@@ -109,7 +103,7 @@ namespace AlvoVex.Tests
         [InlineData("epublocationhistory")]
         public void QueuedChangesReachTheServerOnceInTheOrderMadeBeforeNewOnes(string kind)
         {
-            var reader = OpenReader();
+            var reader = StartAndOpenReader();
             var marker = Guid.NewGuid().ToString("N");
             Connectivity.SetNetworkAccess(NetworkAccess.None);
             Send(reader, "POST", Base(kind), Body(marker + "1"));
@@ -129,7 +123,7 @@ namespace AlvoVex.Tests
         [InlineData("epublocationhistory", "PUT")]
         public void RefusedQueuedChangeIsDroppedAndTheRestReplayed(string kind, string method)
         {
-            var reader = OpenReader();
+            var reader = StartAndOpenReader();
             var (stale, added) = (Guid.NewGuid().ToString("N"), Guid.NewGuid().ToString("N"));
             Send(reader, "GET", List(kind));
             var staleId = (string)JObject.Parse(Send(reader, "POST", Base(kind), Body(stale)).Text)["id"];
@@ -142,6 +136,18 @@ namespace AlvoVex.Tests
 
             Eventually(() => Notes(ServerObjects(kind), stale, added).SequenceEqual(new[] { added }), "the queued create reaches the server");
             Assert.Equal(new[] { added }, Notes(ListAll(reader, kind), stale, added));
+        }
+
+        [Fact]
+        public void FlashcardDecksOfflineAreAnEmptyEmulatedList()
+        {
+            var reader = StartAndOpenReader();
+            Connectivity.SetNetworkAccess(NetworkAccess.None);
+
+            var response = reader.RequestFromPage(AppFixture.ServerUrl + List("flashcarddeck"), "GET", null);
+
+            Assert.Equal(("EmulatedResponse", 200), (response.ResponseHeaders["X-PROXY-SERVED"], response.StatusCode));
+            Assert.Empty(JObject.Parse(new StreamReader(response.Data).ReadToEnd())["objects"]);
         }
 
         private static readonly Dictionary<string, string> StoredKinds = new Dictionary<string, string>
@@ -162,24 +168,6 @@ namespace AlvoVex.Tests
 
         private static List<string> Notes(IEnumerable<JObject> objects, params string[] markers) =>
             objects.Select(o => (string)o["note"]).Where(n => markers.Any(m => n != null && n.StartsWith(m))).OrderBy(n => n).ToList();
-
-        private static AWebView OpenReader()
-        {
-            StartApp();
-            var shelf = LogIn();
-            Ui(() =>
-            {
-                var list = Find<ListView>(shelf, "Books");
-                var books = ((ShelfViewModel)shelf.BindingContext).BooksSource;
-                var index = books.IndexOf(books.First(b => b.BookModel.PlatformOwnedBookId == OwnedBookId));
-                ((IListViewController)list).NotifyRowTapped(index, ((ITemplatedItemsView<Cell>)list).TemplatedItems[index]);
-            });
-            var page = WaitForPage("BookReaderPage");
-            AWebView control = null;
-            Eventually(() => (control = Ui(() => ((WebViewRenderer)Xamarin.Forms.Platform.Android.Platform.GetRenderer(Descendants(page).OfType<ReaderWebView>().First()))?.Control)) != null
-                && Ui(() => control.LoadedResponse) != null, "the reader page loads");
-            return control;
-        }
 
         private static string Base(string kind) => $"/api/v2/{kind}/";
 
@@ -219,28 +207,15 @@ namespace AlvoVex.Tests
 
         private static List<JObject> Objects(string list) => JObject.Parse(list)["objects"].Cast<JObject>().ToList();
 
-        private static string Jwt()
-        {
-            var me = JObject.Parse(Server.GetStringAsync("services/account/user/me").Result);
-            var csrf = (string)me["data"]["attributes"]["csrf_token"];
-            var login = new HttpRequestMessage(HttpMethod.Post, "services/account/login?get_jwt=true")
-            {
-                Content = new StringContent(new JObject { ["email"] = AppFixture.Reader, ["password"] = AppFixture.ReaderPassword }.ToString(), Encoding.UTF8, "application/json"),
-            };
-            login.Headers.Add("X-CSRFTOKEN", csrf);
-            login.Headers.Add("Cookie", "csrftoken=" + csrf);
-            return (string)JObject.Parse(Server.SendAsync(login).Result.Content.ReadAsStringAsync().Result)["data"]["jwt"];
-        }
-
         private static string OnServer(HttpMethod method, string path, string body = null)
         {
+            using var server = SignedInClient();
             var request = new HttpRequestMessage(method, path);
-            request.Headers.Add("Authorization", "Bearer " + Jwt());
             if (body != null)
             {
                 request.Content = new StringContent(body, Encoding.UTF8, "application/json");
             }
-            return Server.SendAsync(request).Result.Content.ReadAsStringAsync().Result;
+            return server.SendAsync(request).Result.Content.ReadAsStringAsync().Result;
         }
 
         private static List<JObject> ServerObjects(string kind) => Objects(OnServer(HttpMethod.Get, $"{Base(kind)}?limit=0&epub={EpubId}"));

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
-using System.Net.Http.Headers;
 using System.Text;
 using System.Text.Json.Nodes;
 using System.Threading.Tasks;
@@ -28,29 +27,28 @@ namespace AlvoVex.Tests
 {
     public class ReadingTests : AppTest
     {
-        private const string Lighthouse = "The Lighthouse Notebook";
-        private const string Rivers = "Notes on Rivers";
-
         [Fact]
         public void TappedBookOpensInReaderAndBackToShelfReturns()
         {
             var shelf = Start();
 
-            var web = OpenBook(shelf, Rivers);
+            var web = OpenReader(shelf);
 
             var index = Ui(() => web.LoadedPageText);
             Assert.Contains("<title>Notes on Rivers</title>", index);
             Assert.Contains("<script id=\"alvovexMobileAppAndroidContext\"", index);
             Assert.Contains("name=\"csrfmiddlewaretoken\"", index);
             Assert.Contains("AlvoVexMobileAppInterface", web.JavascriptInterfaces.Keys);
-            Assert.Equal("BackButton", Served(FromPage(web, "alvovex://back")));
+            var back = FromPage(web, "alvovex://back");
+            Assert.Equal(("BackButton", 200, ""), (Served(back), back.StatusCode, new StreamReader(back.Data).ReadToEnd()));
             Eventually(() => Host.CurrentPage == shelf, "the shelf is shown again");
+            Assert.Empty(Host.PendingDialogs);
         }
 
         [Fact]
         public void ReaderRequestsGoThroughTheApp()
         {
-            var web = OpenBook(Start(), Rivers);
+            var web = OpenReader(Start());
 
             var icon = FromPage(web, "https://rt-static.jalreto.com/reader/AlvoVex_Icon_32x32.png");
             Assert.Equal(("StaticResource", "image/png", 0x89), (Served(icon), icon.MimeType, icon.Data.ReadByte()));
@@ -69,7 +67,7 @@ namespace AlvoVex.Tests
         public void DownloadShowsProgressAndPausesAndResumes()
         {
             var shelf = Start();
-            var book = NotDownloaded(shelf, Lighthouse);
+            var book = NotDownloaded(shelf, AppFixture.Lighthouse);
             var progress = new ConcurrentQueue<double>();
             book.PropertyChanged += (sender, e) =>
             {
@@ -93,10 +91,10 @@ namespace AlvoVex.Tests
             try
             {
                 var shelf = Start();
-                var book = NotDownloaded(shelf, Lighthouse);
+                var book = NotDownloaded(shelf, AppFixture.Lighthouse);
                 HoldOfflineSessions("Kitchen Tablet", "Office Phone");
 
-                Tap(Control(shelf, book, "NonDownloadedImage"));
+                Tap(BookControl(shelf, book, "NonDownloadedImage"));
 
                 Assert.Equal((StringResources.ErrorMessageTitle, StringResources.OfflineSessionLimitMessage + "Kitchen Tablet, Office Phone"), WaitForAlert());
                 Eventually(() => book.BookState == BookState.NotDownloaded, "the book is back to not downloaded");
@@ -113,10 +111,10 @@ namespace AlvoVex.Tests
         public void DownloadStoppedOfflineOrAsleepResumesLater(bool asleep)
         {
             var shelf = Start();
-            var book = NotDownloaded(shelf, Lighthouse);
+            var book = NotDownloaded(shelf, AppFixture.Lighthouse);
 
             var ended = DownloadEnded(book);
-            Tap(Control(shelf, book, "NonDownloadedImage"));
+            Tap(BookControl(shelf, book, "NonDownloadedImage"));
             Ui(() => Leave(asleep, true));
             Assert.Equal(BookState.DownloadSuspended, Wait(ended));
 
@@ -150,7 +148,7 @@ namespace AlvoVex.Tests
         public void FileFailingTwiceLeavesTheDownloadUnfinishedUntilItCanBeFetched()
         {
             var shelf = Start();
-            var book = NotDownloaded(shelf, Lighthouse);
+            var book = NotDownloaded(shelf, AppFixture.Lighthouse);
             StartAndPause(shelf, book);
             var files = AlvoVexServer.Store.Current.Data.Books.Single(b => b.OwnedBookId == 7001).Files;
             var lamp = files["images/lamp.png"];
@@ -175,18 +173,18 @@ namespace AlvoVex.Tests
         public void ActionSheetReadsShowsDetailsAndDeletesTheDownload()
         {
             var shelf = Start();
-            var book = NotDownloaded(shelf, Lighthouse);
+            var book = NotDownloaded(shelf, AppFixture.Lighthouse);
             Assert.Equal(BookState.Downloaded, TapAndWait(shelf, book, "NonDownloadedImage"));
 
             var details = FromActionSheet(shelf, book, StringResources.DetailsOption, "BookDetailsPage");
-            Assert.Equal(Lighthouse, Find<Label>(details, "BookTitle").Text);
+            Assert.Equal(AppFixture.Lighthouse, Find<Label>(details, "BookTitle").Text);
             Assert.Equal("Ada Placeholder", Find<Label>(details, "BookAuthor").Text);
             Assert.Equal("A short made-up book that can be downloaded.", Find<Label>(details, "BookDescription").Text);
             Back(shelf);
             FromActionSheet(shelf, book, StringResources.ReadOption, "BookReaderPage");
             Back(shelf);
 
-            Tap(Control(shelf, book, "ShowBookActionSheet"));
+            Tap(BookControl(shelf, book, "ShowBookActionSheet"));
             Eventually(() => Host.AnswerLine(StringResources.DeleteDownloadOption), "the Delete Download row");
             Assert.Equal(StringResources.RemoveOfflineContentAlertTitle, WaitForDialog().Title);
             Host.Answer(StringResources.RemoveButtonText);
@@ -199,7 +197,7 @@ namespace AlvoVex.Tests
         public void ReadingNowTabOpensTheLastBookRead()
         {
             var shelf = Start();
-            OpenBook(shelf, Rivers);
+            OpenReader(shelf);
             Back(shelf);
 
             TapReadingNowTab();
@@ -219,7 +217,6 @@ namespace AlvoVex.Tests
 
         private static Page Start()
         {
-            EndOfflineSessions();
             StartApp();
             return LogIn();
         }
@@ -230,49 +227,23 @@ namespace AlvoVex.Tests
             Eventually(() => Host.CurrentPage == shelf, "the shelf is shown again");
         }
 
-        private static BookItemViewModel Book(Page shelf, string title)
-        {
-            var list = Find<Xamarin.Forms.ListView>(shelf, "Books");
-            BookItemViewModel book = null;
-            Eventually(() => (book = Ui(() => ((IEnumerable<BookItemViewModel>)list.ItemsSource).FirstOrDefault(b => b.Title == title))) != null, title + " on the shelf");
-            return book;
-        }
-
-        private static View Control(Page shelf, BookItemViewModel book, string automationId)
-        {
-            var list = Find<Xamarin.Forms.ListView>(shelf, "Books");
-            return Find<View>(Ui(() => ((ITemplatedItemsView<Cell>)list).TemplatedItems.First(c => c.BindingContext == book)), automationId);
-        }
-
         private static Page FromActionSheet(Page shelf, BookItemViewModel book, string row, string page)
         {
-            Tap(Control(shelf, book, "ShowBookActionSheet"));
+            Tap(BookControl(shelf, book, "ShowBookActionSheet"));
             Eventually(() => Host.AnswerLine(row), row + " in the action sheet");
             return WaitForPage(page);
-        }
-
-        private static AWebView OpenBook(Page shelf, string title)
-        {
-            var list = Find<Xamarin.Forms.ListView>(shelf, "Books");
-            var book = Book(shelf, title);
-            Ui(() => ((ListViewRenderer)Xamarin.Forms.Platform.Android.Platform.GetRenderer(list)).Control.PerformItemClick(((IList<BookItemViewModel>)list.ItemsSource).IndexOf(book)));
-            var reader = WaitForPage("BookReaderPage");
-            var view = Ui(() => Descendants(reader).OfType<ReaderWebView>().Single());
-            var web = Ui(() => ((WebViewRenderer)Xamarin.Forms.Platform.Android.Platform.GetRenderer(view)).Control);
-            Eventually(() => Ui(() => web.LoadedResponse) != null, "the reader page loads");
-            return web;
         }
 
         private static AWebView OpenOffline()
         {
             var shelf = Start();
-            var book = Book(shelf, Lighthouse);
+            var book = ShelfBook(shelf, AppFixture.Lighthouse);
             if (Ui(() => book.BookState) != BookState.Downloaded)
             {
-                Assert.Equal(BookState.Downloaded, TapAndWait(shelf, NotDownloaded(shelf, Lighthouse), "NonDownloadedImage"));
+                Assert.Equal(BookState.Downloaded, TapAndWait(shelf, NotDownloaded(shelf, AppFixture.Lighthouse), "NonDownloadedImage"));
             }
             Connectivity.SetNetworkAccess(NetworkAccess.None);
-            return OpenBook(shelf, Lighthouse);
+            return OpenReader(shelf, AppFixture.Lighthouse);
         }
 
         private static Response FromPage(AWebView web, string url) => Task.Run(() => web.RequestFromPage(url, "GET", null)).GetAwaiter().GetResult();
@@ -323,27 +294,16 @@ namespace AlvoVex.Tests
         private static BookState TapAndWait(Page shelf, BookItemViewModel book, string automationId)
         {
             var ended = DownloadEnded(book);
-            Tap(Control(shelf, book, automationId));
+            Tap(BookControl(shelf, book, automationId));
             return Wait(ended);
         }
 
         private static void StartAndPause(Page shelf, BookItemViewModel book)
         {
             var ended = DownloadEnded(book);
-            Tap(Control(shelf, book, "NonDownloadedImage"));
-            Tap(Control(shelf, book, "DownloadProgress"));
+            Tap(BookControl(shelf, book, "NonDownloadedImage"));
+            Tap(BookControl(shelf, book, "DownloadProgress"));
             Assert.Equal(BookState.DownloadPaused, Wait(ended));
-        }
-
-        private static BookItemViewModel NotDownloaded(Page shelf, string title)
-        {
-            var book = Book(shelf, title);
-            if (Ui(() => book.BookState) != BookState.NotDownloaded)
-            {
-                Host.RunOnUi(() => book.DeleteOfflineContent()).Wait(AppFixture.Timeout);
-            }
-            Assert.Equal(BookState.NotDownloaded, book.BookState);
-            return book;
         }
 
         private static List<string> StoredFiles()
@@ -354,26 +314,12 @@ namespace AlvoVex.Tests
             }
         }
 
-        private static JsonNode Send(HttpClient client, HttpMethod method, string path, string json = null, string csrf = null)
+        private static JsonNode Send(HttpClient client, HttpMethod method, string path, string json)
         {
-            var request = new HttpRequestMessage(method, path) { Content = json == null ? null : new StringContent(json, Encoding.UTF8, "application/json") };
-            if (csrf != null)
-            {
-                request.Headers.Add("X-CSRFTOKEN", csrf);
-                request.Headers.Add("Cookie", "csrftoken=" + csrf);
-            }
+            var request = new HttpRequestMessage(method, path) { Content = new StringContent(json, Encoding.UTF8, "application/json") };
             var response = client.SendAsync(request).Result;
             Assert.True(response.IsSuccessStatusCode, $"{method} {path}: {(int)response.StatusCode}");
             return JsonNode.Parse(response.Content.ReadAsStringAsync().Result);
-        }
-
-        private static HttpClient SignedInClient()
-        {
-            var client = new HttpClient { BaseAddress = new Uri(AppFixture.ServerUrl + "/") };
-            var csrf = (string)Send(client, HttpMethod.Get, "services/account/user/me")["data"]["attributes"]["csrf_token"];
-            var login = Send(client, HttpMethod.Post, "services/account/login?get_jwt=true", $"{{\"email\":\"{AppFixture.Reader}\",\"password\":\"{AppFixture.ReaderPassword}\"}}", csrf);
-            client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", (string)login["data"]["jwt"]);
-            return client;
         }
 
         private static void HoldOfflineSessions(params string[] devices)
@@ -388,23 +334,11 @@ namespace AlvoVex.Tests
             }
         }
 
-        private static List<string> ActiveOfflineSessions()
+        private static List<AlvoVexServer.OfflineSession> ActiveOfflineSessions()
         {
-            using (var client = SignedInClient())
-            {
-                return Send(client, HttpMethod.Get, "api/offline-session/?active=true")["data"].AsArray().Select(s => (string)s["id"]).ToList();
-            }
+            var store = AlvoVexServer.Store.Current;
+            return store.ActiveOfflineSessions(store.FindUser(AppFixture.Reader), null);
         }
 
-        private static void EndOfflineSessions()
-        {
-            using (var client = SignedInClient())
-            {
-                foreach (var id in ActiveOfflineSessions())
-                {
-                    Send(client, HttpMethod.Patch, $"api/offline-session/{id}/", $"{{\"data\":{{\"type\":\"OfflineSession\",\"id\":\"{id}\",\"attributes\":{{\"active\":false}}}}}}");
-                }
-            }
-        }
     }
 }

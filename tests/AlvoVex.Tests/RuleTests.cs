@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
-using System.Text;
 using AlvoVex.Helpers;
 using AlvoVex.Infrastructure;
 using AlvoVex.Models.NetworkModels;
@@ -18,12 +17,6 @@ namespace AlvoVex.Tests
     public class RuleTests : AppTest
     {
         private const string Back = "back_to_label=Back%20to%20Shelf&back_to_url=alvovex://back";
-
-        private static string Token(string payload)
-        {
-            static string Part(string json) => Convert.ToBase64String(Encoding.UTF8.GetBytes(json)).TrimEnd('=').Replace('+', '-').Replace('/', '_');
-            return Part("{\"alg\":\"HS256\",\"typ\":\"JWT\"}") + "." + Part(payload) + ".c2ln";
-        }
 
         private static IPreferences Preferences => AppContainer.Resolve<IPreferences>();
 
@@ -43,9 +36,9 @@ namespace AlvoVex.Tests
             var now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
 
             Assert.False(JwtDecoder.IsExpired(Preferences.Get(PreferencesConstants.JWTTokenKey, "")));
-            Assert.True(JwtDecoder.IsExpired(Token($"{{\"exp\":{now - 60}.7}}")));
-            Assert.False(JwtDecoder.IsExpired(Token($"{{\"exp\":{now + 60}}}")));
-            Assert.False(JwtDecoder.IsExpired(Token("{\"sub\":\"1\"}")));
+            Assert.True(JwtDecoder.IsExpired(UnsignedJwt($"{{\"exp\":{now - 60}.7}}")));
+            Assert.False(JwtDecoder.IsExpired(UnsignedJwt($"{{\"exp\":{now + 60}}}")));
+            Assert.False(JwtDecoder.IsExpired(UnsignedJwt("{\"sub\":\"1\"}")));
             Assert.Throws<InvalidTokenPartsException>(() => JwtDecoder.IsExpired("header.payload"));
             Assert.ThrowsAny<Exception>(() => JwtDecoder.IsExpired("a.bcdef.c"));
         }

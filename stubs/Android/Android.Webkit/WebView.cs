@@ -186,6 +186,11 @@ namespace Android.Webkit
         WebResourceResponse Fetch(WebViewClient client, WebResourceRequest request, out WebResourceError error)
         {
             error = null;
+            // An about: page is the browser's own and never reaches the client.
+            if (request.Url.Scheme == "about")
+            {
+                return new WebResourceResponse("text/html", "utf-8", new MemoryStream());
+            }
             var response = client.ShouldInterceptRequest(this, request);
             if (response != null)
             {
