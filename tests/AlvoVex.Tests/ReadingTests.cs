@@ -46,6 +46,22 @@ namespace AlvoVex.Tests
         }
 
         [Fact]
+        public void BookTappedOnTheTabletShelfOpensInReader()
+        {
+            StartApp();
+            LogIn();
+            StartApp(freshInstall: false, tablet: true);
+            var shelf = WaitForPage("TabletShelfPage");
+            View card = null;
+
+            Eventually(() => (card = Ui(() => Descendants(shelf).OfType<ContentView>().FirstOrDefault(v => v.AutomationId == "Book" && Descendants(v).OfType<Label>().Any(l => l.Text == AppFixture.Rivers)))) != null, "the book's card on the shelf");
+            Tap(card);
+
+            var reader = WaitForPage("BookReaderPage");
+            Assert.Equal(7002L, Ui(() => Descendants(reader).OfType<ReaderWebView>().Single().BookId));
+        }
+
+        [Fact]
         public void ReaderRequestsGoThroughTheApp()
         {
             var web = OpenReader(Start());

@@ -30,6 +30,7 @@ namespace Android.Webkit
         readonly System.Threading.Thread _thread;
         int _loadNumber;
         string _url;
+        string _tappedLink;
 
         public WebView(Context context) : base(context)
         {
@@ -99,12 +100,30 @@ namespace Android.Webkit
         }
 
         /// <summary>
-        /// Nothing is touched on this phone, so no link is under a touch.
+        /// The link under the last touch (TapLink), else an empty result.
         /// </summary>
         public HitTestResult GetHitTestResult()
         {
             CheckThread();
-            return new HitTestResult();
+            return new HitTestResult(_tappedLink);
+        }
+
+        /// <summary>
+        /// A tap on a link that opens a new window (target="_blank"): with multiple windows
+        /// supported the chrome client is asked for the window, else the link loads here.
+        /// </summary>
+        public void TapLink(string url)
+        {
+            CheckThread();
+            _tappedLink = url;
+            if (Settings.SupportMultipleWindows() && WebChromeClient != null)
+            {
+                WebChromeClient.OnCreateWindow(this, false, true, new Message());
+            }
+            else
+            {
+                LoadUrl(url);
+            }
         }
 
         public void LoadUrl(string url)
@@ -251,6 +270,11 @@ namespace Android.Webkit
 
         public class HitTestResult : Java.Lang.Object
         {
+            internal HitTestResult(string extra)
+            {
+                Extra = extra;
+            }
+
             public string Extra { get; }
         }
     }

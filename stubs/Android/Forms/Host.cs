@@ -442,6 +442,30 @@ namespace Xamarin.Forms.Platform.Android
         }
 
         /// <summary>
+        /// Leaves the app for the home screen: OnPause and OnStop run, as on the way out.
+        /// </summary>
+        public static void Leave()
+        {
+            InvokeOnUi(PauseAndStop);
+        }
+
+        /// <summary>
+        /// Comes back to the app left with Leave: OnStart and OnResume run.
+        /// </summary>
+        public static void Return()
+        {
+            InvokeOnUi(() =>
+            {
+                if (!_resumed)
+                {
+                    RunningActivity().PerformStart();
+                    RunningActivity().PerformResume();
+                    _resumed = true;
+                }
+            });
+        }
+
+        /// <summary>
         /// Waits until a page of the named type is the page shown, and returns it.
         /// </summary>
         public static Page WaitForPage(string typeName, TimeSpan timeout)
@@ -552,8 +576,9 @@ namespace Xamarin.Forms.Platform.Android
         }
 
         /// <summary>
-        /// Taps the text on the top Android dialog (its list row, or the view) or a button with
-        /// that text on the top popup.
+        /// Taps the text on the top Android dialog (its list row, or the view), a button with
+        /// that text on the top popup, or else, with no dialog open, the text on the main page's
+        /// own views (a tab of its tab bar).
         /// </summary>
         static bool TapText(string text)
         {
@@ -565,6 +590,11 @@ namespace Xamarin.Forms.Platform.Android
             {
                 tap = ((IButtonController)button).SendClicked;
             }
+            var main = Platform.GetRenderer(Application.Current?.MainPage)?.View;
+            if (tap == null && dialog == null && main != null)
+            {
+                tap = FindTap(main, text);
+            }
             if (tap == null)
             {
                 return false;
@@ -575,7 +605,8 @@ namespace Xamarin.Forms.Platform.Android
         }
 
         /// <summary>
-        /// The tap on the text view that reads the text: a click on its list row, or on the view.
+        /// The tap on the text view that reads the text: a click on its list row, or on the view,
+        /// which goes up to the first view that takes it.
         /// </summary>
         static Action FindTap(AView view, string text)
         {
@@ -597,7 +628,12 @@ namespace Xamarin.Forms.Platform.Android
                         }
                     }
                 }
-                return () => textView.PerformClick();
+                return () =>
+                {
+                    for (AView clicked = textView; clicked != null && !clicked.PerformClick(); clicked = clicked.Parent)
+                    {
+                    }
+                };
             }
             if (view is ViewGroup group)
             {

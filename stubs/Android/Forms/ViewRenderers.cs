@@ -1,8 +1,9 @@
-// Stand-in for Xamarin.Forms.Platform.Android's WebViewRenderer, FormsWebViewClient, EntryRenderer and cell renderers: the Forms controls on Android views.
+// Stand-in for Xamarin.Forms.Platform.Android's WebViewRenderer, FormsWebViewClient, EntryRenderer, ListView, CollectionView and cell renderers: the Forms controls on Android views.
 using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;
 using System.ComponentModel;
+using System.Linq;
 using Android.Widget;
 using Android.Content;
 using Android.Runtime;
@@ -18,6 +19,7 @@ using AWebViewClient = Android.Webkit.WebViewClient;
 [assembly: ExportRenderer(typeof(Xamarin.Forms.WebView), typeof(WebViewRenderer))]
 [assembly: ExportRenderer(typeof(Xamarin.Forms.Entry), typeof(EntryRenderer))]
 [assembly: ExportRenderer(typeof(Xamarin.Forms.ListView), typeof(ListViewRenderer))]
+[assembly: ExportRenderer(typeof(Xamarin.Forms.CollectionView), typeof(CollectionViewRenderer))]
 [assembly: ExportRenderer(typeof(Xamarin.Forms.ViewCell), typeof(ViewCellRenderer))]
 
 namespace Xamarin.Forms.Platform.Android
@@ -258,6 +260,123 @@ namespace Xamarin.Forms.Platform.Android
                 ((IListViewController)_renderer.Element).SendCellAppearing(cell);
                 return row;
             }
+        }
+    }
+
+    /// <summary>
+    /// Shows a Forms CollectionView as a view group with one view per item of ItemsSource, made
+    /// from the ItemTemplate with the item as its BindingContext, or the EmptyView when there are
+    /// no items. The views are the CollectionView's logical children, so their renderers are this
+    /// view's children; they are made again when ItemsSource or its items change, and laid out in
+    /// rows of the grid's span across the CollectionView's width.
+    /// </summary>
+    public class CollectionViewRenderer : VisualElementRenderer<CollectionView>
+    {
+        readonly List<View> _views = new List<View>();
+        INotifyCollectionChanged _items;
+
+        public CollectionViewRenderer(Context context) : base(context)
+        {
+        }
+
+        protected override void OnElementChanged(ElementChangedEventArgs<CollectionView> e)
+        {
+            base.OnElementChanged(e);
+            if (e.NewElement != null)
+            {
+                ResetItems();
+            }
+        }
+
+        protected override void OnElementPropertyChanged(object sender, PropertyChangedEventArgs e)
+        {
+            base.OnElementPropertyChanged(sender, e);
+            if (e.PropertyName == ItemsView.ItemsSourceProperty.PropertyName || e.PropertyName == ItemsView.ItemTemplateProperty.PropertyName
+                || e.PropertyName == ItemsView.EmptyViewProperty.PropertyName)
+            {
+                ResetItems();
+            }
+            else if (e.PropertyName == VisualElement.WidthProperty.PropertyName)
+            {
+                LayoutItems();
+            }
+        }
+
+        void OnItemsChanged(object sender, NotifyCollectionChangedEventArgs e)
+        {
+            ResetItems();
+        }
+
+        void ResetItems()
+        {
+            RemoveItems();
+            _items = Element.ItemsSource as INotifyCollectionChanged;
+            if (_items != null)
+            {
+                _items.CollectionChanged += OnItemsChanged;
+            }
+            foreach (var item in Element.ItemsSource?.Cast<object>() ?? Enumerable.Empty<object>())
+            {
+                var view = (View)Element.ItemTemplate.CreateContent();
+                view.BindingContext = item;
+                _views.Add(view);
+            }
+            if (_views.Count == 0 && Element.EmptyView is View emptyView)
+            {
+                _views.Add(emptyView);
+            }
+            foreach (var view in _views)
+            {
+                Element.AddLogicalChild(view);
+            }
+            LayoutItems();
+        }
+
+        void RemoveItems()
+        {
+            if (_items != null)
+            {
+                _items.CollectionChanged -= OnItemsChanged;
+                _items = null;
+            }
+            foreach (var view in _views)
+            {
+                Element.RemoveLogicalChild(view);
+            }
+            _views.Clear();
+        }
+
+        /// <summary>
+        /// Each row is as high as its tallest item; a layout other than a grid has one item a row.
+        /// </summary>
+        void LayoutItems()
+        {
+            if (Element.Width <= 0)
+            {
+                return;
+            }
+            var span = Element.ItemsLayout is GridItemsLayout grid ? Math.Max(1, grid.Span) : 1;
+            var width = Element.Width / span;
+            var top = 0.0;
+            for (var first = 0; first < _views.Count; first += span)
+            {
+                var row = _views.Skip(first).Take(span).ToList();
+                var height = row.Max(view => view.Measure(width, double.PositiveInfinity, MeasureFlags.IncludeMargins).Request.Height);
+                for (var column = 0; column < row.Count; column++)
+                {
+                    row[column].Layout(new Rectangle(column * width, top, width, height));
+                }
+                top += height;
+            }
+        }
+
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing && Element != null)
+            {
+                RemoveItems();
+            }
+            base.Dispose(disposing);
         }
     }
 
