@@ -15,6 +15,7 @@ using AlvoVex.Models.RealmModels;
 using AlvoVex.Resources;
 using AlvoVex.ViewModels;
 using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Http;
 using Xamarin.Essentials;
 using Xamarin.Forms;
 using Xamarin.Forms.Platform.Android;
@@ -45,6 +46,12 @@ namespace AlvoVex.Tests
 
         public static string ServerUrl { get; private set; }
 
+        /// <summary>
+        /// When it gives an answer for a request, the server sends that status and body instead
+        /// of handling the request, as a failing server would.
+        /// </summary>
+        public static Func<HttpRequest, (int Status, string Body)?> Answer { get; set; }
+
         private readonly WebApplication _server;
 
         /// <summary>
@@ -65,6 +72,18 @@ namespace AlvoVex.Tests
         public AppFixture()
         {
             _server = AlvoVexServer.Server.Build(new[] { "--urls", ServerUrl, "--Logging:LogLevel:Default=Warning" });
+            _server.Use(async (context, next) =>
+            {
+                var answer = Answer?.Invoke(context.Request);
+                if (answer == null)
+                {
+                    await next();
+                    return;
+                }
+                context.Response.StatusCode = answer.Value.Status;
+                context.Response.ContentType = "application/vnd.api+json";
+                await context.Response.WriteAsync(answer.Value.Body);
+            });
             _server.StartAsync().GetAwaiter().GetResult();
         }
 
@@ -93,6 +112,7 @@ namespace AlvoVex.Tests
 
         public virtual void Dispose()
         {
+            AppFixture.Answer = null;
             Host.Stop();
         }
 

@@ -5,6 +5,7 @@ using System.Linq;
 using System.Net.Http;
 using System.Text;
 using AlvoVex.Services.Implementations;
+using Microsoft.AppCenter.Crashes;
 using Newtonsoft.Json.Linq;
 using Xamarin.Essentials;
 using Xamarin.Forms.Platform.Android;
@@ -37,17 +38,27 @@ namespace AlvoVex.Tests
         }
 
         [Theory]
-        [InlineData("epubbookmark", false, true)]
-        [InlineData("epubannotation", true, true)]
-        [InlineData("epublocationhistory", true, false)]
-        public void OfflineChangesAreKeptAndReachTheServerBackOnline(string kind, bool changes, bool deletes)
+        [InlineData("epubbookmark", false, true, false)]
+        [InlineData("epubannotation", true, true, false)]
+        [InlineData("epublocationhistory", true, false, false)]
+        [InlineData("epubbookmark", false, true, true)]
+        [InlineData("epubannotation", true, true, true)]
+        [InlineData("epublocationhistory", true, false, true)]
+        public void ChangesMadeOfflineOrFailedByTheServerAreKeptAndReachItLater(string kind, bool changes, bool deletes, bool serverFails)
         {
             var reader = StartAndOpenReader();
             var (kept, gone, added) = (Guid.NewGuid().ToString("N"), Guid.NewGuid().ToString("N"), Guid.NewGuid().ToString("N"));
             Send(reader, "GET", List(kind));
             var keptId = (string)JObject.Parse(Send(reader, "POST", Base(kind), Body(kept)).Text)["id"];
             var goneId = (string)JObject.Parse(Send(reader, "POST", Base(kind), Body(gone)).Text)["id"];
-            Connectivity.SetNetworkAccess(NetworkAccess.None);
+            if (serverFails)
+            {
+                FailWrites(kind);
+            }
+            else
+            {
+                Connectivity.SetNetworkAccess(NetworkAccess.None);
+            }
 
             Send(reader, "POST", Base(kind), Body(added));
             if (changes)
@@ -61,8 +72,65 @@ namespace AlvoVex.Tests
 
             var expected = new[] { added, changes ? kept + "-changed" : kept }.Concat(deletes ? new string[0] : new[] { gone }).OrderBy(n => n).ToList();
             Assert.Equal(expected, Notes(ListAll(reader, kind), kept, gone, added));
+            AppFixture.Answer = null;
             Connectivity.SetNetworkAccess(NetworkAccess.Internet);
-            Eventually(() => expected.SequenceEqual(Notes(ServerObjects(kind), kept, gone, added)), "the server holds the offline changes");
+            if (serverFails)
+            {
+                Send(reader, "GET", List(kind));
+            }
+            Eventually(() => expected.SequenceEqual(Notes(ServerObjects(kind), kept, gone, added)), "the server holds the changes");
+        }
+
+        [Theory]
+        [InlineData("epubbookmark")]
+        [InlineData("epubannotation")]
+        [InlineData("epublocationhistory")]
+        public void ListThatFailsToLoadLeavesTheStoredRows(string kind)
+        {
+            var reader = StartAndOpenReader();
+            var marker = Guid.NewGuid().ToString("N");
+            Send(reader, "POST", Base(kind), Body(marker));
+            AppFixture.Answer = request => request.Method == "GET" && request.Path == Base(kind) ? (500, "{}") : null;
+
+            Assert.Equal(new[] { marker }, Notes(ListAll(reader, kind), marker));
+        }
+
+        [Theory]
+        [InlineData("epubbookmark", "DELETE")]
+        [InlineData("epubannotation", "PUT")]
+        [InlineData("epublocationhistory", "PUT")]
+        public void ReplayedCreateIsChangedOfflineByItsServerId(string kind, string method)
+        {
+            var reader = StartAndOpenReader();
+            var (added, other) = (Guid.NewGuid().ToString("N"), Guid.NewGuid().ToString("N"));
+            Send(reader, "GET", List(kind));
+            FailWrites(kind);
+            Send(reader, "POST", Base(kind), Body(added));
+            AppFixture.Answer = null;
+            Send(reader, "POST", Base(kind), Body(other));
+            var serverId = (string)ServerObjects(kind).Single(o => (string)o["note"] == added)["id"];
+            Connectivity.SetNetworkAccess(NetworkAccess.None);
+
+            Send(reader, method, $"{Base(kind)}{serverId}/", Body(added + "-changed"));
+
+            Connectivity.SetNetworkAccess(NetworkAccess.Internet);
+            var expected = (method == "DELETE" ? new[] { other } : new[] { added + "-changed", other }).OrderBy(n => n);
+            Eventually(() => expected.SequenceEqual(Notes(ServerObjects(kind), added, other)), "the server holds the change");
+        }
+
+        [Theory]
+        [InlineData("epubbookmark", "DELETE", false, 204)]
+        [InlineData("epubannotation", "DELETE", false, 204)]
+        [InlineData("epubannotation", "PUT", true, 200)]
+        public void RequestForAnIdWithNoStoredRowIsAnswered(string kind, string method, bool online, int status)
+        {
+            var reader = StartAndOpenReader();
+            var id = online ? (string)JObject.Parse(OnServer(HttpMethod.Post, Base(kind), Body("unseen")))["id"] : "404404";
+            var tracked = Crashes.TrackedErrors.Count;
+            Connectivity.SetNetworkAccess(online ? NetworkAccess.Internet : NetworkAccess.None);
+
+            Assert.Equal(status, Send(reader, method, $"{Base(kind)}{id}/", Body("changed")).Status);
+            Assert.DoesNotContain(Crashes.TrackedErrors.Skip(tracked), e => e.Exception is NullReferenceException);
         }
 
         [Fact]
@@ -170,6 +238,8 @@ namespace AlvoVex.Tests
             objects.Select(o => (string)o["note"]).Where(n => markers.Any(m => n != null && n.StartsWith(m))).OrderBy(n => n).ToList();
 
         private static string Base(string kind) => $"/api/v2/{kind}/";
+
+        private static void FailWrites(string kind) => AppFixture.Answer = request => request.Method != "GET" && request.Path.StartsWithSegments(Base(kind).TrimEnd('/')) ? (500, "{}") : null;
 
         private static string List(string kind) => kind switch
         {

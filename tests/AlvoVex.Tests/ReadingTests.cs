@@ -6,6 +6,8 @@ using System.Linq;
 using System.Net.Http;
 using System.Text;
 using System.Text.Json.Nodes;
+using System.Text.RegularExpressions;
+using System.Threading;
 using System.Threading.Tasks;
 using AlvoVex.Controls;
 using AlvoVex.Infrastructure;
@@ -77,6 +79,9 @@ namespace AlvoVex.Tests
             var chapter = FromPage(web, AppFixture.ServerUrl + "/rsspineitemoffline/9002/chapter1.xhtml");
             Assert.Equal(("FromNetwork", 200), (Served(chapter), chapter.StatusCode));
             Assert.Contains("<h1>Chapter 1</h1>", new StreamReader(chapter.Data).ReadToEnd());
+
+            var plainHttp = FromPage(web, "http://localhost/rsspineitemoffline/9002/chapter1.xhtml");
+            Assert.Equal(("FromNetwork", 200), (Served(plainHttp), plainHttp.StatusCode));
         }
 
         [Fact]
@@ -99,6 +104,49 @@ namespace AlvoVex.Tests
             Assert.Equal(BookState.Downloaded, TapAndWait(shelf, book, "DownloadProgress"));
             Assert.Equal(BookState.Downloaded, book.BookState);
             Assert.Equal(new[] { 0.25, 0.5, 0.75, 1.0 }, progress.Where(p => p > 0).Distinct());
+        }
+
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void DownloadOutlastsAFailedPollButNotLinksThatNeverCome(bool linksNeverCome)
+        {
+            var shelf = Start();
+            var book = NotDownloaded(shelf, AppFixture.Lighthouse);
+            var polls = 0;
+            AppFixture.Answer = request => request.Method != "GET" || !Regex.IsMatch(request.Path, @"^/api/offline-session/\d+/$") ? null
+                : linksNeverCome ? (200, "{\"data\":{\"attributes\":{\"offline_urls\":[]}}}")
+                : Interlocked.Increment(ref polls) == 1 ? (500, "{}") : null;
+
+            var ended = DownloadEnded(book);
+            Tap(BookControl(shelf, book, "NonDownloadedImage"));
+
+            Assert.True(ended.Wait(TimeSpan.FromSeconds(60)), "the download attempt ends");
+            Assert.Equal(linksNeverCome ? BookState.NotDownloaded : BookState.Downloaded, ended.Result);
+            if (linksNeverCome)
+            {
+                Assert.Equal(StringResources.DownloadingErrorMessage, WaitForAlert().Text);
+            }
+        }
+
+        [Fact]
+        public void DownloadOfABookNoLongerStoredEndsWithAnError()
+        {
+            Start();
+            var manager = AppContainer.Resolve<IDownloadManager>();
+            var ended = new TaskCompletionSource<DownloadError>(TaskCreationOptions.RunContinuationsAsynchronously);
+            manager.BookDownloaded += (sender, e) =>
+            {
+                if (e.PlatformOwnedBookId == 7999)
+                {
+                    ended.TrySetResult(e.DownloadError);
+                }
+            };
+
+            manager.EnqueBookAndStartDownload(new BookRealmModel { UserEmail = AppFixture.Reader, PlatformOwnedBookId = 7999 }.CreateCompositePK(), 0);
+
+            Assert.True(ended.Task.Wait(AppFixture.Timeout), "the download attempt ends");
+            Assert.Equal(DownloadError.CommonError, ended.Task.Result);
         }
 
         [Fact]
@@ -139,10 +187,12 @@ namespace AlvoVex.Tests
             Assert.Equal(BookState.Downloaded, Wait(ended));
         }
 
-        [Fact]
-        public void DownloadedBookOpensOfflineFromStoredFiles()
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void DownloadedBookOpensOfflineFromStoredFiles(bool online)
         {
-            var web = OpenOffline();
+            var web = OpenOffline(online);
 
             Assert.Contains("<title>The Lighthouse Notebook</title>", Ui(() => web.LoadedPageText));
             var chapter = FromPage(web, AppFixture.ServerUrl + "/rsspineitem/9001/chapter1.xhtml");
@@ -250,7 +300,7 @@ namespace AlvoVex.Tests
             return WaitForPage(page);
         }
 
-        private static AWebView OpenOffline()
+        private static AWebView OpenOffline(bool online = false)
         {
             var shelf = Start();
             var book = ShelfBook(shelf, AppFixture.Lighthouse);
@@ -258,7 +308,7 @@ namespace AlvoVex.Tests
             {
                 Assert.Equal(BookState.Downloaded, TapAndWait(shelf, NotDownloaded(shelf, AppFixture.Lighthouse), "NonDownloadedImage"));
             }
-            Connectivity.SetNetworkAccess(NetworkAccess.None);
+            Connectivity.SetNetworkAccess(online ? NetworkAccess.Internet : NetworkAccess.None);
             return OpenReader(shelf, AppFixture.Lighthouse);
         }
 

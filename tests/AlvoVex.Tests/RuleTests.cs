@@ -8,8 +8,10 @@ using AlvoVex.Infrastructure;
 using AlvoVex.Models.NetworkModels;
 using AlvoVex.Models.RealmModels;
 using AlvoVex.Services.Implementations;
+using AlvoVex.Services.Interfaces;
 using Newtonsoft.Json;
 using Xamarin.Essentials.Interfaces;
+using Xamarin.Forms.Platform.Android;
 using Xunit;
 
 namespace AlvoVex.Tests
@@ -134,6 +136,14 @@ namespace AlvoVex.Tests
                 Assert.Equal(new DateTimeOffset(2024, 1, 31, 0, 0, 0, TimeSpan.Zero), added.ExpirationDate);
                 Assert.Equal((100d, 10d, "1-10", 3L), (added.OfflinePercent, added.PrintAllowancePercent, added.PrintAllowanceRange, added.SamplePageEnd));
                 Assert.Equal("9780000000003", added.ISBNs["ISBN13"]);
+
+                using (var realm = new RealmService<BookRealmModel>())
+                {
+                    realm.UpdateFields(realm.Find(AppFixture.Reader + "7003"), b => (b.DownloadForOffline, b.BookState) = (false, BookState.OnlineOnly));
+                }
+                Host.RunOnUi(() => AppContainer.Resolve<IBookService>().GetSubscriptions()).Wait(AppFixture.Timeout);
+                var granted = Stored(AppFixture.Reader + "7003");
+                Assert.Equal((true, BookState.NotDownloaded), (granted.DownloadForOffline, granted.BookState));
             }
             finally
             {

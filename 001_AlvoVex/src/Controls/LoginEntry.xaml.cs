@@ -253,7 +253,7 @@ namespace AlvoVex.Controls
             if (newvalue is bool isValid)
             {
                 (_, self.UnderlineView.BackgroundColor, self.IconImageView.Source) = isValid ?
-                    (true, self.IsFocused ? PrimaryColor : UnfocusedColor, self.IsFocused ? self.IconActiveResource : self.IconResource) :
+                    (true, self.TextEntry.IsFocused ? PrimaryColor : UnfocusedColor, self.TextEntry.IsFocused ? self.IconActiveResource : self.IconResource) :
                     (false, ErrorColor, self.IconErrorResource);
             }
         }

@@ -39,9 +39,12 @@ namespace AlvoVex.Extensions
             // address.
             var uri = new UriBuilder(url);
 
+            // The platform host is reached at the platform address's scheme and port, so a plain
+            // http address does not keep port 80 under https.
             if (uri.Host.Equals(Settings.PLATFORM_HOST, StringComparison.InvariantCultureIgnoreCase))
             {
                 uri.Scheme = Settings.PLATFORM_URL_SCHEME;
+                uri.Port = Settings.PLATFORM_CUSTOM_PORT;
             }
 
             // A stub host or an empty host is sent to the platform address: its host, scheme and

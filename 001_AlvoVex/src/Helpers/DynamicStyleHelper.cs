@@ -51,7 +51,7 @@ namespace AlvoVex.Helpers
                 {
                     // A missing style is only tracked, not thrown, so the resource keeps whatever
                     // value it had before.
-                    var exception = new Exception("Style not found: " + dynamicStyle + ". Possible styles: " + String.Join(", ", dynamicStyles.Where(s => s.StartsWith(dynamicStyle + "-"))));
+                    var exception = new Exception("Style not found: " + dynamicStyle + ". Possible styles: " + String.Join(", ", resources.Keys.Where(s => s.StartsWith(dynamicStyle + "-"))));
                     AppContainer.Resolve<Services.Interfaces.IErrorTrackerService>()?.TrackError(exception,
                         new Dictionary<Models.Infrastructure.CrashProperty, object>
                         {

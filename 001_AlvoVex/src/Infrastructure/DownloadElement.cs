@@ -31,10 +31,10 @@ namespace AlvoVex.Infrastructure
 
         public void RequestStopDownload(bool isSuspending)
         {
-            // Cancellation is signalled before IsSuspending is set, so a handler reacting at once
-            // may still read the old value.
-            _cancellationTokenSource.Cancel();
+            // IsSuspending is set before cancellation is signalled, so a handler reacting at once
+            // reads the new value.
             IsSuspending = isSuspending;
+            _cancellationTokenSource.Cancel();
         }
 
         /// <summary>

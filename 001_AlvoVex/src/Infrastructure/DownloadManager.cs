@@ -79,7 +79,7 @@ namespace AlvoVex.Infrastructure
         /// </summary>
         public void RestoreDownloadingState()
         {
-            var realmService = new RealmService<BookRealmModel>();
+            using var realmService = new RealmService<BookRealmModel>();
             realmService.UpdateFields(null, _ =>
             {
                 var realmResult = realmService.GetAll(book => book.BookStateId == (int) BookState.Downloading);
@@ -211,7 +211,7 @@ namespace AlvoVex.Infrastructure
 
         private void OnBookLoaded(DownloadElement downloadElement, DownloadBookResponse downloadBookResponse)
         {
-            var error = CreateErrorFromResponse(downloadBookResponse?.Error);
+            var error = downloadBookResponse == null ? DownloadError.CommonError : CreateErrorFromResponse(downloadBookResponse.Error);
 
             BookDownloaded?.Invoke(this, new BookDownloadedEventArgs(downloadElement.BookModel.PlatformOwnedBookId, downloadElement.BookModel.BookState, error, downloadBookResponse != null ? downloadBookResponse.Verbose : default));
         }

@@ -88,8 +88,7 @@ namespace AlvoVex.ViewModels
 
         /// <summary>
         /// Fraction of offline items already saved. For example, 3 saved of 12 URLs gives 0.25.
-        /// Each read deserializes the JSON and queries Realm. An empty URL list would divide by
-        /// zero and give NaN or infinity.
+        /// Each read deserializes the JSON and queries Realm. An empty URL list gives 0.
         /// </summary>
         public double LastProgress
         {
@@ -101,7 +100,7 @@ namespace AlvoVex.ViewModels
                 }
 
                 var urls = JsonConvertHelper.DeserializeObject<List<OfflineUrl>>(BookModel.OfflineUrlsJSON);
-                var lastState = (double)GetSavedItemsCount() / urls.Count;
+                var lastState = urls.Count == 0 ? 0 : (double)GetSavedItemsCount() / urls.Count;
 
                 return lastState;
             }

@@ -32,7 +32,7 @@ namespace AlvoVex.ViewModels
 
             BackCommand = new Command(async () =>
             {
-                await navigation.PopModalAsync();
+                await navigation.PopAsync();
             });
         }
 

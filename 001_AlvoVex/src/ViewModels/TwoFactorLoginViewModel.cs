@@ -43,8 +43,8 @@ namespace AlvoVex.ViewModels
         public ICommand ResendCodeCommand => _resendCodeCommand ?? (_resendCodeCommand = new Command(ResendCode));
 
         /// <summary>
-        /// IsLoading stops a second login while one is in progress. If networkResponse is null, the
-        /// else branch reads networkResponse.Error and throws.
+        /// IsLoading stops a second login while one is in progress. A null networkResponse shows the
+        /// generic error message.
         /// </summary>
         public async void Login()
         {
@@ -76,9 +76,9 @@ namespace AlvoVex.ViewModels
                 var errorMessage = StringResources.ErrorOccuredMessage;
 
                 // Server field errors are joined in a fixed order: one_time_password, then
-                // non_field_errors, then detail. If none of those keys is present, the message
-                // becomes an empty string.
-                if (networkResponse.Error?.ResponseBodyErrorModel?.Errors != null)
+                // non_field_errors, then detail. If none of those keys is present, the generic
+                // message stays.
+                if (networkResponse?.Error?.ResponseBodyErrorModel?.Errors != null)
                 {
                     var combinedErrors = new List<string>();
                     if (networkResponse.Error.ResponseBodyErrorModel.Errors.TryGetValue("one_time_password", out var oneTimePasswordErrors))
@@ -93,9 +93,9 @@ namespace AlvoVex.ViewModels
                     {
                         combinedErrors.AddRange(detailErrors);
                     }
-                    errorMessage = string.Join(", ", combinedErrors);
+                    errorMessage = combinedErrors.Count > 0 ? string.Join(", ", combinedErrors) : errorMessage;
                 }
-                else if (!string.IsNullOrWhiteSpace(networkResponse.Error?.Message))
+                else if (!string.IsNullOrWhiteSpace(networkResponse?.Error?.Message))
                 {
                     errorMessage = networkResponse.Error.Message;
                 }

@@ -69,15 +69,19 @@ namespace AlvoVex.Services.Implementations {
 		/// <summary>
 		/// Pushes queued changes, then replaces this user's local annotations for the current book
 		/// with the server's list. Returns true only when the refresh finished. Returns false when
-		/// offline or on any exception.
+		/// offline, when a page fails or on any exception.
 		/// </summary>
 		public async Task<bool> SyncStorage() {
 			if (_networkAccessService.IsNetworkAccessible()) {
+				// Released only when WaitAsync was reached, so a failed queue run never
+				// over-releases the semaphore.
+				var locked = false;
 				try {
 					// The queue must be sent before the local rows are wiped. Otherwise pending
 					// offline edits would be overwritten by the server copy.
 					await ProcessQueue();
 					await ProcessQueueSemaphore.WaitAsync();
+					locked = true;
 
 					var userData = _loginService.GetSavedAuthenticationModel();
 					var keyPrefix = $"{userData.Email?.ToUpperInvariant()};{_backendOperationService.BookId};";
@@ -85,7 +89,8 @@ namespace AlvoVex.Services.Implementations {
 					var annotations = new List<JToken>();
 					string nextUrl = $"{baseMethod}?limit=100&offset=0&owner={userData.PlatformOwnerId}&spine_entry__epub={_backendOperationService.EpubId}";
 					// Follows meta.next page by page, 100 at a time. Paging stops at the first
-					// empty page, unreadable body or error status.
+					// empty page or unreadable body; an error status ends the sync and leaves the
+					// local rows as they are.
 					while (nextUrl != null) {
 						var operationResult = await _backendOperationService.LoadExternalResource(new BackendOperation() {
 							Url = new Uri(new Uri(Settings.PlatformBaseAddress), nextUrl),
@@ -98,7 +103,6 @@ namespace AlvoVex.Services.Implementations {
 								annotations.AddRange(dataResource.objects);
 								nextUrl = dataResource.meta.next;
 							} else {
-								nextUrl = null;
 								// An empty objects list is a normal end of data. A null body or a
 								// missing objects list is reported with the response text.
 								if (dataResource?.objects?.Count != 0) {
@@ -109,18 +113,21 @@ namespace AlvoVex.Services.Implementations {
 									},
 										ErrorAttachmentLog.AttachmentWithText(await operationResult.Response.Content.ReadAsStringAsync() ?? String.Empty, "content"));
 								}
+								nextUrl = null;
 							}
 						} else {
-							nextUrl = null;
+							return false;
 						}
 					}
 
 					using (var realm = new RealmService<AnnotationRealmModel>()) {
-						// Removes every local row for this user and book before writing the server
-						// copies. All of them are written with Action None.
-						realm.DeleteCollection(realm.GetAll(x => x.CompositePK.StartsWith(keyPrefix)));
-						foreach (var annotation in annotations) {
-							realm.Upsert(GetAnnotationRealmModel(annotation, userData.Email));
+						// Replaces this user's local rows for the book with the server copies,
+						// written with Action None. Rows still waiting in the queue are kept, unless
+						// the server no longer holds the annotation they change.
+						var serverIds = annotations.Select(x => x.Value<string>("id")).ToList();
+						realm.DeleteCollection(realm.GetAll(x => x.CompositePK.StartsWith(keyPrefix)).Where(x => x.Action == DynamicResourceAction.None || (x.Action != DynamicResourceAction.Create && !serverIds.Contains(x.Id))).ToList());
+						foreach (var annotation in annotations.Select(x => GetAnnotationRealmModel(x, userData.Email)).Where(x => realm.Find(x.CompositePK) == null)) {
+							realm.Upsert(annotation);
 						}
 
 						return true;
@@ -128,7 +135,9 @@ namespace AlvoVex.Services.Implementations {
 				} catch (Exception ex) {
 					_errorTrackerService.TrackError(new DynamicOfflineResourceSyncStorageException(ex.Message, ex));
 				} finally {
-					ProcessQueueSemaphore.Release();
+					if (locked) {
+						ProcessQueueSemaphore.Release();
+					}
 				}
 			}
 
@@ -171,7 +180,8 @@ namespace AlvoVex.Services.Implementations {
 					// not below 25. So next stays null and previous points at offset 10.
 					if (nextOffset < totalCount) {
 						next = $"{baseMethod}?limit={limit}&offset={nextOffset}&owner={userData.PlatformOwnerId}&spine_entry__epub={_backendOperationService.EpubId}";
-					} else {
+					}
+					if (offset - limit >= 0) {
 						previous = $"{baseMethod}?limit={limit}&offset={offset - limit}&owner={userData.PlatformOwnerId}&spine_entry__epub={_backendOperationService.EpubId}";
 					}
 
@@ -251,7 +261,7 @@ namespace AlvoVex.Services.Implementations {
 						var contentJson = JObject.Parse(backendData);
 						using (var realmService = new RealmService<AnnotationRealmModel>()) {
 							var annotation = realmService.Find(AnnotationRealmModel.CreateCompositePK(userData.Email, _backendOperationService.BookId, updatedId));
-							if (contentJson != null) {
+							if (annotation != null) {
 								realmService.UpdateFields(annotation, ann => {
 									ann.DataForEreader = backendData;
 									ann.Action = DynamicResourceAction.None;
@@ -310,9 +320,10 @@ namespace AlvoVex.Services.Implementations {
 						// A pending create was never sent, so dropping the row locally cancels it.
 						// Rows the server knows are only marked, so GET hides them until the queue
 						// sends the DELETE.
-						if (annotation.Action == DynamicResourceAction.Create) {
+						// An id with no local row leaves nothing to drop or mark.
+						if (annotation?.Action == DynamicResourceAction.Create) {
 							realmService.Delete(annotation);
-						} else {
+						} else if (annotation != null) {
 							realmService.UpdateFields(annotation, obj => obj.Action = DynamicResourceAction.Delete);
 						}
 					};
@@ -383,12 +394,12 @@ namespace AlvoVex.Services.Implementations {
 											if (operationResult.Response.IsSuccessStatusCode) {
 												var data = await operationResult.Response.Content.ReadAsStringAsync();
 												using (var realm = new RealmService<AnnotationRealmModel>()) {
-													// The row keeps its key and local id. Only the
-													// stored reader data and the Action change.
-													var updatedAnnotation = realm.Find(annotation.CompositePK);
-													realm.UpdateFields(updatedAnnotation, ann => {
-														updatedAnnotation.DataForEreader = data;
-														updatedAnnotation.Action = DynamicResourceAction.None;
+													// The row is stored again under the server's id,
+													// as an online create stores it, so later edits
+													// and deletes by that id find it.
+													realm.UpdateFields(null, _ => {
+														realm.Delete(realm.Find(annotation.CompositePK));
+														realm.Upsert(GetAnnotationRealmModel(JObject.Parse(data), userData.Email));
 													});
 												}
 											}

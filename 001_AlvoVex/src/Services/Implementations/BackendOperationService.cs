@@ -365,10 +365,14 @@ namespace AlvoVex.Services.Implementations
                 try
                 {
                     // The semaphore serializes pings so two concurrent pings cannot both renew the
-                    // session or raise OnLoggedOut twice. Each waiting ping still runs its own
-                    // request once it enters.
+                    // session or raise OnLoggedOut twice. A waiting ping that enters after a logout
+                    // sends nothing.
                     await _syncRoot.WaitAsync();
                     locked = true;
+                    if (_isLoggedOut)
+                    {
+                        return null;
+                    }
                     response = await ExecutePingRequest();
                     if (response.Response != null)
                     {
@@ -393,7 +397,13 @@ namespace AlvoVex.Services.Implementations
                                 // they build a request.
                                 SessionId = mobileViewerResponse.Content.SessionId;
                                 var nextResponse = await ExecutePingRequest();
-                                if (LoggedoutStatusCodes.Contains(nextResponse.Response.StatusCode))
+                                // A transport error has no reply; it is handed to the caller,
+                                // which reports it.
+                                if (nextResponse.Response == null)
+                                {
+                                    response = nextResponse;
+                                }
+                                else if (LoggedoutStatusCodes.Contains(nextResponse.Response.StatusCode))
                                 {
                                     _isLoggedOut = true;
                                     OnLoggedOut?.Invoke(this, new BackToShelfEventArgs(BackToShelfEventArgs.ReasonType.LoggedOutStatusCodeAfterSessionExpiredStatusCode));

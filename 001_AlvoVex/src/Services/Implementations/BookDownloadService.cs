@@ -313,13 +313,14 @@ namespace AlvoVex.Services.Implementations
             // only show up as progress short of 1.0.
             if (unsavedUrls.Count > 0)
             {
-                await DownloadAndSaveChunkOfUrls(downloadElement, unsavedUrls, progressService);
+                unsavedUrls = await DownloadAndSaveChunkOfUrls(downloadElement, unsavedUrls, progressService);
             }
 
             // Success means the progress counter reached exactly 1.0, so every URL counted as
             // saved or duplicate across both passes; any URL that failed twice leaves the book
-            // incomplete and the download reported as failed.
-            return progressService.CurrentStatus == 1.0;
+            // incomplete and the download reported as failed. Without a progress service, success
+            // means no URL failed twice.
+            return progressService == null ? unsavedUrls.Count == 0 : progressService.CurrentStatus == 1.0;
         }
 
         /// <summary>
@@ -344,8 +345,9 @@ namespace AlvoVex.Services.Implementations
         {
             var unsavedUrls = new List<OfflineUrl>();
 
-            // The path set and the unsaved list are shared by the parallel workers, so duplicate
-            // detection depends on the order in which workers reach the Add call.
+            // The path set and the unsaved list are shared by the parallel workers, so each Add
+            // runs under a lock on its collection; duplicate detection depends on the order in
+            // which workers reach it.
             var pathHashSet = new System.Collections.Generic.HashSet<string>();
 
             try
@@ -373,7 +375,12 @@ namespace AlvoVex.Services.Implementations
                     // Two offline URLs can map to the same stored path once "/rsspineitemoffline/"
                     // becomes "/rsspineitem/"; the second one is counted for progress but neither
                     // fetched nor stored again.
-                    if (!pathHashSet.Add(path))
+                    bool isNewPath;
+                    lock (pathHashSet)
+                    {
+                        isNewPath = pathHashSet.Add(path);
+                    }
+                    if (!isNewPath)
                     {
                         progressService?.AddOneAndReport(contentUrl);
                         return;
@@ -388,7 +395,10 @@ namespace AlvoVex.Services.Implementations
 
                         if (response.IsErrorOccured())
                         {
-                            unsavedUrls.Add(url);
+                            lock (unsavedUrls)
+                            {
+                                unsavedUrls.Add(url);
+                            }
                             return;
                         }
 
@@ -452,7 +462,7 @@ namespace AlvoVex.Services.Implementations
                     StopAllDownloadsAndThrowOperationCanceledException(downloadElement.CancellationToken);
                 }
             }
-            catch (Exception)
+            catch (Exception exception) when (!(exception is OperationCanceledException))
             {
                 StopAllDownloadsAndThrowOperationCanceledException(downloadElement.CancellationToken);
             }

@@ -156,7 +156,10 @@ namespace AlvoVex.Services.Implementations
                 // With no stored content the page body is an empty string rather than null.
                 if (contentStreamFs != null)
                 {
-                    bookContentHtml = await new StreamReader(contentStreamFs).ReadToEndAsync();
+                    using (var reader = new StreamReader(contentStreamFs))
+                    {
+                        bookContentHtml = await reader.ReadToEndAsync();
+                    }
                 }
 
                 MobileViewerModel mobileViewerModel = new MobileViewerModel
@@ -176,6 +179,8 @@ namespace AlvoVex.Services.Implementations
                 if (_networkAccessService.IsNetworkAccessible())
                 {
                     var onlineBookResponse = await OpenBookOnline(book, false);
+                    // OpenBookOnline sets the online-reading flag; this book is still read offline.
+                    BackendOperationService.IsOnlineReading = false;
                     if (!onlineBookResponse.IsErrorOccured())
                     {
                         mobileViewerModel.CSRFToken = onlineBookResponse.Content.CSRFToken;
@@ -258,8 +263,9 @@ namespace AlvoVex.Services.Implementations
                     book.UserEmail = newBook.UserEmail;
                     // BookState is kept only while the book may still be downloaded. Once the
                     // server withdraws offline rights, the state resets to OnlineOnly even
-                    // if content was already downloaded.
-                    book.BookState = newBook.DownloadForOffline ? book.BookState : BookState.OnlineOnly;
+                    // if content was already downloaded; once it grants them to an online-only
+                    // book, the book becomes NotDownloaded.
+                    book.BookState = newBook.DownloadForOffline ? (book.BookState == BookState.OnlineOnly ? BookState.NotDownloaded : book.BookState) : BookState.OnlineOnly;
                 });
             }
         }
@@ -341,9 +347,9 @@ namespace AlvoVex.Services.Implementations
                         // 0 means online only.
                         bool downloadForOffline = drm.OfflinePercent >= 1;
                         var isbns = GetISBNs(bookProduct.Product.Identifiers);
-                        // If parsing fails, productLaunchIds is 0. Every such book would then
-                        // share one composite key for the user.
-                        long.TryParse(asset.Asset.ProductLaunchIds.Value, out long productLaunchIds);
+                        // A launch id that does not parse throws, so that asset is logged and
+                        // skipped instead of sharing one composite key with other such books.
+                        long productLaunchIds = long.Parse(asset.Asset.ProductLaunchIds.Value);
 
                         BookRealmModel bookRealmModel = new BookRealmModel
                         {

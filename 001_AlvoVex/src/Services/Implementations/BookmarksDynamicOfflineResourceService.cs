@@ -73,7 +73,7 @@ namespace AlvoVex.Services.Implementations
 
         /// <summary>
         /// Returns true only when the network was reachable and the whole pull and store rewrite
-        /// finished; offline or any exception gives false.
+        /// finished; offline, a failed page or any exception gives false.
         /// </summary>
         public async Task<bool> SyncStorage()
         {
@@ -96,8 +96,8 @@ namespace AlvoVex.Services.Implementations
                     var bookmarksUrl =
                         $"/api/v2/epubbookmark/?limit=50&offset=0&spine_entry__epub={backendOperationService.EpubId}";
 
-                    // Follows meta.next until the server gives no next page, an empty page, or a
-                    // failed status.
+                    // Follows meta.next until the server gives no next page or an empty page; a
+                    // failed status ends the sync and leaves the local rows as they are.
                     while (bookmarksUrl != null)
                     {
                         var bookmarksResult = await backendOperationService.LoadExternalResource(
@@ -119,7 +119,6 @@ namespace AlvoVex.Services.Implementations
                             }
                             else
                             {
-                                bookmarksUrl = null;
                                 // A null count means the body did not parse as a wrapper, unlike a
                                 // valid empty page, so only that case is tracked.
                                 if (dynamicResourceWrapper?.objects?.Count == null)
@@ -134,22 +133,25 @@ namespace AlvoVex.Services.Implementations
 
                                     _errorTrackerService.TrackError(ex, properties, ErrorAttachmentLog.AttachmentWithText(data ?? string.Empty, "content"));
                                 }
+                                bookmarksUrl = null;
                             }
                         }
                         else
                         {
-                            bookmarksUrl = null;
+                            return isExecuted;
                         }
                     }
 
-                    // The store is rewritten only after every page has been fetched; a failed page
-                    // ends the loop early and the partial list still replaces the local rows.
+                    // The store is rewritten only after every page has been fetched. Rows still
+                    // waiting in the queue are kept, unless the server no longer holds the
+                    // bookmark they delete.
                     using (var realmService = new RealmService<BookmarkRealmModel>())
                     {
+                        var serverIds = bookmarks.Select(x => x.Value<string>("id")).ToList();
                         //clean sync data
-                        realmService.DeleteRange(x => x.CompositePK.StartsWith(keyPrefix));
+                        realmService.DeleteCollection(realmService.GetAll(x => x.CompositePK.StartsWith(keyPrefix)).Where(x => x.Action == DynamicResourceAction.None || (x.Action != DynamicResourceAction.Create && !serverIds.Contains(x.Id))).ToList());
                         //update with data from Server
-                        realmService.UpsertCollection(bookmarks.Select(x => GetBookmarkRealmModel(x, userEmail)));
+                        realmService.UpsertCollection(bookmarks.Select(x => GetBookmarkRealmModel(x, userEmail)).Where(x => realmService.Find(x.CompositePK) == null).ToList());
                     }
 
                     isExecuted = true;
@@ -346,12 +348,12 @@ namespace AlvoVex.Services.Implementations
                         BookmarkRealmModel.CreateCompositePK(userEmail, backendOperationService.BookId,
                             bookmarkId));
                     // A bookmark never sent to the server is simply dropped; a synced one is
-                    // marked Delete for replay.
-                    if (bookmark.Action == DynamicResourceAction.Create)
+                    // marked Delete for replay. An id with no local row leaves nothing to do.
+                    if (bookmark?.Action == DynamicResourceAction.Create)
                     {
                         realmService.Delete(bookmark);
                     }
-                    else
+                    else if (bookmark != null)
                     {
                         realmService.UpdateFields(bookmark, bookmark => { bookmark.Action = DynamicResourceAction.Delete; });
                     }
@@ -443,15 +445,13 @@ namespace AlvoVex.Services.Implementations
                                     {
                                         var data = await result.Response.Content.ReadAsStringAsync();
                                         using var realmService = new RealmService<BookmarkRealmModel>();
-                                        // On success the stored data is replaced by the server
-                                        // reply and the row is marked synced. It keeps its
-                                        // temporary GUID key, and the next full sync replaces it
-                                        // under the server id.
+                                        // On success the row is stored again, synced, under the
+                                        // server id of the reply, as an online create stores it,
+                                        // so a later delete by that id finds it.
                                         realmService.UpdateFields(null, _ =>
                                         {
-                                            var model = realmService.Find(bookmark.CompositePK);
-                                            model.DataForEreader = data;
-                                            model.Action = DynamicResourceAction.None;
+                                            realmService.Delete(bookmark.CompositePK);
+                                            realmService.Upsert(GetBookmarkRealmModel(JObject.Parse(data), userEmail));
                                         });
                                     }
 

@@ -190,8 +190,8 @@ namespace AlvoVex.Services.Implementations
 
         /// <summary>
         /// Polls once per second for at most 30 attempts, so roughly 30 seconds plus request time.
-        /// It stops as soon as the list is non-empty. If every attempt returns an empty list, the
-        /// result has neither content nor an error.
+        /// It stops as soon as the list is non-empty. If no attempt returns links, the result
+        /// carries an error.
         /// </summary>
         async Task<NetworkResponse<List<OfflineUrl>>> GetOfflineUrlsList(long offlineSessionId)
         {
@@ -211,12 +211,13 @@ namespace AlvoVex.Services.Implementations
                     if (isFinished)
                     {
                         result.Content = offlineUrlsResponse.Content.Data.Attributes.OfflineUrls;
+                        result.Error = null;
                     }
                 }
                 else
                 {
-                    // A failed attempt does not end the loop. Polling continues, and this error
-                    // remains in the result even if a later attempt succeeds.
+                    // A failed attempt does not end the loop. Polling continues, and a later
+                    // attempt that returns links clears this error.
                     await result.SetFromNetworkResponse(offlineUrlsResponse);
                 }
                 if (!isFinished)
@@ -224,6 +225,11 @@ namespace AlvoVex.Services.Implementations
                     await Task.Delay(1000);
                     i++;
                 }
+            }
+
+            if (!isFinished && !result.IsErrorOccured())
+            {
+                result.Error = new NetworkErrorModel { Message = "Offline urls list is empty or wasn't generated" };
             }
 
             return result;

@@ -52,8 +52,8 @@ namespace AlvoVex.Services.Implementations
             {
                 try
                 {
-                    // Pending offline changes are sent first, because every local row for this
-                    // user and book is replaced below with what the server returns.
+                    // Pending offline changes are sent first, because the local rows for this user
+                    // and book are replaced below with what the server returns.
                     await ProcessQueue();
 
                     var authenticationData = _loginService.GetSavedAuthenticationModel();
@@ -64,9 +64,10 @@ namespace AlvoVex.Services.Implementations
 
                     string nextUrl = $"/api/v2/epublocationhistory/?epub={_backendOperationService.EpubId}&owner={authenticationData.PlatformOwnerId}";
 
-                    // Pages are followed through meta.next until the server returns null, a page
-                    // with no objects, or a non-success status. Rows from all pages are collected
-                    // before the database is touched.
+                    // Pages are followed through meta.next until the server returns null or a page
+                    // with no objects; a non-success status ends the sync unsuccessfully and leaves
+                    // the local rows as they are. Rows from all pages are collected before the
+                    // database is touched.
                     do
                     {
                         OperationResult response = await _backendOperationService.LoadExternalResource(new BackendOperation() { Url = new Uri(new Uri(Settings.PlatformBaseAddress), nextUrl), HttpMethod = HttpMethod.Get });
@@ -84,7 +85,6 @@ namespace AlvoVex.Services.Implementations
                             }
                             else
                             {
-                                nextUrl = null;
                                 if (dynamicResourceWrapper?.objects == null)
                                 {
                                     _errorTrackerService.TrackError(new DynamicOfflineResourceSyncStorageException(), new Dictionary<CrashProperty, object>
@@ -93,11 +93,12 @@ namespace AlvoVex.Services.Implementations
                                         { CrashProperty.StatusCode, response.Response.StatusCode },
                                     }, ErrorAttachmentLog.AttachmentWithText(await response.Response.Content.ReadAsStringAsync() ?? string.Empty, "content"));
                                 }
+                                nextUrl = null;
                             }
                         }
                         else
                         {
-                            nextUrl = null;
+                            return result;
                         }
                     }
                     while (nextUrl != null);
@@ -106,15 +107,15 @@ namespace AlvoVex.Services.Implementations
                     // it and leaves the local copy as it was.
                     using (var realmService = new RealmService<LocationHistoryRealmModel>())
                     {
-                        // Every row under the prefix is removed, whatever its Action, before the
-                        // server's rows are upserted in its place.
-                        realmService.DeleteCollection(realmService.GetAll(x => x.CompositePK.StartsWith(keyPrefix)));
-                        foreach (var lh in updatedAnnotationsData)
+                        // The rows under the prefix are removed before the server's rows are upserted
+                        // in their place. Rows still waiting in the queue are kept, unless the server
+                        // no longer holds the record they change.
+                        var serverIds = updatedAnnotationsData.Select(x => x.Value<string>("id")).ToList();
+                        realmService.DeleteCollection(realmService.GetAll(x => x.CompositePK.StartsWith(keyPrefix)).Where(x => x.Action == DynamicResourceAction.None || (x.Action != DynamicResourceAction.Create && !serverIds.Contains(x.Id))).ToList());
+                        foreach (var lh in updatedAnnotationsData.Select(x => GetLocationHistoryRealmModel(x, authenticationData.Email)).Where(x => realmService.Find(x.CompositePK) == null))
                         {
-                            realmService.Upsert(GetLocationHistoryRealmModel(lh, authenticationData.Email));
+                            realmService.Upsert(lh);
                         }
-                        // The sync counts as successful even when paging stopped early on a
-                        // non-success status.
                         result = true;
                     }
                 }
@@ -403,11 +404,12 @@ namespace AlvoVex.Services.Implementations
                                             string data = await responsePost.Response.Content.ReadAsStringAsync();
                                             using (var realmService = new RealmService<LocationHistoryRealmModel>())
                                             {
-                                                var updatedAnnotation = realmService.Find(bookmark.CompositePK);
-                                                realmService.UpdateFields(updatedAnnotation, ann =>
+                                                // Stored again, synced, under the server id of the
+                                                // reply, so a later change by that id finds it.
+                                                realmService.UpdateFields(null, _ =>
                                                 {
-                                                    updatedAnnotation.DataForEreader = data;
-                                                    updatedAnnotation.Action = DynamicResourceAction.None;
+                                                    realmService.Delete(bookmark.CompositePK);
+                                                    realmService.Upsert(GetLocationHistoryRealmModel(JObject.Parse(data), authenticationData.Email));
                                                 });
                                             }
                                         }

@@ -53,9 +53,12 @@ namespace AlvoVex.Services.Implementations
 
         public void Reinitialize()
         {
-            // Reinitialize clears and reloads without taking the lock that Add and Delete use.
-            _offlineKeys.Clear();
-            Initialize();
+            // Clears and reloads under the lock that Add and Delete use.
+            lock (lockObject)
+            {
+                _offlineKeys.Clear();
+                Initialize();
+            }
         }
 
         public void Add(string key, long bookId)
@@ -141,7 +144,7 @@ namespace AlvoVex.Services.Implementations
 
         /// <summary>
         /// Copies the whole file into memory so the file handle can be closed before the stream is
-        /// returned; failures are tracked and give null.
+        /// returned; failures are tracked and give null, even after a partial copy.
         /// </summary>
         public async Task<Stream> GetContent(long bookId, string key)
         {
@@ -155,15 +158,15 @@ namespace AlvoVex.Services.Implementations
 
                 try
                 {
-                    var fileStream = File.OpenRead(path);
+                    using var fileStream = File.OpenRead(path);
                     contentStream = new MemoryStream();
 
                     await fileStream.CopyToAsync(contentStream);
                     contentStream.Seek(0, SeekOrigin.Begin);
-                    fileStream.Dispose();
                 }
                 catch (Exception ex)
                 {
+                    contentStream = null;
                     Xamarin.Forms.DependencyService.Resolve<IErrorTrackerService>()?.TrackError(ex, new System.Collections.Generic.Dictionary<AlvoVex.Models.Infrastructure.CrashProperty, object>
                     {
                         { AlvoVex.Models.Infrastructure.CrashProperty.PlatformOwnedBookId, bookId.ToString() },

@@ -52,15 +52,15 @@ namespace AlvoVex.Services.Implementations
 
 				var newFilePath = Path.Combine(currentPath, offlineContent.FileName);
 	
-				var outputStream = File.OpenWrite(newFilePath);
+				// Create truncates an existing file, so no stale bytes follow the new content; the
+				// output is disposed on every path.
+				using var outputStream = File.Create(newFilePath);
 				
 				// Rewinds so the whole stream is copied even if the caller has already read it.
 				// This needs a seekable stream.
 				contentStream.Seek(0, SeekOrigin.Begin);
 				
 				contentStream.CopyTo(outputStream);
-
-				outputStream.Dispose();
 			}
 			finally
 			{
@@ -83,13 +83,11 @@ namespace AlvoVex.Services.Implementations
 
 				var newFilePath = Path.Combine(currentPath, offlineContent.FileName);
 	
-				var outputStream = File.OpenWrite(newFilePath);
+				await using var outputStream = File.Create(newFilePath);
 
 				contentStream.Seek(0, SeekOrigin.Begin);
 
 				await contentStream.CopyToAsync(outputStream);
-
-				await outputStream.DisposeAsync();
 			}
 			finally
 			{
