@@ -56,6 +56,7 @@ namespace AlvoVex.Droid.Dependencies
         {
             _dialog?.Dismiss();
             _mainPage.SizeChanged -= MainPageSizeChanged;
+            Xamarin.Forms.Platform.Android.Platform.GetRenderer(_loadingPage)?.Dispose();
         }
 
         /// <summary>
@@ -78,8 +79,12 @@ namespace AlvoVex.Droid.Dependencies
         private View GetNativeView()
         {
             // The page must be laid out at the main page size before rendering, otherwise the
-            // native view has no size.
+            // native view has no size. The size is kept, and the page's previous renderer is
+            // disposed.
+            _width = _mainPage.Width;
+            _height = _mainPage.Height;
             _loadingPage.Layout(new Rectangle(0, 0, _mainPage.Width, _mainPage.Height));
+            Xamarin.Forms.Platform.Android.Platform.GetRenderer(_loadingPage)?.Dispose();
             var renderer = Xamarin.Forms.Platform.Android.Platform.CreateRendererWithContext(_loadingPage, MainActivity.Context);
             Xamarin.Forms.Platform.Android.Platform.SetRenderer(_loadingPage, renderer);
             return renderer.View;

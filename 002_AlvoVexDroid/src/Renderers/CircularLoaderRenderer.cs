@@ -40,8 +40,7 @@ namespace AlvoVex.Droid.Renderers
                 return;
             }
             
-            // Stroke width is read from RingThickness once and cached, so a later RingThickness
-            // change repaints with the old width.
+            // Stroke width is read from RingThickness and cached until RingThickness changes.
             if (_paint == null)
             {
                 var density = Context.Resources.DisplayMetrics.Density;
@@ -177,6 +176,13 @@ namespace AlvoVex.Droid.Renderers
             {
                 _sizeChanged = true;
                 Invalidate();
+            }
+
+            // A new thickness drops the cached paint and the ring geometry it sized.
+            if (e.PropertyName == CircularLoader.RingThicknessProperty.PropertyName)
+            {
+                _paint = null;
+                _sizeChanged = true;
             }
         }
     }

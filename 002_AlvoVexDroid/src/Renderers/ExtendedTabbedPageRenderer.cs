@@ -85,10 +85,15 @@ namespace AlvoVex.Droid.Renderers
 
         /// <summary>
         /// The reading tab is fixed at position 1; it is disabled and faded to half alpha (128)
-        /// instead of hidden.
+        /// instead of hidden. Without the bottom bar there is no tab to change.
         /// </summary>
         private void SetStateForReadingNowTab()
         {
+            if (_bottomNavMenuView == null)
+            {
+                return;
+            }
+
             var isNeedToDisable = _tabbedPage.IsNeedToDisableReadingNowPage;
             var view = _bottomNavMenuView.GetChildAt(1) as BottomNavigationItemView;
             view.ItemData.SetEnabled(!isNeedToDisable);

@@ -265,9 +265,9 @@ namespace AlvoVex.Droid.Services
                 return new WebResourceResponse("text/plain", "utf-8", 500 , "Unsupported Response Status Code", new Dictionary<string, string>(), null);
             }
 
-            // Content-Encoding, not a charset, is passed as the encoding; null when absent.
+            // The charset of the Content-Type is passed as the encoding; null when absent.
             var contentType = httpResponseMessage.Content?.Headers.ContentType?.MediaType;
-            var encoding = httpResponseMessage.Content?.Headers.ContentEncoding?.FirstOrDefault();
+            var encoding = httpResponseMessage.Content?.Headers.ContentType?.CharSet;
             Stream responseStream = httpResponseMessage.Content == null ? null : await httpResponseMessage.Content.ReadAsStreamAsync();
             // Empty reason phrases are replaced by the enum name, for example "NotFound".
             var responseMessage = string.IsNullOrWhiteSpace(httpResponseMessage.ReasonPhrase) ? httpResponseMessage.StatusCode.ToString() : httpResponseMessage.ReasonPhrase;

@@ -54,8 +54,22 @@ namespace AlvoVex.Droid.Views
             _actionClick = actionClick;
         }
 
+        /// <summary>
+        /// Used by the system when it recreates the fragment, on rotation or process restore. The
+        /// actions and the callback are gone then, so the sheet closes itself.
+        /// </summary>
+        public ActionSheetDialog()
+        {
+        }
+
         public override View OnCreateView(LayoutInflater inflater, ViewGroup container, Bundle savedInstanceState)
         {
+            if (_actionSheetModels == null)
+            {
+                Dismiss();
+                return null;
+            }
+
             var view = inflater.Inflate(Resource.Layout.bottomsheetfragment, null);
 
             view.ContentDescription = "ActionSheet";
@@ -120,6 +134,12 @@ namespace AlvoVex.Droid.Views
                     int resId = _context.Resources.GetIdentifier(item.IconName, "drawable", Application.Context.ApplicationInfo.PackageName);
                     iconView.SetImageResource(resId);
                     view.ContentDescription = item.Title;
+                }
+                else
+                {
+                    // A recycled row may still show the icon of the action it had before.
+                    view.FindViewById<ImageView>(Resource.Id.actionSheetRowIcon).SetImageResource(0);
+                    view.ContentDescription = null;
                 }
 
                 return view;
