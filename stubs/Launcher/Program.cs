@@ -305,17 +305,7 @@ namespace Launcher
         /// </summary>
         static string Reads(VisualElement element)
         {
-            switch (element)
-            {
-                case Label label:
-                    return label.FormattedText?.ToString() ?? label.Text;
-                case Button button:
-                    return button.Text;
-                case Entry entry:
-                    return entry.Placeholder;
-                default:
-                    return null;
-            }
+            return element is Entry entry ? entry.Placeholder : Host.TextOf(element);
         }
 
         /// <summary>

@@ -118,11 +118,11 @@ namespace AlvoVex.Tests
                 : linksNeverCome ? (200, "{\"data\":{\"attributes\":{\"offline_urls\":[]}}}")
                 : Interlocked.Increment(ref polls) == 1 ? (500, "{}") : null;
 
-            var ended = DownloadEnded(book);
+            var ended = DownloadEnded(book.Id);
             Tap(BookControl(shelf, book, "NonDownloadedImage"));
 
             Assert.True(ended.Wait(TimeSpan.FromSeconds(60)), "the download attempt ends");
-            Assert.Equal(linksNeverCome ? BookState.NotDownloaded : BookState.Downloaded, ended.Result);
+            Assert.Equal(linksNeverCome ? BookState.NotDownloaded : BookState.Downloaded, ended.Result.BookState);
             if (linksNeverCome)
             {
                 Assert.Equal(StringResources.DownloadingErrorMessage, WaitForAlert().Text);
@@ -133,20 +133,12 @@ namespace AlvoVex.Tests
         public void DownloadOfABookNoLongerStoredEndsWithAnError()
         {
             Start();
-            var manager = AppContainer.Resolve<IDownloadManager>();
-            var ended = new TaskCompletionSource<DownloadError>(TaskCreationOptions.RunContinuationsAsynchronously);
-            manager.BookDownloaded += (sender, e) =>
-            {
-                if (e.PlatformOwnedBookId == 7999)
-                {
-                    ended.TrySetResult(e.DownloadError);
-                }
-            };
+            var ended = DownloadEnded(7999);
 
-            manager.EnqueBookAndStartDownload(new BookRealmModel { UserEmail = AppFixture.Reader, PlatformOwnedBookId = 7999 }.CreateCompositePK(), 0);
+            AppContainer.Resolve<IDownloadManager>().EnqueBookAndStartDownload(new BookRealmModel { UserEmail = AppFixture.Reader, PlatformOwnedBookId = 7999 }.CreateCompositePK(), 0);
 
-            Assert.True(ended.Task.Wait(AppFixture.Timeout), "the download attempt ends");
-            Assert.Equal(DownloadError.CommonError, ended.Task.Result);
+            Assert.Equal(BookState.NotDownloaded, Wait(ended));
+            Assert.Equal(DownloadError.CommonError, ended.Result.DownloadError);
         }
 
         [Fact]
@@ -177,12 +169,12 @@ namespace AlvoVex.Tests
             var shelf = Start();
             var book = NotDownloaded(shelf, AppFixture.Lighthouse);
 
-            var ended = DownloadEnded(book);
+            var ended = DownloadEnded(book.Id);
             Tap(BookControl(shelf, book, "NonDownloadedImage"));
             Ui(() => Leave(asleep, true));
             Assert.Equal(BookState.DownloadSuspended, Wait(ended));
 
-            ended = DownloadEnded(book);
+            ended = DownloadEnded(book.Id);
             Ui(() => Leave(asleep, false));
             Assert.Equal(BookState.Downloaded, Wait(ended));
         }
@@ -334,39 +326,39 @@ namespace AlvoVex.Tests
             }
         }
 
-        private static Task<BookState> DownloadEnded(BookItemViewModel book)
+        private static Task<BookDownloadedEventArgs> DownloadEnded(long platformOwnedBookId)
         {
-            var ended = new TaskCompletionSource<BookState>(TaskCreationOptions.RunContinuationsAsynchronously);
+            var ended = new TaskCompletionSource<BookDownloadedEventArgs>(TaskCreationOptions.RunContinuationsAsynchronously);
             var manager = AppContainer.Resolve<IDownloadManager>();
             EventHandler<BookDownloadedEventArgs> handler = null;
             handler = (sender, e) =>
             {
-                if (e.PlatformOwnedBookId == book.Id)
+                if (e.PlatformOwnedBookId == platformOwnedBookId)
                 {
                     manager.BookDownloaded -= handler;
-                    ended.TrySetResult(e.BookState);
+                    ended.TrySetResult(e);
                 }
             };
             manager.BookDownloaded += handler;
             return ended.Task;
         }
 
-        private static BookState Wait(Task<BookState> ended)
+        private static BookState Wait(Task<BookDownloadedEventArgs> ended)
         {
             Assert.True(ended.Wait(AppFixture.Timeout), "the download attempt ends");
-            return ended.Result;
+            return ended.Result.BookState;
         }
 
         private static BookState TapAndWait(Page shelf, BookItemViewModel book, string automationId)
         {
-            var ended = DownloadEnded(book);
+            var ended = DownloadEnded(book.Id);
             Tap(BookControl(shelf, book, automationId));
             return Wait(ended);
         }
 
         private static void StartAndPause(Page shelf, BookItemViewModel book)
         {
-            var ended = DownloadEnded(book);
+            var ended = DownloadEnded(book.Id);
             Tap(BookControl(shelf, book, "NonDownloadedImage"));
             Tap(BookControl(shelf, book, "DownloadProgress"));
             Assert.Equal(BookState.DownloadPaused, Wait(ended));

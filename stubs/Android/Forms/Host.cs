@@ -702,7 +702,10 @@ namespace Xamarin.Forms.Platform.Android
             }
         }
 
-        static string TextOf(VisualElement element)
+        /// <summary>
+        /// What the element reads: a label's or button's text.
+        /// </summary>
+        public static string TextOf(VisualElement element)
         {
             switch (element)
             {
