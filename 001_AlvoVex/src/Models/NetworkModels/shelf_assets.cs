@@ -99,7 +99,7 @@ namespace AlvoVex.Models.NetworkModels
         public object Data { get; set; }
     }
 
-    public class Data2
+    public class UserData
     {
         [JsonProperty("type")]
         public string Type { get; set; }
@@ -111,7 +111,7 @@ namespace AlvoVex.Models.NetworkModels
     public class User
     {
         [JsonProperty("data")]
-        public Data2 Data { get; set; }
+        public UserData Data { get; set; }
     }
 
     public class Relationships

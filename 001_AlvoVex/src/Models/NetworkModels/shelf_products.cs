@@ -113,10 +113,10 @@ namespace AlvoVex.Models.NetworkModels
     }
 
     /// <summary>
-    /// Data3 through Data7 share the same shape but are kept as separate types, one per
+    /// The data types below share the same shape but are kept as separate types, one per
     /// relationship.
     /// </summary>
-    public class Data3
+    public class CatalogItemData
     {
         [JsonProperty("type")]
         public string Type { get; set; }
@@ -128,10 +128,10 @@ namespace AlvoVex.Models.NetworkModels
     public class CatalogItem
     {
         [JsonProperty("data")]
-        public Data3 Data { get; set; }
+        public CatalogItemData Data { get; set; }
     }
 
-    public class Data4
+    public class ClassroomData
     {
         [JsonProperty("type")]
         public string Type { get; set; }
@@ -143,10 +143,10 @@ namespace AlvoVex.Models.NetworkModels
     public class Classroom
     {
         [JsonProperty("data")]
-        public Data4 Data { get; set; }
+        public ClassroomData Data { get; set; }
     }
 
-    public class Data5
+    public class InternalInfoData
     {
         [JsonProperty("type")]
         public string Type { get; set; }
@@ -158,7 +158,7 @@ namespace AlvoVex.Models.NetworkModels
     public class InternalInfo
     {
         [JsonProperty("data")]
-        public Data5 Data { get; set; }
+        public InternalInfoData Data { get; set; }
     }
 
     public class ProductFiles
@@ -170,7 +170,7 @@ namespace AlvoVex.Models.NetworkModels
         public List<object> Data { get; set; }
     }
 
-    public class Data6
+    public class LowestOfferingData
     {
         [JsonProperty("type")]
         public string Type { get; set; }
@@ -182,10 +182,10 @@ namespace AlvoVex.Models.NetworkModels
     public class LowestOffering
     {
         [JsonProperty("data")]
-        public Data6 Data { get; set; }
+        public LowestOfferingData Data { get; set; }
     }
 
-    public class Data7
+    public class ProductDetailsData
     {
         [JsonProperty("type")]
         public string Type { get; set; }
@@ -197,10 +197,10 @@ namespace AlvoVex.Models.NetworkModels
     public class ProductDetails
     {
         [JsonProperty("data")]
-        public Data7 Data { get; set; }
+        public ProductDetailsData Data { get; set; }
     }
 
-    public class Relationships2
+    public class ProductRelationships
     {
         [JsonProperty("product_details")]
         public ProductDetails ProductDetails { get; set; }
@@ -221,7 +221,7 @@ namespace AlvoVex.Models.NetworkModels
         public BookProduct Product { get; set; }
 
         [JsonProperty("relationships")]
-        public Relationships2 Relationships { get; set; }
+        public ProductRelationships Relationships { get; set; }
     }
 
     /// <summary>

@@ -3,7 +3,7 @@ using System.Linq;
 
 namespace AlvoVex.Extensions
 {
-    public static class StingExtension
+    public static class StringExtension
     {
         /// <summary>
         /// A null element becomes an empty string in the result.
