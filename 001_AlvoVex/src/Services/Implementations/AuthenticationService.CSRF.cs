@@ -21,7 +21,7 @@ namespace AlvoVex.Services.Implementations
 
             var csrfRequestFactory = new Func<HttpRequestMessage>(
                 () => ComposeRequest(HttpMethod.Get, MethodsPaths.CSRFService));
-            result = await ProcessRequestAsync<UserMeNetworkModel>(csrfRequestFactory, true); ;
+            result = await ProcessRequestAsync<UserMeNetworkModel>(csrfRequestFactory, true);
 
             // The token is stored only on success, so a failed call keeps any previously stored
             // token.

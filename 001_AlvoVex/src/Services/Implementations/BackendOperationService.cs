@@ -614,7 +614,6 @@ namespace AlvoVex.Services.Implementations
 
         void ConnectivityChanged(object sender, Xamarin.Essentials.ConnectivityChangedEventArgs e)
         {
-            var access = e.NetworkAccess;
         }
 
         #endregion // Connectivity

@@ -145,9 +145,9 @@ namespace AlvoVex.Services.Implementations
             }
 
             using (var backendOperationService = AppContainer.Resolve<IBackendOperationService>(
-                ("bookId", (object)bookModel.PlatformOwnedBookId),
-                ("epubId", (object)epubId),
-                ("sessionId", (object)null)))
+                ("bookId", bookModel.PlatformOwnedBookId),
+                ("epubId", epubId),
+                ("sessionId", null)))
             {
                 // The book is reported as downloaded only after the offline resource storage sync
                 // succeeds.
@@ -420,7 +420,7 @@ namespace AlvoVex.Services.Implementations
                     _offlineService.Add(path, platformOwnedBookId);
 
                     progressService?.AddOneAndReport(contentUrl);
-                }, 10, downloadElement.CancellationToken);
+                }, Settings.MaxDegreeOfParallelismToDownload, downloadElement.CancellationToken);
             }
             catch (OperationCanceledException)
             { /* should not throw exception, but cover, just in case */ }

@@ -301,19 +301,19 @@ namespace AlvoVex.Services.Implementations
                 // This query is deferred. It is run both by the loop and by DeleteCollection, so
                 // the stored content is removed while the rows, and their PlatformOwnedBookId,
                 // still exist.
-                var downloadedBrokenBooks = realmService.GetAll()
+                var storedBooks = realmService.GetAll()
                                                           .Where(b => booksToDelete.Exists(deleteBook => b.CompositePK == deleteBook.CompositePK));
 
-                foreach (BookRealmModel brokenBook in downloadedBrokenBooks)
+                foreach (BookRealmModel storedBook in storedBooks)
                 {
                     // Only books in the Downloaded state have local content to remove. Other
                     // states just lose their row.
-                    if (brokenBook.BookState == BookState.Downloaded)
+                    if (storedBook.BookState == BookState.Downloaded)
                     {
-                        _bookDownloadService.DeleteLocalOfflineContent(brokenBook.PlatformOwnedBookId);
+                        _bookDownloadService.DeleteLocalOfflineContent(storedBook.PlatformOwnedBookId);
                     }
                 }
-                realmService.DeleteCollection(downloadedBrokenBooks);
+                realmService.DeleteCollection(storedBooks);
             }
         }
 

@@ -460,7 +460,7 @@ namespace AlvoVex.Services.Implementations
                                 case DynamicResourceAction.Update:
                                     break;
                                 case DynamicResourceAction.Delete:
-                                    var result2 = await backendOperationService.LoadExternalResource(
+                                    var deleteResult = await backendOperationService.LoadExternalResource(
                                         new BackendOperation()
                                         {
                                             Url = new Uri(new Uri(Settings.PlatformBaseAddress), "/api/v2/epubbookmark/" + bookmark.Id + "/"),
@@ -468,7 +468,7 @@ namespace AlvoVex.Services.Implementations
                                         });
                                     // On failure the row stays queued and is retried on the next
                                     // replay.
-                                    if (result2.Response.IsSuccessStatusCode)
+                                    if (deleteResult.Response.IsSuccessStatusCode)
                                     {
                                         using var realmService = new RealmService<BookmarkRealmModel>();
                                         realmService.Delete(bookmark.CompositePK);

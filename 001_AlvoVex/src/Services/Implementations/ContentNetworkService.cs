@@ -42,7 +42,6 @@ namespace AlvoVex.Services.Implementations
 
         public async Task<NetworkResponse<MobileViewerResponse>> GetMobileViewerResponse(long platformOwnedBookId)
         {
-            var result = new NetworkResponse<MobileViewerResponse>();
             // The request is built inside a factory rather than once, so ProcessRequestAsync can
             // create a fresh message each time it needs one.
             Func<HttpRequestMessage> creator = () => { return ComposeRequest(HttpMethod.Get, Methods.GetMobileViewer(platformOwnedBookId)); };
@@ -62,11 +61,11 @@ namespace AlvoVex.Services.Implementations
             // null-conditional.
             var performanceTrace = tracePerformance ? _perfomanceMonitoringService.StartTrace(PerformanceTraceName.BookOpenOnline) : null;
 
-            var r1 = await GetMobileViewerResponse(platformOwnedBookId);
+            var viewerSessionResponse = await GetMobileViewerResponse(platformOwnedBookId);
             performanceTrace?.PutMetric(PerformanceMetricName.GetMobileViewerResponse);
-            if (!r1.IsErrorOccured())
+            if (!viewerSessionResponse.IsErrorOccured())
             {
-                var mobileViewerResponse = r1.Content!;
+                var mobileViewerResponse = viewerSessionResponse.Content!;
                 var mobileViewerModel = new MobileViewerModel
                 {
                     SessionId = mobileViewerResponse.SessionId,
@@ -81,10 +80,10 @@ namespace AlvoVex.Services.Implementations
                 Func<HttpRequestMessage> creator = () => { return ComposeRequest(HttpMethod.Get, mobileViewerResponse.ReaderUrl); };
                 // Unlike the viewer-session call, this request enables the trial and subscription
                 // checks.
-                var r2 = await ProcessRequestAsync(creator, shouldCheckTrialPeriod: true, shouldCheckSubscriptionPeriod: true);
-                if (!r2.IsErrorOccured())
+                var readerPageResponse = await ProcessRequestAsync(creator, shouldCheckTrialPeriod: true, shouldCheckSubscriptionPeriod: true);
+                if (!readerPageResponse.IsErrorOccured())
                 {
-                    var htmlValue = await r2.Response!.Content.ReadAsStringAsync();
+                    var htmlValue = await readerPageResponse.Response!.Content.ReadAsStringAsync();
                     mobileViewerModel.IndexHTMLBody = htmlValue;
                     // RedirectUrl is derived from ReaderUrl through Settings rather than being
                     // ReaderUrl itself.
@@ -94,13 +93,13 @@ namespace AlvoVex.Services.Implementations
                 }
                 else
                 {
-                    await result.SetFromNetworkResponse(r2);
+                    await result.SetFromNetworkResponse(readerPageResponse);
                 }
 
             }
             else
             {
-                await result.SetFromNetworkResponse(r1);
+                await result.SetFromNetworkResponse(viewerSessionResponse);
             }
 
             // On success the still-running trace is handed to the caller through the model, and
@@ -124,7 +123,6 @@ namespace AlvoVex.Services.Implementations
             // carries the same value. If SetDeviceUuid has not run, this is the empty string.
             var deviceUuid = _deviceInfoService.GetDeviceUuid();
 
-            var result = new NetworkResponse<DeviceInfoResponse>();
             Func<HttpRequestMessage> creator = () =>
             {
                 var message = ComposeRequest(HttpMethod.Post, Methods.SendDeviceInfo());
@@ -140,13 +138,13 @@ namespace AlvoVex.Services.Implementations
         /// Creates an offline session for the book, then polls until the server has file links for
         /// it. performanceTrace is dereferenced without a null check, so callers must pass one.
         /// </summary>
-        public async Task<NetworkResponse<OfflineResponse>> GetOfflineUrlsForBook(long platformOwnedBookId, IPerformanceTrace performanceTrace, string? userId)
+        public async Task<NetworkResponse<OfflineResponse>> GetOfflineUrlsForBook(long platformOwnedBookId, IPerformanceTrace performanceTrace, string? deviceInfoId)
         {
             var result = new NetworkResponse<OfflineResponse>();
             Func<HttpRequestMessage> creator = () =>
             {
                 var message = ComposeRequest(HttpMethod.Post, Methods.OfflineSession);
-                var json = OfflineSession.GetJSONRepresentation(platformOwnedBookId, userId);
+                var json = OfflineSession.GetJSONRepresentation(platformOwnedBookId, deviceInfoId);
                 message.Content = new StringContent(json, Encoding.UTF8, "application/vnd.api+json");
                 return message;
             };
@@ -267,7 +265,6 @@ namespace AlvoVex.Services.Implementations
         /// </summary>
         public async Task<NetworkResponse> InvalidateOfflineSession(long offlineSessionId)
         {
-            var result = new NetworkResponse();
             Func<HttpRequestMessage> creator = () =>
             {
                 var message = ComposeRequest(HttpMethod.Patch, Methods.OfflineSessionPatch(offlineSessionId));
@@ -324,10 +321,10 @@ namespace AlvoVex.Services.Implementations
                     public class DeviceInfo
                     {
                         [JsonProperty("data")]
-                        public Data2 Data { get; set; }
+                        public DeviceInfoData Data { get; set; }
                     }
 
-                    public class Data2
+                    public class DeviceInfoData
                     {
                         [JsonProperty("type")]
                         public string Type { get; set; }
@@ -339,10 +336,10 @@ namespace AlvoVex.Services.Implementations
             }
 
             /// <summary>
-            /// userId is sent as the DeviceInfo relationship id. A null value is passed through as
+            /// deviceInfoId is sent as the DeviceInfo relationship id. A null value is passed through as
             /// is.
             /// </summary>
-            public static string GetJSONRepresentation(long bookId, string? userId)
+            public static string GetJSONRepresentation(long bookId, string? deviceInfoId)
             {
                 var request = new OfflineSession
                 {
@@ -357,10 +354,10 @@ namespace AlvoVex.Services.Implementations
                         {
                             DeviceInfoProperty = new OfflineSession.Content.Relationships.DeviceInfo
                             {
-                                Data = new OfflineSession.Content.Relationships.Data2
+                                Data = new OfflineSession.Content.Relationships.DeviceInfoData
                                 {
                                     Type = "DeviceInfo",
-                                    Id = userId,
+                                    Id = deviceInfoId,
                                 }
                             }
                         }

@@ -60,7 +60,7 @@ namespace AlvoVex.Services.Implementations
                     // This key prefix matches the one from CreateCompositePKPrefix, so the delete
                     // below covers exactly this user's rows for this book.
                     string keyPrefix = $"{authenticationData.Email?.ToUpperInvariant()};{_backendOperationService.BookId};";
-                    List<JToken> updatedAnnotationsData = new List<JToken>();
+                    List<JToken> updatedLocationHistoryData = new List<JToken>();
 
                     string nextUrl = $"/api/v2/epublocationhistory/?epub={_backendOperationService.EpubId}&owner={authenticationData.PlatformOwnerId}";
 
@@ -80,7 +80,7 @@ namespace AlvoVex.Services.Implementations
                             // content.
                             if (dynamicResourceWrapper?.objects?.Count > 0)
                             {
-                                updatedAnnotationsData.AddRange(dynamicResourceWrapper.objects);
+                                updatedLocationHistoryData.AddRange(dynamicResourceWrapper.objects);
                                 nextUrl = dynamicResourceWrapper.meta.next;
                             }
                             else
@@ -110,9 +110,9 @@ namespace AlvoVex.Services.Implementations
                         // The rows under the prefix are removed before the server's rows are upserted
                         // in their place. Rows still waiting in the queue are kept, unless the server
                         // no longer holds the record they change.
-                        var serverIds = updatedAnnotationsData.Select(x => x.Value<string>("id")).ToList();
+                        var serverIds = updatedLocationHistoryData.Select(x => x.Value<string>("id")).ToList();
                         realmService.DeleteCollection(realmService.GetAll(x => x.CompositePK.StartsWith(keyPrefix)).Where(x => x.Action == DynamicResourceAction.None || (x.Action != DynamicResourceAction.Create && !serverIds.Contains(x.Id))).ToList());
-                        foreach (var lh in updatedAnnotationsData.Select(x => GetLocationHistoryRealmModel(x, authenticationData.Email)).Where(x => realmService.Find(x.CompositePK) == null))
+                        foreach (var lh in updatedLocationHistoryData.Select(x => GetLocationHistoryRealmModel(x, authenticationData.Email)).Where(x => realmService.Find(x.CompositePK) == null))
                         {
                             realmService.Upsert(lh);
                         }
@@ -131,14 +131,14 @@ namespace AlvoVex.Services.Implementations
         /// Builds a local row from one server object. The whole JSON is kept as DataForEreader, and
         /// Id comes from its "id" field. Action defaults to None, meaning nothing is queued.
         /// </summary>
-        private LocationHistoryRealmModel GetLocationHistoryRealmModel(JToken annotation, string userEmail, DynamicResourceAction action = DynamicResourceAction.None)
+        private LocationHistoryRealmModel GetLocationHistoryRealmModel(JToken locationHistory, string userEmail, DynamicResourceAction action = DynamicResourceAction.None)
         {
             var realmModel = new LocationHistoryRealmModel
             {
                 UserEmail = userEmail,
                 BookId = _backendOperationService.BookId,
-                Id = annotation.Value<string>("id"),
-                DataForEreader = annotation.ToString(),
+                Id = locationHistory.Value<string>("id"),
+                DataForEreader = locationHistory.ToString(),
                 Action = action,
             };
             return realmModel.CreateCompositePK();
@@ -182,7 +182,7 @@ namespace AlvoVex.Services.Implementations
                         .Where(x => !string.IsNullOrWhiteSpace(x.DataForEreader))
                         .ToList();
 
-                    var annotationsOrdered = locationHistories
+                    var recordsOrdered = locationHistories
                         .Select(lh => JsonConvertHelper.DeserializeObject<LocationHistoryRecord>(lh.DataForEreader))
                         .OrderByDescending(lhr => lhr.LastModified)
                         .ToList();
@@ -190,7 +190,7 @@ namespace AlvoVex.Services.Implementations
                     // Rows are ordered newest LastModified first by matching each row's Id to its
                     // index in the sorted records. An Id with no match gets -1 and sorts to the
                     // front.
-                    locationHistories = locationHistories.OrderBy(lhe => annotationsOrdered.FindIndex(x => x.Id == lhe.Id)).ToList();
+                    locationHistories = locationHistories.OrderBy(lhe => recordsOrdered.FindIndex(x => x.Id == lhe.Id)).ToList();
 
                     // The reply imitates a single server page that holds every row: total_count
                     // equals the row count and next is null, so the reader does not ask for more.
@@ -226,7 +226,6 @@ namespace AlvoVex.Services.Implementations
                     if (result.Response.IsSuccessStatusCode)
                     {
                         string backendData = await result.Response.Content.ReadAsStringAsync();
-                        string id = JObject.Parse(backendData).Value<string>("id");
 
                         using (var realmService = new RealmService<LocationHistoryRealmModel>())
                         {
@@ -240,17 +239,17 @@ namespace AlvoVex.Services.Implementations
                 if (result?.Response.IsSuccessStatusCode != true)
                 {
                     var data = Encoding.UTF8.GetString(backendOperation.Body);
-                    var annotation = JObject.Parse(data);
+                    var locationHistory = JObject.Parse(data);
                     // Offline records get a local GUID as their id. The original body, without
                     // that id, is kept as DataForBackend for the later POST from the queue.
                     string id = Guid.NewGuid().ToString();
-                    annotation.Add("id", id);
-                    var dataForEreader = annotation.ToString();
+                    locationHistory.Add("id", id);
+                    var dataForEreader = locationHistory.ToString();
 
                     using (var realmService = new RealmService<LocationHistoryRealmModel>())
                     {
                         // Stored under its local id and marked Create, so the queue posts it later.
-                        var lhr = GetLocationHistoryRealmModel(annotation, userEmail, DynamicResourceAction.Create);
+                        var lhr = GetLocationHistoryRealmModel(locationHistory, userEmail, DynamicResourceAction.Create);
                         lhr.DataForBackend = data;
                         realmService.Upsert(lhr);
 
@@ -301,12 +300,12 @@ namespace AlvoVex.Services.Implementations
                 if (result?.Response.IsSuccessStatusCode != true)
                 {
                     var data = Encoding.UTF8.GetString(backendOperation.Body);
-                    var annotation = JObject.Parse(data);
-                    annotation.Add("id", id);
+                    var locationHistory = JObject.Parse(data);
+                    locationHistory.Add("id", id);
                     // A UTC timestamp with microseconds is added, so the GET ordering by
                     // LastModified places this edit among the server's records.
-                    annotation.Add("last_modified", DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss.ffffff"));
-                    var dataForEreader = annotation.ToString();
+                    locationHistory.Add("last_modified", DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss.ffffff"));
+                    var dataForEreader = locationHistory.ToString();
 
                     using (var realmService = new RealmService<LocationHistoryRealmModel>())
                     {
@@ -377,16 +376,16 @@ namespace AlvoVex.Services.Implementations
                     {
                         // Queued rows are copied into plain values before any await, so no live
                         // database object is held across the network calls.
-                        var bookmarks = realmServiceOuter.GetAll(x => x.CompositePK.StartsWith(keyPrefix) && x.ActionRaw != (int)DynamicResourceAction.None)
+                        var locationHistories = realmServiceOuter.GetAll(x => x.CompositePK.StartsWith(keyPrefix) && x.ActionRaw != (int)DynamicResourceAction.None)
                             .Select(x => new { x.CompositePK, x.Action, x.DataForBackend, x.Id })
                             .ToList();
-                        foreach (var bookmark in bookmarks)
+                        foreach (var locationHistory in locationHistories)
                         {
                             // Each item has its own try, so one failed send is reported and the
                             // loop continues with the rest.
                             try
                             {
-                                switch (bookmark.Action)
+                                switch (locationHistory.Action)
                                 {
                                     case DynamicResourceAction.Create:
                                         var responsePost = await _backendOperationService.LoadExternalResource(new BackendOperation
@@ -394,7 +393,7 @@ namespace AlvoVex.Services.Implementations
                                             Url = new Uri(new Uri(Settings.PlatformBaseAddress), $"/api/v2/epublocationhistory/"),
                                             HttpMethod = HttpMethod.Post,
                                             Headers = new Dictionary<string, string>(StringComparer.InvariantCultureIgnoreCase) { { "Content-Type", "application/json; utf-8" } },
-                                            Body = Encoding.UTF8.GetBytes(bookmark.DataForBackend),
+                                            Body = Encoding.UTF8.GetBytes(locationHistory.DataForBackend),
                                         });
 
                                         // On a failed POST the row is left as it was and stays in
@@ -408,7 +407,7 @@ namespace AlvoVex.Services.Implementations
                                                 // reply, so a later change by that id finds it.
                                                 realmService.UpdateFields(null, _ =>
                                                 {
-                                                    realmService.Delete(bookmark.CompositePK);
+                                                    realmService.Delete(locationHistory.CompositePK);
                                                     realmService.Upsert(GetLocationHistoryRealmModel(JObject.Parse(data), authenticationData.Email));
                                                 });
                                             }
@@ -417,10 +416,10 @@ namespace AlvoVex.Services.Implementations
                                     case DynamicResourceAction.Update:
                                         var responsePut = await _backendOperationService.LoadExternalResource(new BackendOperation
                                         {
-                                            Url = new Uri(new Uri(Settings.PlatformBaseAddress), $"/api/v2/epublocationhistory/{bookmark.Id}/"),
+                                            Url = new Uri(new Uri(Settings.PlatformBaseAddress), $"/api/v2/epublocationhistory/{locationHistory.Id}/"),
                                             HttpMethod = HttpMethod.Put,
                                             Headers = new Dictionary<string, string>(StringComparer.InvariantCultureIgnoreCase) { { "Content-Type", "application/json; utf-8" } },
-                                            Body = Encoding.UTF8.GetBytes(bookmark.DataForBackend),
+                                            Body = Encoding.UTF8.GetBytes(locationHistory.DataForBackend),
                                         });
 
                                         // After a successful PUT, the server's reply is stored and
@@ -433,9 +432,9 @@ namespace AlvoVex.Services.Implementations
                                             {
                                                 realmService.UpdateFields(null, _ =>
                                                 {
-                                                    var updatedAnnotation = realmService.Find(bookmark.CompositePK);
-                                                    updatedAnnotation.DataForEreader = data;
-                                                    updatedAnnotation.Action = DynamicResourceAction.None;
+                                                    var updatedLocationHistory = realmService.Find(locationHistory.CompositePK);
+                                                    updatedLocationHistory.DataForEreader = data;
+                                                    updatedLocationHistory.Action = DynamicResourceAction.None;
                                                 });
                                             }
                                         }
@@ -443,7 +442,7 @@ namespace AlvoVex.Services.Implementations
                                     default:
                                         // Any other action, Remove included, is reported by the
                                         // catch below and left in the queue.
-                                        throw new NotImplementedException($"Action \"{bookmark.Action}\" is not implemented");
+                                        throw new NotImplementedException($"Action \"{locationHistory.Action}\" is not implemented");
                                 }
                             }
                             catch (Exception ex)

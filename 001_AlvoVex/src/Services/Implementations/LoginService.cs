@@ -61,14 +61,14 @@ namespace AlvoVex.Services.Implementations
 
             if (!userMeModelResult.IsErrorOccured())
             {
-                var sessionId = userMeModelResult.Content.Data.Attributes.CSRFToken;
+                var csrfToken = userMeModelResult.Content.Data.Attributes.CSRFToken;
 
-                if (string.IsNullOrEmpty(sessionId))
+                if (string.IsNullOrEmpty(csrfToken))
                 {
                     return null;
                 }
 
-                result = await _authService.Login(email, password, sessionId, twoFactorCode);
+                result = await _authService.Login(email, password, csrfToken, twoFactorCode);
 
                 if (!result.IsErrorOccured())
                 {

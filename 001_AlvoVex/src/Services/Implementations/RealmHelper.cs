@@ -85,7 +85,7 @@ namespace AlvoVex.Services.Implementations
             var newBooks = migration.NewRealm.All<BookRealmModel>();
             var oldBooks = migration.OldRealm.All("BookRealmModel");
             var oldAnns = migration.OldRealm.All("AnnotationRealmModel");
-            var oldBoks = migration.OldRealm.All("BookmarkRealmModel");
+            var oldBookmarks = migration.OldRealm.All("BookmarkRealmModel");
             var oldLocs = migration.OldRealm.All("LocationHistoryRealmModel");
             
             // Old CPK types
@@ -160,7 +160,7 @@ namespace AlvoVex.Services.Implementations
                 }
 
                 // Process Bookmarks
-                var userBookmarks = oldBoks.AsEnumerable().Where(a => a.BookId == newBook.BookId);
+                var userBookmarks = oldBookmarks.AsEnumerable().Where(a => a.BookId == newBook.BookId);
                 for(int j = 0; j < userBookmarks.Count(); j++) {
                     var bookmark = userBookmarks.ElementAt(j);
 

@@ -59,7 +59,7 @@ namespace AlvoVex.Services.Implementations
 			}
 			catch (Exception ex)
 			{
-				var ignoreExceptionTracking = false;
+				var trackException = false;
 
 				// At most one tracker report per minute for each T, however many services fail at
 				// once. The alert below is still shown on every failure.
@@ -67,12 +67,12 @@ namespace AlvoVex.Services.Implementations
 				{
 					if (DateTime.UtcNow > _lastReportedConstructorException + _constructorExceptionReportWindow)
 					{
-						ignoreExceptionTracking = true;
+						trackException = true;
 						_lastReportedConstructorException = DateTime.UtcNow;
 					}
 				}
 
-				if (ignoreExceptionTracking)
+				if (trackException)
 				{
 					DependencyService.Resolve<IErrorTrackerService>()?.TrackError(new RealmServiceGetInstanceException(ex, _instanceCounter));
 				}

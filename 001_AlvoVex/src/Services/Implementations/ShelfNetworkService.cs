@@ -18,8 +18,6 @@ namespace AlvoVex.Services.Implementations
 
 		public async Task<NetworkResponse<ShelfAssetsModel>> GetSubscriptions()
 		{
-			var response = new NetworkResponse<ShelfAssetsModel>();
-						
 			// A factory is passed instead of a single message, so a fresh HttpRequestMessage can
 			// be built whenever one is needed. A message cannot be sent twice.
 			Func<HttpRequestMessage> requestFunc = () => ComposeRequest(HttpMethod.Get, Methods.Assets());

@@ -13,10 +13,10 @@ namespace AlvoVex.Services.Interfaces
         Task<NetworkResponse<MobileViewerResponse>> GetMobileViewerResponse(long platformOwnedBookId);
         Task<NetworkResponse<MobileViewerModel>> GetMobileViewerModel(long platformOwnedBookId, bool tracePerformance);
         /// <summary>
-        /// The passed trace receives the offline-session metrics; the userId is sent with the
+        /// The passed trace receives the offline-session metrics; the deviceInfoId is sent with the
         /// request.
         /// </summary>
-        Task<NetworkResponse<OfflineResponse>> GetOfflineUrlsForBook(long platformOwnedBookId, IPerformanceTrace performanceTrace, string userId);
+        Task<NetworkResponse<OfflineResponse>> GetOfflineUrlsForBook(long platformOwnedBookId, IPerformanceTrace performanceTrace, string deviceInfoId);
         Task<NetworkResponse<ContentNetworkService.ActiveOfflineSession>> GetActiveSessions(long platformOwnedBookId);
         Task<NetworkResponse<NetworkOfflineContent>> GetContent(string url);
         /// <summary>
