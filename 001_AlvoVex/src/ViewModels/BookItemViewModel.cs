@@ -100,9 +100,7 @@ namespace AlvoVex.ViewModels
                 }
 
                 var urls = JsonConvertHelper.DeserializeObject<List<OfflineUrl>>(BookModel.OfflineUrlsJSON);
-                var lastState = urls.Count == 0 ? 0 : (double)GetSavedItemsCount() / urls.Count;
-
-                return lastState;
+                return urls.Count == 0 ? 0 : (double)GetSavedItemsCount() / urls.Count;
             }
         }
 
@@ -375,9 +373,7 @@ namespace AlvoVex.ViewModels
 
             BookState = BookState.Downloading;
 
-            var progress = _downloadManager.EnqueBookAndStartDownload(BookModel, offlineContentCount);
-
-            _progressObject = progress;
+            _progressObject = _downloadManager.EnqueBookAndStartDownload(BookModel, offlineContentCount);
 
             // The handler is attached here and detached on pause or on any status event, so
             // progress stops updating after either.

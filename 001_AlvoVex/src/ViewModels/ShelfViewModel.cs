@@ -31,7 +31,7 @@ namespace AlvoVex.ViewModels
         private ILoginService _loginService;
         private IBookService _bookService;
         private ITracingService _tracingService;
-        private ICommand _selectedItem;
+        private ICommand _itemSelectedCommand;
         private ICommand _refreshCommand;
         private ObservableCollection<BookItemViewModel> _booksSource;
         private bool _hasNoItemsVisible;
@@ -62,14 +62,14 @@ namespace AlvoVex.ViewModels
             {
                 // Built once and cached; taps on anything other than a BookItemViewModel are
                 // ignored.
-                _selectedItem = _selectedItem ?? new Command((obj) =>
+                _itemSelectedCommand = _itemSelectedCommand ?? new Command((obj) =>
                 {
                     if (obj is BookItemViewModel bookViewModelTapped)
                     {
                         ReadBook(bookViewModelTapped);
                     }
                 });
-                return _selectedItem;
+                return _itemSelectedCommand;
             }
         }
 

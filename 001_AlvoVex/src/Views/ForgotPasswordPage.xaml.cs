@@ -58,7 +58,7 @@ namespace AlvoVex.Views
 
                 AbsoluteLayout.SetLayoutFlags(MainStack, AbsoluteLayoutFlags.PositionProportional | AbsoluteLayoutFlags.WidthProportional);
 
-                var portraitMargin = new Thickness(0, 50, 0, 35);
+                var subheaderMargin = new Thickness(0, 50, 0, 35);
                 // X, Y and width are proportional (0.5 centers, 0.2 is a fifth down, 0.85 of the
                 // width) while height stays absolute in units, matching the flags set just above.
                 var centerTop = new Rectangle(0.5, 0.2, 0.85, 350);
@@ -87,12 +87,12 @@ namespace AlvoVex.Views
                         // narrowed to 0.6 and given a smaller 20-unit top margin with no bottom
                         // margin.
                         centerTop = new Rectangle(0.5, 0, 0.6, 300);
-                        portraitMargin = new Thickness(0, 20, 0, 0);
+                        subheaderMargin = new Thickness(0, 20, 0, 0);
                     }
                 }
 
                 AlvoVexLogo.HeightRequest = logoHeight;
-                SubheaderLabel.Margin = portraitMargin;
+                SubheaderLabel.Margin = subheaderMargin;
 
                 AbsoluteLayout.SetLayoutBounds(MainStack, centerTop);
             }

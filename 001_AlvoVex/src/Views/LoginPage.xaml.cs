@@ -99,7 +99,7 @@ namespace AlvoVex.Views
 
                 // The bottom margin is applied to the logo, not the stack, and sets the gap below
                 // it. For example, it is 68 on a portrait phone and 20 on a landscape phone.
-                Thickness MainStack_Margin = new Thickness(0, 0, 0, 68);
+                Thickness AlvoVexLogo_Margin = new Thickness(0, 0, 0, 68);
                 Thickness ForgotPwdLabel_Margin = new Thickness(0, 20, 0, 30);
                 Thickness AccountStack_Margin = new Thickness(0, 40, 0, 0);
 
@@ -111,16 +111,16 @@ namespace AlvoVex.Views
                 LayoutOptions mainStackVerticalOptions = LayoutOptions.Center;
                 // This is the stack's own margin. Only tablets set a top inset, because they align
                 // to Start rather than Center.
-                Thickness MainStack_Margin_Part2 = new Thickness(0);
+                Thickness MainStack_Margin = new Thickness(0);
                 if (height > width) // Vertical orientation
                 {
                     if (Device.Idiom == TargetIdiom.Tablet) // Tablet
                     {
                         MainStack_LayoutBounds = new Rectangle(0.5, 0, 0.45, 1);
-                        MainStack_Margin = new Thickness(0, 0, 0, 110);
+                        AlvoVexLogo_Margin = new Thickness(0, 0, 0, 110);
                         logoHeigth = 75;
                         mainStackVerticalOptions = LayoutOptions.Start;
-                        MainStack_Margin_Part2 = new Thickness
+                        MainStack_Margin = new Thickness
                         {
                             Top = 105,
                             Left = 0,
@@ -139,9 +139,9 @@ namespace AlvoVex.Views
                     {
                         MainStack_LayoutBounds = new Rectangle(0.5, 0, 0.5, 1);
                         logoHeigth = 50;
-                        MainStack_Margin = new Thickness(0, 0, 0, 60);
+                        AlvoVexLogo_Margin = new Thickness(0, 0, 0, 60);
                         mainStackVerticalOptions = LayoutOptions.Start;
-                        MainStack_Margin_Part2 = new Thickness
+                        MainStack_Margin = new Thickness
                         {
                             Top = 50,
                             Left = 0,
@@ -153,20 +153,20 @@ namespace AlvoVex.Views
                     {
                         MainStack_LayoutBounds = new Rectangle(0.5, 0, 0.6, 1);
 
-                        MainStack_Margin = new Thickness(0, 0, 0, 20);
+                        AlvoVexLogo_Margin = new Thickness(0, 0, 0, 20);
                         ForgotPwdLabel_Margin = new Thickness(0, 10, 0, 20);
                         AccountStack_Margin = new Thickness(0, 20, 0, 0);
                     }
                 }
 
                 AlvoVexLogo.HeightRequest = logoHeigth;
-                AlvoVexLogo.Margin = MainStack_Margin;
+                AlvoVexLogo.Margin = AlvoVexLogo_Margin;
                 ForgotPasswordLabel.Margin = ForgotPwdLabel_Margin;
                 DontHaveAccountStack.Margin = AccountStack_Margin;
 
                 AbsoluteLayout.SetLayoutBounds(MainStack, MainStack_LayoutBounds);
                 MainStack.VerticalOptions = mainStackVerticalOptions;
-                MainStack.Margin = MainStack_Margin_Part2;
+                MainStack.Margin = MainStack_Margin;
             }
         }
     }

@@ -124,11 +124,11 @@ namespace AlvoVex.Views
             // the connectivity listener.
             foreach (var page in TabbedPage.Children)
             {
-                var currentPageNew = GetCurrentPageIfCasted(page);
+                var basePage = GetCurrentPageIfCasted(page);
 
-                if (currentPageNew != null)
+                if (basePage != null)
                 {
-                    currentPageNew.Unsubscribe();
+                    basePage.Unsubscribe();
                 }
             }
 
@@ -175,14 +175,14 @@ namespace AlvoVex.Views
             if (currentPage != null && currentPage is ReadingNowPage)
             {
                 var shelfPage = TabbedPage.Children[0];
-                var shelfNavigationPage = GetCurrentPageIfCasted(TabbedPage.Children[0]) as IOpenBookPage;
+                var openBookPage = GetCurrentPageIfCasted(TabbedPage.Children[0]) as IOpenBookPage;
 
-                if (shelfNavigationPage != null)
+                if (openBookPage != null)
                 {
                     long lastReadingBookId = DependencyService.Resolve<IPreferences>().Get(PreferencesConstants.LastReadingBookIdKey, -1L);
 
                     // Passes -1 when no book id is stored.
-                    shelfNavigationPage.OpenBook(lastReadingBookId);
+                    openBookPage.OpenBook(lastReadingBookId);
 
                     return shelfPage;
                 }

@@ -13,9 +13,7 @@ namespace AlvoVex.Views
 		{
 			InitializeComponent ();
 
-		    var vm = new ProfileViewModel(Navigation);
-
-            BindingContext = vm;
+            BindingContext = new ProfileViewModel(Navigation);
 
             MessagingCenter.Subscribe<object>(this, "SignOutKey", (obj) =>
             {

@@ -119,7 +119,7 @@ namespace AlvoVex.Views.TabletViews
             canvas.Clear();
 
             // Lower Right triangle
-            SKPaint whitePaint = new SKPaint
+            SKPaint trianglePaint = new SKPaint
             {
                 IsAntialias = true,
                 Style = SKPaintStyle.StrokeAndFill,
@@ -139,7 +139,7 @@ namespace AlvoVex.Views.TabletViews
             path.LineTo(info.Width, info.Height);
             path.Close();
 
-            canvas.DrawPath(path, whitePaint);
+            canvas.DrawPath(path, trianglePaint);
         }
 
         public void OpenBook(long bookId)
