@@ -70,7 +70,7 @@ namespace AlvoVex.Droid
 
             LoadApplication(new App());
 
-            FirebaseAnalytics analytics = FirebaseAnalytics.GetInstance(this.ApplicationContext);
+            FirebaseAnalytics.GetInstance(this.ApplicationContext);
         }
 
         public override void OnBackPressed()

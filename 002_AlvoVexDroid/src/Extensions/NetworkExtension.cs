@@ -31,7 +31,7 @@ namespace AlvoVex.Droid.Extensions
                 Url = request.Url.ToString().GetMappedExternalUrl(),
                 HttpMethod = new HttpMethod(request.Method),
                 Body = bodyByteArray,
-                Headers = (IDictionary<string, string>) headers,
+                Headers = headers,
             };
         }
     }

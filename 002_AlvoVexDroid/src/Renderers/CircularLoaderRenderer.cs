@@ -69,8 +69,8 @@ namespace AlvoVex.Droid.Renderers
                 // Half the stroke lies outside the arc's rectangle, so shrinking by one stroke
                 // width keeps the ring inside: 100 px with a 6 px stroke gives a 94 px square.
                 var size = minSize - _paint.StrokeWidth;
-                var centerX = (int)canvas.ClipBounds.CenterX();
-                var centerY = (int)canvas.ClipBounds.CenterY();
+                var centerX = canvas.ClipBounds.CenterX();
+                var centerY = canvas.ClipBounds.CenterY();
                 var left = centerX - size / 2;
                 var top = centerY - size / 2;
                 _ringDrawArea = new RectF(left, top, left + size, top + size);
@@ -108,19 +108,19 @@ namespace AlvoVex.Droid.Renderers
         {
             // Scales the triangle to 35% of the ring radius; the 60 degree points make it
             // equilateral around the centre.
-            var density = 0.35f;
+            var scale = 0.35f;
             var degrees = 60.0;
-            var a = radius * (float)Math.Cos(degrees * Math.PI / 180.0) * density;
-            var d = radius * (float)Math.Sin(degrees * Math.PI / 180.0) * density;
+            var a = radius * (float)Math.Cos(degrees * Math.PI / 180.0) * scale;
+            var d = radius * (float)Math.Sin(degrees * Math.PI / 180.0) * scale;
 
-            var pointA = new PointF((float)(x0 - a),
-                                    (float)(y0 - d));
+            var pointA = new PointF(x0 - a,
+                                    y0 - d);
 
-            var pointB = new PointF((float)(x0 - a),
-                                    (float)(y0 + d));
+            var pointB = new PointF(x0 - a,
+                                    y0 + d);
 
-            var pointC = new PointF((float)(x0 + (radius * density)),
-                                    (float)(y0));
+            var pointC = new PointF(x0 + (radius * scale),
+                                    y0);
 
             var resumePath = new Path();
             resumePath.SetFillType(Path.FillType.EvenOdd);

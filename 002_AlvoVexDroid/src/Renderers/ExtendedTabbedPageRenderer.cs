@@ -51,7 +51,6 @@ namespace AlvoVex.Droid.Renderers
                             // The tab item id is used as both a menu id and an index into
                             // Children, so the ids must match tab positions.
                             _lastItemId = _bottomNavMenuView.SelectedItemId;
-                            _lastItemId = _bottomNavMenuView.SelectedItemId;
                             SetTabItemTextColor(_lastItemId, _selectedColor);
                             SetFontForMenuTabs("FuturaPT-Book.ttf");
                             SetStateForReadingNowTab();

@@ -11,8 +11,7 @@ namespace AlvoVex.Droid.Services
         {
             // Prefers the Bluetooth name the user set; falls back to the Essentials device name
             // when it is null or empty.
-            var btName = Settings.Secure.GetString(Platform.AppContext.ContentResolver, "bluetooth_name");
-            var deviceName = btName;
+            var deviceName = Settings.Secure.GetString(Platform.AppContext.ContentResolver, "bluetooth_name");
             if (string.IsNullOrEmpty(deviceName))
             {
                 deviceName = DeviceInfo.Name;

@@ -44,17 +44,17 @@ namespace AlvoVex.Droid.Services
         /// 503 response instead of touching a nulled service.
         /// </summary>
         private bool disposed;
-        private IBackendOperationService _backendBackendOperationService;
+        private IBackendOperationService _backendOperationService;
         public ReaderWebViewClient(WebViewRenderer renderer, long bookId, long epubId, string sessionId) : base(renderer)
 		{
 			// The resolved service is scoped to this book, epub and session; a new client is
 			// needed for a different book.
-			_backendBackendOperationService = AppContainer.Resolve<IBackendOperationService>(("bookId", (object)bookId),
-                ("epubId", (object)epubId),
-                ("sessionId", (object)sessionId));
+			_backendOperationService = AppContainer.Resolve<IBackendOperationService>(("bookId", bookId),
+                ("epubId", epubId),
+                ("sessionId", sessionId));
 
             // Unsubscribed in Dispose so the service does not keep this client alive.
-            _backendBackendOperationService.OnLoggedOut += OnLoggedOut;
+            _backendOperationService.OnLoggedOut += OnLoggedOut;
         }
 
         /// <summary>
@@ -81,12 +81,12 @@ namespace AlvoVex.Droid.Services
                 // Flag first, then unsubscribe, then dispose, so a request arriving between steps
                 // sees the disposed state.
                 disposed = true;
-                if (_backendBackendOperationService != null)
+                if (_backendOperationService != null)
                 {
-                    _backendBackendOperationService.OnLoggedOut -= OnLoggedOut;
+                    _backendOperationService.OnLoggedOut -= OnLoggedOut;
                 }
-                _backendBackendOperationService?.Dispose();
-                _backendBackendOperationService = null;
+                _backendOperationService?.Dispose();
+                _backendOperationService = null;
             }
             base.Dispose(disposing);
         }
@@ -119,7 +119,7 @@ namespace AlvoVex.Droid.Services
             var requestTaskId = GetTaskId(request);
 
             // Checked before any logging so a disposed client never raises events.
-            if (disposed || _backendBackendOperationService == null)
+            if (disposed || _backendOperationService == null)
             {
                 return GetDisposedResponse();
             }
@@ -170,9 +170,9 @@ namespace AlvoVex.Droid.Services
                             // the JavaScript bridge, because the intercepted request carries none.
                             var operation = request.ToBackendOperation(GetBody(request));
 
-                            if (!disposed && _backendBackendOperationService != null)
+                            if (!disposed && _backendOperationService != null)
                             {
-                                var operationResult = await _backendBackendOperationService?.Execute(operation);
+                                var operationResult = await _backendOperationService?.Execute(operation);
                                 // A null result leaves the response null, so WebView loads the
                                 // request itself.
                                 if (operationResult != null)

@@ -77,13 +77,13 @@ namespace AlvoVex.Droid.Views
             // The listener stays attached, so the sheet is expanded again on every layout pass.
             view.ViewTreeObserver.AddOnGlobalLayoutListener(new CustomViewTreeObserver(this));
 
-            ListView _listView = view.FindViewById<ListView>(Resource.Id.actionSheetList);
-            var _actionSheetAdapter = new ActionSheetAdapter(Activity, _actionSheetModels);
+            ListView listView = view.FindViewById<ListView>(Resource.Id.actionSheetList);
+            var actionSheetAdapter = new ActionSheetAdapter(Activity, _actionSheetModels);
 
-            _listView.Adapter = _actionSheetAdapter;
+            listView.Adapter = actionSheetAdapter;
             // Dismiss runs before the callback, so the sheet is already closing when the chosen
             // action starts.
-            _listView.ItemClick += (sender, args) =>
+            listView.ItemClick += (sender, args) =>
             {
                 Dismiss();
                 _actionClick(args.Position);
