@@ -122,7 +122,7 @@ namespace AlvoVex
             Crashes.GetErrorAttachments = (report) =>
             {
                 string textAttachment = _tracingService.GetTracesString() + Environment.NewLine +
-                                        string.Format("{0:o} : Crash", report.AppErrorTime.UtcDateTime);;
+                                        string.Format("{0:o} : Crash", report.AppErrorTime.UtcDateTime);
                 return new[] { ErrorAttachmentLog.AttachmentWithText(textAttachment, "trace") };
             };
             

@@ -21,9 +21,9 @@ namespace AlvoVex.Helpers
         {
             var searchKeys = new List<string>();
 
-            searchKeys.Add(dynamicStyle + "-" + DeviceInfo.Platform.ToString().ToLowerInvariant() + "-" + Device.Idiom.ToString().ToLowerInvariant() + "-" + orientation.ToString().ToLowerInvariant());
+            searchKeys.Add(dynamicStyle + "-" + DeviceInfo.Platform.ToString().ToLowerInvariant() + "-" + Device.Idiom.ToString().ToLowerInvariant() + "-" + orientation.ToLowerInvariant());
 
-            searchKeys.Add(dynamicStyle + "-" + Device.Idiom.ToString().ToLowerInvariant() + "-" + orientation.ToString().ToLowerInvariant());
+            searchKeys.Add(dynamicStyle + "-" + Device.Idiom.ToString().ToLowerInvariant() + "-" + orientation.ToLowerInvariant());
 
             searchKeys.Add(dynamicStyle + "-" + Device.Idiom.ToString().ToLowerInvariant());
 

@@ -17,11 +17,9 @@ namespace AlvoVex.Services.Implementations
         /// </summary>
         public async Task<NetworkResponse<UserMeNetworkModel>> GetUserMeModel()
         {
-            var result = new NetworkResponse<UserMeNetworkModel>();
-
             var csrfRequestFactory = new Func<HttpRequestMessage>(
                 () => ComposeRequest(HttpMethod.Get, MethodsPaths.CSRFService));
-            result = await ProcessRequestAsync<UserMeNetworkModel>(csrfRequestFactory, true);
+            var result = await ProcessRequestAsync<UserMeNetworkModel>(csrfRequestFactory, true);
 
             // The token is stored only on success, so a failed call keeps any previously stored
             // token.

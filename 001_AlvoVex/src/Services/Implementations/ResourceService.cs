@@ -18,7 +18,7 @@ namespace AlvoVex.Services.Implementations
 			// name.
 			var fixedResourceName = $"AlvoVex.Resources.html.{resourceName.TrimStart('/').Replace("/", ".")}";
 			
-			return assembly.GetManifestResourceStream(fixedResourceName);;
+			return assembly.GetManifestResourceStream(fixedResourceName);
 		}
 		
 		public string LoadResourceString(string resourceName)
