@@ -43,8 +43,8 @@ namespace AlvoVex.ViewModels
         public ICommand ResendCodeCommand => _resendCodeCommand ?? (_resendCodeCommand = new Command(ResendCode));
 
         /// <summary>
-        /// IsLoading stops a second login while one is in progress. A null networkResponse shows the
-        /// generic error message.
+        /// IsLoading stops a second login while one is in progress. A null networkResponse shows
+        /// the generic error message.
         /// </summary>
         public async void Login()
         {

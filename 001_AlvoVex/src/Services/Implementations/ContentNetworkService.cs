@@ -336,8 +336,8 @@ namespace AlvoVex.Services.Implementations
             }
 
             /// <summary>
-            /// deviceInfoId is sent as the DeviceInfo relationship id. A null value is passed through as
-            /// is.
+            /// deviceInfoId is sent as the DeviceInfo relationship id. A null value is passed
+            /// through as is.
             /// </summary>
             public static string GetJSONRepresentation(long bookId, string? deviceInfoId)
             {

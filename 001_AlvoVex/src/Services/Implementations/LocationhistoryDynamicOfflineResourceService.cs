@@ -107,9 +107,9 @@ namespace AlvoVex.Services.Implementations
                     // it and leaves the local copy as it was.
                     using (var realmService = new RealmService<LocationHistoryRealmModel>())
                     {
-                        // The rows under the prefix are removed before the server's rows are upserted
-                        // in their place. Rows still waiting in the queue are kept, unless the server
-                        // no longer holds the record they change.
+                        // The rows under the prefix are removed before the server's rows are
+                        // upserted in their place. Rows still waiting in the queue are kept, unless
+                        // the server no longer holds the record they change.
                         var serverIds = updatedLocationHistoryData.Select(x => x.Value<string>("id")).ToList();
                         realmService.DeleteCollection(realmService.GetAll(x => x.CompositePK.StartsWith(keyPrefix)).Where(x => x.Action == DynamicResourceAction.None || (x.Action != DynamicResourceAction.Create && !serverIds.Contains(x.Id))).ToList());
                         foreach (var lh in updatedLocationHistoryData.Select(x => GetLocationHistoryRealmModel(x, authenticationData.Email)).Where(x => realmService.Find(x.CompositePK) == null))
